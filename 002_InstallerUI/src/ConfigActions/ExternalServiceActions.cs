@@ -1,0 +1,76 @@
+using InstallerUI.src.Various;
+using InstallerUI.src.InstallerTools;
+using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
+using Newtonsoft.Json;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace InstallerUI.src.ConfigActions
+{
+    public class ExternalServiceActionsData
+    {
+        [JsonProperty("id")]
+        public string Id { get; set; }
+        [JsonProperty("action")]
+        public ServiceActions Action { get; set; }
+        /// <summary>
+        /// On holds ChosenPath names, matched case-insensitively.
+        /// </summary>
+        public string[] On { get; set; }
+        /// <summary>
+        /// A missing "action" deserializes to Stop, the first member, while Rollback defaults to
+        /// Start.
+        /// </summary>
+        [JsonProperty("rollback")]
+        public ServiceActions Rollback { get; set; } = ServiceActions.Start;
+    }
+
+    public class ExternalServiceActions : ConfigActionsCommon
+    {
+        private Engine _engine;
+
+        public List<ExternalServiceActionsData> Data = new List<ExternalServiceActionsData>();
+
+        public ExternalServiceActions(string str)
+        {
+            var type = Data.GetType();
+            Data = GetTest(str, type) as List<ExternalServiceActionsData>;
+        }
+
+        public ExternalServiceActions(Engine engine)
+            : base(engine)
+        {
+            _engine = engine;
+            var type = Data.GetType();
+            Data = Get("External_service_actions", type) as List<ExternalServiceActionsData>;
+        }
+
+        /// <summary>
+        /// Only Stop entries act, each stopping service Id when On contains the current path. Start
+        /// entries are skipped.
+        /// </summary>
+        public void Do(ChosenPath currentPath)
+        {
+            if (Data == null || Data.Count == 0)
+            {
+                return;
+            }
+
+            foreach (var obj in Data)
+            {
+                var actions = obj.Action;
+                switch (actions)
+                {
+                    case ServiceActions.Stop:
+                        if (obj.On.Any(x => x.Equals(currentPath.ToString(), System.StringComparison.InvariantCultureIgnoreCase)))
+                        {
+                            ServiceTools.TryStopService(_engine, obj.Id);
+                        }
+                        break;
+                    default:
+                        break;
+                }
+            }
+        }
+    }
+}

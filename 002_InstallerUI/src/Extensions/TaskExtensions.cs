@@ -1,0 +1,43 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using InstallerAPI.Extensions;
+
+namespace InstallerUI.Extensions
+{
+    internal static class TaskExtensions
+    {
+        /// <summary>
+        /// The task completes as soon as the thread starts, not when the action finishes;
+        /// exceptions in the action do not reach the returned task.
+        /// </summary>
+        public static Task RunBackground(this Action task, CancellationToken ct = default)
+        {
+            return new TaskFactory(ct).StartNew(() => new Thread((task.Invoke)){ IsBackground = true }.Start(), ct);
+        }
+
+        /// <summary>
+        /// Runs on a new STA thread, as WPF objects require; the task completes with the result or
+        /// the handled exception.
+        /// </summary>
+        public static Task<T> StartStaTask<T>(this Func<T> task, bool backGround = false)
+        {
+            var tcs = new TaskCompletionSource<T>();
+            var thread = new Thread(() =>
+            {
+                try
+                {
+                    var result = task.Invoke();
+                    tcs.SetResult(result);
+                }
+                catch (Exception e) when (e.IsOverallHandledException())
+                {
+                    tcs.SetException(e);
+                }
+            }) {IsBackground = backGround};
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            return tcs.Task;
+        }
+    }
+}

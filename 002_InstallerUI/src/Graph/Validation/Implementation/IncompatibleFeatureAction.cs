@@ -1,0 +1,11 @@
+namespace InstallerUI.Graph.Validation.Implementation
+{
+    public enum IncompatibleFeatureAction
+    {
+        /// <summary>
+        /// None is the zero default.
+        /// </summary>
+        None,
+        UncheckedDefault
+    }
+}

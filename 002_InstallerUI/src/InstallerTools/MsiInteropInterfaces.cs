@@ -1,0 +1,37 @@
+namespace InstallerUI.src.InstallerTools
+{
+    public enum tagMSIINSTALLCONTEXT
+    {
+        MSIINSTALLCONTEXT_FIRSTVISIBLE = 0,
+        /// <summary>
+        /// Shares value 0 with FIRSTVISIBLE, so the two cannot be told apart.
+        /// </summary>
+        MSIINSTALLCONTEXT_NONE = 0,
+        MSIINSTALLCONTEXT_USERMANAGED = 1,
+        MSIINSTALLCONTEXT_USERUNMANAGED = 2,
+        MSIINSTALLCONTEXT_MACHINE = 4,
+        /// <summary>
+        /// Equals USERMANAGED | USERUNMANAGED | MACHINE (1 + 2 + 4), so ALLUSERMANAGED is not
+        /// included.
+        /// </summary>
+        MSIINSTALLCONTEXT_ALL = 7,
+        MSIINSTALLCONTEXT_ALLUSERMANAGED = 8,
+    }
+
+    public enum tagINSTALLFEATUREATTRIBUTE
+    {
+        INSTALLFEATUREATTRIBUTE_FAVORLOCAL = 0,
+        INSTALLFEATUREATTRIBUTE_FAVORSOURCE = 1,
+        INSTALLFEATUREATTRIBUTE_FOLLOWPARENT = 2,
+        INSTALLFEATUREATTRIBUTE_FAVORADVERTISE = 4,
+        INSTALLFEATUREATTRIBUTE_DISALLOWADVERTISE = 8,
+        INSTALLFEATUREATTRIBUTE_UIDISALLOWADVERTISE = 16,
+        INSTALLFEATUREATTRIBUTE_NOUNSUPPORTEDADVERTISE = 32,
+    }
+
+    public enum tagMSICODE
+    {
+        MSICODE_PRODUCT = 0,
+        MSICODE_PATCH = 4,
+    }
+}

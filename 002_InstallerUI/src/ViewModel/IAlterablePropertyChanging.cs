@@ -1,0 +1,7 @@
+namespace InstallerUI.ViewModel
+{
+    /// <summary>
+    /// T is the type parameter of the event arguments.
+    /// </summary>
+    public delegate void PropertyChangingCancelEventHandler<T>(object sender, PropertyChangingCancelEventArgs<T> e);
+}
