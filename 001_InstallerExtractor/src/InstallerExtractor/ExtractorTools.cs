@@ -21,7 +21,7 @@ namespace InstallerExtractor {
 
         #endregion
 
-        public static string FirstCharToUpper(string input) {
+        public static string FirstCharToUpper(this string input) {
             // Null or empty input is returned unchanged.
             if(string.IsNullOrEmpty(input)) {
                 return input;
@@ -38,7 +38,7 @@ namespace InstallerExtractor {
             return path;
         }
 
-        public static string SizeSuffix(long value) {
+        public static string SizeSuffix(this long value) {
             if(value < 0) {
                 return "-" + SizeSuffix(-value);
             }
