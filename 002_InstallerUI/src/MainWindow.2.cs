@@ -19,11 +19,8 @@ namespace InstallerUI
     using System.Windows.Media;
 
     using InstallerAPI.Common;
-    using InstallerAPI.Common.Helpers;
-    using InstallerAPI.Common.Wrappers;
     using InstallerAPI.Enumeration;
     using InstallerAPI.Extensions;
-    using InstallerAPI.LogicContracts;
 
     using InstallerResources;
 

@@ -1,6 +1,5 @@
 using InstallerAPI.Enumeration;
 using InstallerAPI.Extensions;
-using InstallerAPI.ExternalLogic.Helpers;
 using InstallerAPI.MefImpl;
 using InstallerResources;
 using InstallerUI.ConfigActions;

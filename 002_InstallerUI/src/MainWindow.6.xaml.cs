@@ -12,7 +12,6 @@ using System.Windows.Media.Animation;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 using Newtonsoft.Json;
 using Ookii.Dialogs.Wpf;
-using InstallerAPI.Actions.Conditions;
 using InstallerAPI.Extensions;
 using InstallerAPI.Messaging;
 using InstallerUI.ConfigActions;

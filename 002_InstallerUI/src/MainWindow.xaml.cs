@@ -16,8 +16,6 @@ using System.Windows.Threading;
 using InstallerAPI.Common;
 using InstallerAPI.Enumeration;
 using InstallerAPI.Extensions;
-using InstallerAPI.Tools;
-using InstallerAPI.Validation.LogicalConditions;
 using InstallerUI.Extensions;
 using InstallerUI.FeatureManager;
 using InstallerUI.FeatureManager.Exceptions;

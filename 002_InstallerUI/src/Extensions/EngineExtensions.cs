@@ -4,6 +4,7 @@ using InstallerAPI.Extensions;
 using InstallerAPI.MefImpl;
 using InstallerUI.Graph;
 using InstallerUI.InstallerTools;
+using EngineVariablesExtensions = InstallerUI.InstallerTools.EngineVariablesExtensions;
 
 namespace InstallerUI.Extensions
 {

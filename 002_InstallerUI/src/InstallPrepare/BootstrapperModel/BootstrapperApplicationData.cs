@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel.Composition;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -12,6 +13,7 @@ namespace InstallerUI.InstallPrepare.BootstrapperModel
     /// <summary>
     /// Sctructure for reading BootstrapperApplicationData file.
     /// </summary>
+    [Export(typeof(IBootstrapperApplicationData))]
     public sealed class BootstrapperApplicationData : IBootstrapperApplicationData
     {
         private const string DefaultFileName = "BootstrapperApplicationData.xml";

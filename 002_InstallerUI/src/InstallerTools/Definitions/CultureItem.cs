@@ -1,5 +1,4 @@
 using InstallerAPI.Common;
-using InstallerAPI.Connectors;
 using InstallerAPI.MefImpl;
 
 namespace InstallerUI.InstallerTools.Definitions

@@ -82,7 +82,7 @@ namespace InstallerUI.InstallPrepare.BootstrapperModel.XmlExtractor.Abstracts
 		/// <summary>
 		/// For strings the default is null, so an empty string is still passed to the setter.
 		/// </summary>
-		public static void SetIfNotDefault<T>(T value, Action<T> setter, T defaultValue = default(T))
+		public static void SetIfNotDefault<T>(this T value, Action<T> setter, T defaultValue = default(T))
 		{
 			if (EqualityComparer<T>.Default.Equals(value, defaultValue))
 			{

@@ -1,0 +1,16 @@
+namespace InstallerAPI.Enumeration
+{
+    /// <summary>
+    /// The way the installer was started with, before the user chose one.
+    /// </summary>
+    public enum InitialPath
+    {
+        Default,
+        Install,
+        Upgrade,
+        Edit,
+        Modify,
+        SelectPath,
+        InPlaceManager
+    }
+}
