@@ -1,53 +1,56 @@
-using InstallerUI.src.Various;
-using InstallerUI.src.Graph;
+using InstallerAPI.Common;
+using InstallerUI.ConfigActions.Interfaces;
+using InstallerUI.Graph;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.ComponentModel.Composition;
+using System.Linq;
 using System;
-namespace InstallerUI.src.ConfigActions
+namespace InstallerUI.ConfigActions
 {
-    /// <summary>
-    /// Holds one entry per OS major version. A Version of "0" matches any version.
-    /// </summary>
-    public class WindowsRestrictionsData
-    {
-        public string Version { get; set; }
-
-        public List<Restriciton> Restrictions { get; set; }
-    }
-
-    public class Restriciton
-    {
-        public string Type { get; set; }
-        public string P { get; set; }
-        public List<string> F { get; set; }
-    }
-
     /// <summary>
     /// Unticks the features listed for the running Windows major version. Only "exclude"
     /// restrictions have any effect.
     /// </summary>
-    public class WindowsRestrictions : ConfigActionsCommon
+    [Export(typeof(IWindowsRestrictions))]
+    [PartCreationPolicy(CreationPolicy.Shared)]
+    public class WindowsRestrictions : ConfigActionsCommon, IWindowsRestrictions
     {
-        private Engine _engine;
+        private IEngineWrapper _engine;
 
-        public List<WindowsRestrictionsData> Data = new List<WindowsRestrictionsData>();
+        public List<WindowsRestrictionsData> Data { get; } = new List<WindowsRestrictionsData>();
 
         public WindowsRestrictions(string str)
         {
-            var type = Data.GetType();
-            Data = GetTest(str, type) as List<WindowsRestrictionsData>;
+            Data = GetTest<List<WindowsRestrictionsData>>(str);
         }
 
-        public WindowsRestrictions(Engine engine)
+        [ImportingConstructor]
+        public WindowsRestrictions([Import(typeof(IEngineWrapper))] IEngineWrapper engine)
             : base(engine)
         {
             _engine = engine;
-            var type = Data.GetType();
-            Data = Get("Windows_Restrictions", type) as List<WindowsRestrictionsData>;
+            Data = Get<List<WindowsRestrictionsData>>("Windows_Restrictions");
         }
 
-        public void CheckWindowsRestrictions(ObservableCollection<Node> items, Dictionary<string, Dictionary<string, FeatureState>> previousInstalledComponents, Dictionary<string, RelatedOperation> relatedPackageOperation)
+        /// <summary>
+        /// True when every entry has the version, and every restriction the type, package and
+        /// features, that the checks read; no configuration is valid too.
+        /// </summary>
+        public bool CheckValid()
+        {
+            var ret = Data == null || Data.All(d => d?.Version != null && d.Restrictions != null
+                && d.Restrictions.All(r => r?.Type != null && r.P != null && r.F != null));
+            if (ret)
+            {
+                return true;
+            }
+            _engine.LogVerbose("Failed to check Windows restrictions");
+            return false;
+        }
+
+        public void Check(ObservableCollection<Node> items, Dictionary<string, Dictionary<string, FeatureState>> previousInstalledComponents, Dictionary<string, RelatedOperation> relatedPackageOperation)
         {
             if (Data == null || Data.Count == 0)
             {
@@ -75,25 +78,25 @@ namespace InstallerUI.src.ConfigActions
             }
         }
 
-        private void FindPackageWindowsRestriciton(ObservableCollection<Node> items, Restriciton restriction, Dictionary<string, Dictionary<string, FeatureState>> previousInstalledComponents, Dictionary<string, RelatedOperation> relatedPackageOperation)
+        private void FindPackageWindowsRestriciton(IEnumerable<Node> items, Restriction restriction, Dictionary<string, Dictionary<string, FeatureState>> previousInstalledComponents, Dictionary<string, RelatedOperation> relatedPackageOperation)
         {
             foreach (var item in items)
             {
-                if (item.PackageGroup)
+                if (item.FeatureData.PackageGroup)
                 {
                     FindPackageWindowsRestriciton(item.Children, restriction, previousInstalledComponents, relatedPackageOperation);
                 }
-                else if (item.MainFeature)
+                else if (item.FeatureData.MainFeature)
                 {
                     // P is compared case-insensitively, while F entries are matched
                     // case-sensitively through List.Contains.
-                    if (restriction.P.Equals(item.PackageId, StringComparison.InvariantCultureIgnoreCase) &&
+                    if (restriction.P.Equals(item.FeatureData.PackageId, StringComparison.InvariantCultureIgnoreCase) &&
                         restriction.Type.Equals("exclude", StringComparison.InvariantCultureIgnoreCase))
                     {
                         // A main feature with children stays ticked itself, and only its listed
                         // descendants are unticked. A main feature with no children is unticked
                         // whole.
-                        if (item.Children.Count > 0)
+                        if (item.HasChildren)
                         {
                             SetExcludeValueByWindowsRestriction(item.Children, restriction, previousInstalledComponents, relatedPackageOperation);
                         }
@@ -106,19 +109,19 @@ namespace InstallerUI.src.ConfigActions
             }
         }
 
-        private void SetExcludeValueByWindowsRestriction(ObservableCollection<Node> items, Restriciton restriction, Dictionary<string, Dictionary<string, FeatureState>> previousInstalledComponents, Dictionary<string, RelatedOperation> relatedPackageOperation)
+        private void SetExcludeValueByWindowsRestriction(IEnumerable<Node> items, Restriction restriction, Dictionary<string, Dictionary<string, FeatureState>> previousInstalledComponents, Dictionary<string, RelatedOperation> relatedPackageOperation)
         {
             foreach (var item in items)
             {
-                if (restriction.F.Contains(item.FeatureId))
+                if (restriction.F.Contains(item.FeatureData.FeatureId))
                 {
-                    var isRus = _engine.StringVariables["Lang"].Equals("RUS", StringComparison.InvariantCultureIgnoreCase);
-                    var isInstalled = (previousInstalledComponents.ContainsKey(item.PackageId) &&
-                        previousInstalledComponents[item.PackageId].ContainsKey(item.FeatureId) &&
-                        previousInstalledComponents[item.PackageId][item.FeatureId] == FeatureState.Local);
+                    var isRus = _engine["Lang"].Equals("RUS", StringComparison.InvariantCultureIgnoreCase);
+                    var isInstalled = (previousInstalledComponents.ContainsKey(item.FeatureData.PackageId) &&
+                        previousInstalledComponents[item.FeatureData.PackageId].ContainsKey(item.FeatureData.FeatureId) &&
+                        previousInstalledComponents[item.FeatureData.PackageId][item.FeatureData.FeatureId] == FeatureState.Local);
 
-                    var isDowngrade = relatedPackageOperation.ContainsKey(item.PackageId) &&
-                        relatedPackageOperation[item.PackageId] == RelatedOperation.Downgrade;
+                    var isDowngrade = relatedPackageOperation.ContainsKey(item.FeatureData.PackageId) &&
+                        relatedPackageOperation[item.FeatureData.PackageId] == RelatedOperation.Downgrade;
 
                     // The feature stays ticked for RUS when it is already installed locally, and
                     // on any downgrade of its package.
@@ -128,7 +131,7 @@ namespace InstallerUI.src.ConfigActions
                     }
                 }
 
-                if (item.Children.Count != 0)
+                if (item.HasChildren)
                 {
                     SetExcludeValueByWindowsRestriction(item.Children, restriction, previousInstalledComponents, relatedPackageOperation);
                 }
@@ -136,11 +139,11 @@ namespace InstallerUI.src.ConfigActions
         }
 
         /// <summary>
-        /// Silent counterpart of CheckWindowsRestrictions, without the RUS-installed and downgrade
+        /// Silent counterpart of Check, without the RUS-installed and downgrade
         /// exceptions. Listed features are written as false even if the package does not report
         /// them.
         /// </summary>
-        public void CheckWindowsRestrictionsSilentInstall(Dictionary<string, Dictionary<string, FeatureState>> currentFeatures, Dictionary<string, Dictionary<string, bool>> usedComponents)
+        public void CheckSilentInstall(Dictionary<string, Dictionary<string, FeatureState>> currentFeatures, Dictionary<string, Dictionary<string, bool>> usedComponents)
         {
             // Runs before the empty-data return, so every current package has a dictionary either
             // way.

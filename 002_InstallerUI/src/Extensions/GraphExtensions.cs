@@ -3,7 +3,6 @@ using InstallerUI.Graph.Interfaces;
 using InstallerUI.Graph.Validation;
 using InstallerUI.Graph.Validation.ValidationDataContracts;
 using InstallerUI.Graph.Validation.Implementation;
-using InstallerUI.InstallProcess.RestrictionsRules;
 using System;
 using System.Collections.Generic;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
@@ -48,10 +47,10 @@ namespace InstallerUI.Extensions
         {
             var graphData = ValidationDataFactory
                 .CreateContainer(graph)
-                .ImportDependenciesValidationData(scenario: data.Scenario, installedComponents: data.InstalledComponents)
+                .ImportDependenciesValidationData(null, data.Scenario, data.InstalledComponents)
                 .ImportFreeSpaceValidationData(data.InstallPath, data.Scenario)
                 .ImportWindowsRestrictionsValidationData(data.RelatedOperations, data.InstalledComponents)
-                .ImportFeatureIncompatibleValidationData(scenario: data.Scenario);
+                .ImportFeatureIncompatibleValidationData(data.Scenario);
 
             graph.Validate(graphData, callBack);
         }
@@ -64,9 +63,9 @@ namespace InstallerUI.Extensions
         {
             var graphData = ValidationDataFactory
                 .CreateContainer(graph)
-                .ImportDependenciesValidationData(data.Component, scenario: data.Scenario, installedComponents: data.InstalledComponents)
+                .ImportDependenciesValidationData(data.Component, data.Scenario, data.InstalledComponents)
                 .ImportFreeSpaceValidationData(data.InstallPath, data.Scenario)
-                .ImportFeatureIncompatibleValidationData(scenario: data.Scenario, dependencyCall: true);
+                .ImportFeatureIncompatibleValidationData(data.Scenario, repeatableFlow: false);
             graph.Validate(graphData, callBack);
         }
 

@@ -5,7 +5,6 @@ namespace InstallerUI.Graph
     using System.ComponentModel;
     using System.Linq;
     using System.Text;
-    using Common;
     using ConfigActions;
     using Extensions;
     using InstallerAPI.Common;

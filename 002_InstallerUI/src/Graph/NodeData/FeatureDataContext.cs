@@ -108,7 +108,7 @@ namespace InstallerUI.Graph.NodeData
         /// from reinstall, and scales by 1.5. Example: 100 full size plus 20 payload gives 180. A
         /// null sequence gives 0.
         /// </summary>
-        public static long GetTotalNeededSize(IEnumerable<Node> items, ChosenPath chosenPath)
+        public static long GetTotalNeededSize(this IEnumerable<Node> items, ChosenPath chosenPath)
         {
             var nodes = items?.ToList();
             if (nodes == null) return 0;
@@ -122,7 +122,7 @@ namespace InstallerUI.Graph.NodeData
             return (long)((oldValue + payload) * 1.5);
         }
 
-        public static long GetFreeMemory(IEnumerable<Node> items, string path, ChosenPath chosenPath)
+        public static long GetFreeMemory(this IEnumerable<Node> items, string path, ChosenPath chosenPath)
         {
             var freeMemory = Tools.GetFreeMemory(Path.GetPathRoot(path)?.ToUpper(System.Globalization.CultureInfo.InvariantCulture));
             var neededSize = GetTotalNeededSize(items, chosenPath);
@@ -132,7 +132,7 @@ namespace InstallerUI.Graph.NodeData
             return freeMemory - neededSize;
         }
 
-        public static long CountNodesSize(ICollection<Node> nodes, ChosenPath chosenPath)
+        public static long CountNodesSize(this ICollection<Node> nodes, ChosenPath chosenPath)
         {
             // Full sizes must be recomputed from the current checks first, because the sums below
             // read them.

@@ -9,6 +9,7 @@ using InstallerAPI.Common;
 using InstallerAPI.Enumeration;
 using InstallerAPI.Extensions;
 using InstallerUI.Extensions;
+using InstallerUI.Graph.NodeData;
 using InstallerUI.Graph.Validation.ValidationDataContracts;
 using InstallerUI.InstallerTools;
 using Tools = InstallerUI.InstallerTools.Tools;
@@ -66,8 +67,8 @@ namespace InstallerUI.Graph.Validation.Implementation
             FreeSpace = GetFreeSpace(out bool errorMemory);
             FreeSpaceDifference = GetSizeDifference(features, out bool errorDifference);
 
-            FeaturesSetupSize = features.CountFeaturesSize(InstallChosenPath);
-            TotalSetupSize = features.GetTotalSize(InstallChosenPath);
+            FeaturesSetupSize = features.CountNodesSize(InstallChosenPath);
+            TotalSetupSize = features.GetTotalNeededSize(InstallChosenPath);
             // On error the install path falls back to the default path text so the reported data
             // still holds a usable location.
             if (errorMemory || errorDifference)
@@ -123,7 +124,7 @@ namespace InstallerUI.Graph.Validation.Implementation
 
         private long GetSizeDifference(IEnumerable<Node> items, out bool error)
         {
-            var difference = items.GetFreeSpace(InstallPath, InstallChosenPath);
+            var difference = items.GetFreeMemory(InstallPath, InstallChosenPath);
             // long.MinValue is the value the size helper uses to signal that the difference could
             // not be computed.
             error = difference == long.MinValue;

@@ -1,0 +1,249 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.Composition;
+using System.ComponentModel.Composition.Hosting;
+using System.IO;
+using System.Linq;
+using System.Text;
+using BurnEngine;
+using InstallerAPI.Common;
+using InstallerAPI.Enumeration;
+using InstallerAPI.MefImpl;
+using InstallerUI.ConfigActions;
+using InstallerUI.ConfigActions.Interfaces;
+using InstallerUI.Extensions;
+using InstallerUI.Graph;
+using InstallerUI.Graph.Interfaces;
+using InstallerUI.Graph.Validation;
+using InstallerUI.Graph.Validation.Implementation;
+using InstallerUI.Graph.Validation.ValidationDataContracts;
+using InstallerUI.InstallerTools;
+using InstallerUI.InstallPrepare.BootstrapperModel;
+using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
+using Xunit;
+
+namespace InstallerUI.Tests
+{
+    /// <summary>
+    /// The feature tree built, configured and checked as the main window does it
+    /// (InitializeComponentGraphModel), with the parts composed from MEF over the stand-in engine.
+    /// </summary>
+    public class FeatureTreeTests
+    {
+        private static readonly string Group = "PackagesGroup_1" + (Environment.Is64BitOperatingSystem ? "_x64" : "_x32");
+        private readonly IEngineWrapper _engine;
+        private readonly StandInEngine _burn;
+
+        public FeatureTreeTests()
+        {
+            var container = new CompositionContainer(new TypeCatalog(typeof(ComponentsGraph), typeof(UsefulData),
+                typeof(PackagesDependencies), typeof(FreeSpaceValidator), typeof(WindowsRestrictions)));
+            _engine = TestEngine.Create(out _burn);
+            container.ComposeExportedValue<IEngineWrapper>(_engine);
+            container.ComposeExportedValue<ILocalizedResourcesStorage>(new KeyTexts());
+            Mef.Container = container;
+            new Defines(new KeyTexts());
+            _burn.StringVariables["Lang"] = "ENU";
+        }
+
+        private static List<Package> Packages(long corePayload = 100)
+        {
+            string Pkg(string id) => $"<WixPackageProperties Package=\"{id}\" DisplayName=\"{id} package\" PackageType=\"Msi\" Permanent=\"no\" Vital=\"yes\" DisplayInternalUI=\"no\" />";
+            string Feature(string pkg, string id, string parent, int level) =>
+                $"<WixPackageFeatureInfo Package=\"{pkg}\" Feature=\"{id}\" Parent=\"{parent}\" Level=\"{level}\" Display=\"1\" Title=\"{id}\" Description=\"{id} files\" Size=\"10\" />";
+            var xml = "<BootstrapperApplicationData xmlns=\"http://schemas.microsoft.com/wix/2010/BootstrapperApplicationData\"><WixBundleProperties Id=\"b\" />"
+                + Pkg("Core") + Pkg("Client") + Pkg("Addon") + Pkg("Secret")
+                + Feature("Core", "Main", "", 1) + Feature("Core", "Docs", "Main", 3)
+                + Feature("Client", "Client", "", 1) + Feature("Client", "Cli", "Client", 1)
+                + Feature("Addon", "Addon", "", 1) + Feature("Secret", "Secret", "", 1)
+                + $"<WixPayloadProperties Payload=\"p\" Package=\"Core\" Size=\"{corePayload}\" /><LicenseInformation /></BootstrapperApplicationData>";
+            return new BootstrapperApplicationData(new MemoryStream(Encoding.UTF8.GetBytes(xml))).Data.Packages.ToList();
+        }
+
+        /// <summary>
+        /// The steps of MainWindow.InitializeComponentGraphModel, in its order.
+        /// </summary>
+        private IMsiGraph Build(long corePayload = 100)
+        {
+            var packages = Packages(corePayload);
+            var graph = Mef.GetService<IMsiGraph>();
+            graph.InitializeFromXml(new List<Package>(), packages);
+            var usefulData = Mef.GetService<IUsefulData>();
+            usefulData.SetData(packages, new List<Package>());
+            usefulData.FillPackagesDictionary(graph.Nodes);
+            new RenamePackages(_engine).RenameNodes(graph.Nodes);
+            new HiddenPackages(_engine).HideNodes(graph.Nodes);
+            new PackagesGroups(_engine).RecreateNodesInGroups(graph.Nodes);
+            return graph;
+        }
+
+        [Fact]
+        public void BuildsTheTreeWithHiddenRenamedAndGroupedPackages()
+        {
+            _burn.StringVariables["Hidden_Packages"] = "{\"Packages\":[\"Secret\",\"Client\"],\"Features\":[[],[\"Cli\"]]}";
+            _burn.StringVariables["Rename_Packages"] = "[{\"Id\":\"Core\",\"Title\":\"Core product\",\"Description\":\"The core\"}]";
+            _burn.StringVariables[Group] = "{\"Id\":\"" + Group + "\",\"Title\":\"Extras\",\"Include\":[\"Client\",\"Addon\"]}";
+
+            var graph = Build();
+
+            Assert.Equal(new[] { "Core product", "Secret", "Extras" }, graph.Nodes.Select(n => n.Text));
+            Assert.Equal(("The core", true, false), (graph.Nodes[0].Description, graph.Nodes[0].IsVisible, graph.Nodes[1].IsVisible));
+            Assert.Equal(new[] { "Client", "Addon" }, graph.Nodes[2].Children.Select(n => n.FeatureData.PackageId));
+            Assert.False(graph["Client", "Cli"].IsVisible);
+            Assert.True(graph["Client", "Client"].IsVisible);
+            Assert.Equal(new[] { "Docs" }, graph["Core", "Main"].Children.Select(n => n.FeatureData.FeatureId));
+            Assert.Equal((true, false), (graph["Core", "Main"].DefaultChecked, graph["Core", "Docs"].DefaultChecked));
+        }
+
+        [Fact]
+        public void AppliesTheDefaultSetOfTheLanguage()
+        {
+            _burn.StringVariables["ENU_Core_DefaultSet"] = "{\"Type\":\"set\",\"F\":[\"Main\",\"Docs\"]}";
+            _burn.StringVariables["ENU_Client_DefaultSet"] = "{\"Type\":\"exclude\",\"F\":[\"Cli\"]}";
+            _burn.StringVariables["RUS_Addon_DefaultSet"] = "{\"Type\":\"exclude\",\"F\":[\"Addon\"]}";
+            var graph = Build();
+
+            new LocDefaultSet(_engine, graph.Nodes).SetComponents(graph.Nodes, new string[0], ChosenPath.Install);
+
+            Assert.Equal(new bool?[] { true, true, null, false, true, true },
+                new[] { graph["Core", "Main"], graph["Core", "Docs"], graph["Client", "Client"], graph["Client", "Cli"], graph["Addon", "Addon"], graph["Secret", "Secret"] }
+                    .Select(n => n.IsChecked));
+        }
+
+        [Fact]
+        public void ChoosingAFeatureChecksTheFeatureItNeeds()
+        {
+            _burn.StringVariables["Core_Dependencies"] = "[{\"F\":\"Docs\",\"Dp\":[\"Client\"],\"Df\":[[\"Cli\"]],\"Type\":\"single\"}]";
+            var graph = Build();
+            var cli = graph["Client", "Cli"];
+            cli.IsChecked = false;
+            var docs = graph["Core", "Docs"];
+
+            docs.IsChecked = true;
+            Mef.GetService<IDependencies>().Check(graph.Nodes, docs);
+
+            Assert.True(cli.IsChecked);
+            Assert.Equal(new[] { new KeyValuePair<string, string>("Core", "Docs") }, cli.FeatureData.StateModel.RequiredList);
+            Assert.True(Mef.GetService<IDependencies>().CheckValid());
+        }
+
+        [Theory]
+        [InlineData(100L, true)]
+        [InlineData(4000000000000000000L, false)]
+        public void FreeSpaceIsCheckedAgainstTheChosenFeatures(long corePayload, bool enough)
+        {
+            var graph = Build(corePayload);
+            IFreeSpaceValidationData freeSpace = null;
+
+            graph.ValidateStandard(new GraphExtensions.StandardValidationData
+                {
+                    InstallPath = Path.GetTempPath(),
+                    Scenario = ChosenPath.Install,
+                    RelatedOperations = new Dictionary<string, RelatedOperation>(),
+                    InstalledComponents = new Dictionary<string, Dictionary<string, FeatureState>>()
+                },
+                result => freeSpace = result.ValidationType as IFreeSpaceValidationData ?? freeSpace);
+
+            Assert.Equal(enough, freeSpace.IsEnoughFreeSpace);
+            Assert.True(freeSpace.TotalSetupSize >= corePayload * 3 / 2);
+        }
+
+        [Theory]
+        [InlineData("ENU", false, false, false)]
+        [InlineData("RUS", true, false, true)]
+        [InlineData("ENU", true, false, false)]
+        [InlineData("ENU", false, true, true)]
+        public void AWindowsRestrictionUnchecksTheFeature(string lang, bool installed, bool downgrade, bool stays)
+        {
+            _burn.StringVariables["Lang"] = lang;
+            _burn.StringVariables["Windows_Restrictions"] = "[{\"Version\":\"0\",\"Restrictions\":[{\"Type\":\"exclude\",\"P\":\"Core\",\"F\":[\"Docs\"]}]}]";
+            var graph = Build();
+            graph["Core", "Docs"].IsChecked = true;
+            var installedFeatures = new Dictionary<string, Dictionary<string, FeatureState>>
+            {
+                ["Core"] = new Dictionary<string, FeatureState> { ["Docs"] = installed ? FeatureState.Local : FeatureState.Absent }
+            };
+            var related = new Dictionary<string, RelatedOperation> { ["Core"] = downgrade ? RelatedOperation.Downgrade : RelatedOperation.None };
+
+            var restrictions = Mef.GetService<IWindowsRestrictions>();
+            restrictions.Check(graph.Nodes, installedFeatures, related);
+
+            Assert.Equal(stays, graph["Core", "Docs"].IsChecked);
+            Assert.True(graph["Core", "Main"].IsChecked != false);
+            Assert.True(restrictions.CheckValid());
+        }
+
+        [Fact]
+        public void InvalidJsonInAVariableIsLoggedAndLeavesTheTreeAsItIs()
+        {
+            _burn.StringVariables["Hidden_Packages"] = "{\"Packages\":[\"Secret\"";
+            _burn.StringVariables["Windows_Restrictions"] = "[{\"Version\":\"0\",\"Restrictions\":[{\"P\":\"Core\"}]}]";
+
+            var graph = Build();
+
+            Assert.All(graph.Nodes, n => Assert.True(n.IsVisible));
+            Assert.Contains(_burn.LogLines, l => l.Value.StartsWith("Error occured while deserialize - {\"Packages\""));
+            Assert.False(Mef.GetService<IWindowsRestrictions>().CheckValid());
+        }
+
+        [Fact]
+        public void ADependencyOnAnUnknownPackageIsInvalidAndChangesNothing()
+        {
+            _burn.StringVariables["Core_Dependencies"] = "[{\"F\":\"Docs\",\"Dp\":[\"Nowhere\"],\"Df\":[[\"Cli\"]],\"Type\":\"single\"}]";
+            var graph = Build();
+            graph["Client", "Cli"].IsChecked = false;
+            var docs = graph["Core", "Docs"];
+            docs.IsChecked = true;
+
+            var dependencies = Mef.GetService<IDependencies>();
+            dependencies.Check(graph.Nodes, docs);
+
+            Assert.False(dependencies.CheckValid());
+            Assert.False(graph["Client", "Cli"].IsChecked);
+        }
+
+        [Fact]
+        public void MarksPassDownToEnabledChildrenAndUpAsPartlyChecked()
+        {
+            var graph = Build();
+            var main = graph["Core", "Main"];
+            var docs = graph["Core", "Docs"];
+
+            main.IsChecked = false;
+            main.IsChecked = true;
+            Assert.Equal((true, true), (main.IsChecked, docs.IsChecked));
+            docs.IsChecked = false;
+            Assert.Null(main.IsChecked);
+            docs.IsEnabled = false;
+            docs.IsChecked = true;
+            main.IsChecked = false;
+            Assert.Equal((false, true), (main.IsChecked, docs.IsChecked));
+        }
+
+        [Fact]
+        public void PreparedGraphGivesTheUsedComponentsAndTracksChangesFromThere()
+        {
+            var graph = Build();
+            var installed = new Dictionary<string, Dictionary<string, FeatureState>>
+            {
+                ["Core"] = new Dictionary<string, FeatureState> { ["Main"] = FeatureState.Local, ["Docs"] = FeatureState.Absent },
+                ["Client"] = new Dictionary<string, FeatureState> { ["Client"] = FeatureState.Absent, ["Cli"] = FeatureState.Absent }
+            };
+
+            graph.CheckComponentsStateAndPrepareGraph(InitialPath.Modify, installed, new List<Package>());
+            Assert.False(graph.IsNotEqualInitialState(graph.Nodes));
+            Assert.False(graph.HasNewProductsToInstall(graph.Nodes));
+            graph["Client", "Cli"].IsChecked = true;
+            var used = new Dictionary<string, Dictionary<string, bool>>();
+            var something = new Dictionary<string, bool>();
+            var packages = new Dictionary<string, bool>();
+            graph.CheckUsedComponents(used, something, packages);
+
+            Assert.True(graph.IsNotEqualInitialState(graph.Nodes));
+            Assert.True(graph.HasNewProductsToInstall(graph.Nodes));
+            Assert.Equal((true, false, true, true), (used["Core"]["Main"], used["Core"]["Docs"], used["Client"]["Client"], used["Client"]["Cli"]));
+            Assert.Equal((true, true, false), (something["Core"], something["Client"], something["Addon"]));
+            Assert.Equal(something, packages);
+        }
+    }
+}
