@@ -1,16 +1,17 @@
 using System.Collections.ObjectModel;
-using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
-using InstallerUI.src.Commands;
-using InstallerUI.src.Graph;
+using InstallerAPI.Common;
+using InstallerUI.Commands;
+using InstallerUI.Graph;
+using InstallerUI.Graph.Interfaces;
 using System.ComponentModel;
-using InstallerUI.src.InstallerTools;
+using InstallerUI.InstallerTools;
 using System.Collections.Generic;
 
-namespace InstallerUI.src.ViewModel
+namespace InstallerUI.ViewModel
 {
     public class HelpModel : INotifyPropertyChanged
     {
-        private readonly Engine _engine;
+        private readonly IEngineWrapper _engine;
         private string _title;
         private SilentComponentsFlags _silentComponentsFlags;
 
@@ -59,7 +60,7 @@ namespace InstallerUI.src.ViewModel
             }
         }
 
-        public HelpModel(Engine engine, MsiGraph graph)
+        public HelpModel(IEngineWrapper engine, IMsiGraph graph, SilentComponentsFlags silentComponentsFlags)
         {
             _engine = engine;
 
@@ -77,10 +78,10 @@ namespace InstallerUI.src.ViewModel
             // This is the graph's own collection, so the user's selections are made directly on
             // the graph's nodes.
             Nodes = graph.Nodes;
-            Title = _engine.StringVariables["DisplayProductName"];
-            // This uses the same graph that supplies Nodes, so the generated flags match the nodes
-            // being edited.
-            _silentComponentsFlags = new SilentComponentsFlags(graph);
+            Title = _engine["DisplayProductName"];
+            // The caller builds these flags from the same graph that supplies Nodes, so the
+            // generated flags match the nodes being edited.
+            _silentComponentsFlags = silentComponentsFlags;
         }
 
         #region INotifyPropertyChanged Members
