@@ -182,7 +182,8 @@ namespace InstallerExtractor.Tests
                 {
                     if (DateTime.Now > deadline)
                         process.Kill();
-                    var window = boxCaption == null || answered ? "" : Output("xdotool", Quote("search", "--name", boxCaption));
+                    // Enter again each time round while the box stands, in case it came before the box took keys.
+                    var window = boxCaption == null ? "" : Output("xdotool", Quote("search", "--name", boxCaption));
                     if (window.Length > 0)
                         answered = Output("xdotool", Quote("windowfocus", "--sync", window.Split('\n')[0], "key", "Return")) != null;
                 }
