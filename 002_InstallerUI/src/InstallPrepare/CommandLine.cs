@@ -1,7 +1,7 @@
 using InstallerAPI.Common;
 using InstallerAPI.Enumeration;
 using InstallerAPI.Extensions;
-using InstallerResources;
+using JetBrains.Annotations;
 using InstallerUI.ConfigActions;
 using InstallerUI.ConfigActions.Interfaces;
 using InstallerUI.InstallerTools;

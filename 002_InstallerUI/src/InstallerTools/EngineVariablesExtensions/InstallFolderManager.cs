@@ -1,6 +1,10 @@
+using System;
 using System.ComponentModel.Composition;
+using System.IO;
 using InstallerAPI.Common;
+using InstallerAPI.Extensions;
 using InstallerUI.ConfigActions;
+using InstallerUI.ViewModel;
 
 namespace InstallerUI.InstallerTools.EngineVariablesExtensions
 {
@@ -13,6 +17,11 @@ namespace InstallerUI.InstallerTools.EngineVariablesExtensions
     public sealed class InstallFolderManager
     {
         private const string InstallFolder = "InstallFolder";
+
+        /// <summary>
+        /// Raised when a folder variable takes another value, with the variable's name.
+        /// </summary>
+        public event EventHandler<PropertyValuesChangedEventArgs<string>> InstallFolderChanged;
 
         public string GetActualValue(IEngineWrapper engine)
         {
@@ -29,7 +38,7 @@ namespace InstallerUI.InstallerTools.EngineVariablesExtensions
 
         public void Set(string path, IEngineWrapper engine)
         {
-            engine[InstallFolder] = path;
+            SetVariable(engine, InstallFolder, path);
         }
 
         /// <summary>
@@ -37,7 +46,47 @@ namespace InstallerUI.InstallerTools.EngineVariablesExtensions
         /// </summary>
         public void Set(string path, IEngineWrapper engine, string packageId)
         {
-            engine[packageId + "_" + InstallFolder] = new PackageInstallFolder(engine, packageId).CheckFolderName(path);
+            SetVariable(engine, packageId + "_" + InstallFolder, new PackageInstallFolder(engine, packageId).CheckFolderName(path));
+        }
+
+        /// <summary>
+        /// True when the path is a full path to a folder that can be written (or made); then
+        /// validatedPath is its full form, else the path as given.
+        /// </summary>
+        public static bool ValidatePath(IEngineWrapper engine, string path, out string validatedPath)
+        {
+            validatedPath = path;
+            try
+            {
+                if (!path.IsNotNullOrWhiteSpace() || !Path.IsPathRooted(path))
+                {
+                    engine.LogError($"[{nameof(ValidatePath)}]: not a full path: [{path}].");
+                    return false;
+                }
+                var fullPath = Path.GetFullPath(path);
+                if (!Tools.HasWritePermissionOnDir(fullPath))
+                {
+                    engine.LogError($"[{nameof(ValidatePath)}]: no permissions for writing to {fullPath}.");
+                    return false;
+                }
+                validatedPath = fullPath;
+                return true;
+            }
+            catch (Exception ex) when (ex.IsOverallHandledException())
+            {
+                engine.LogError($"[{nameof(ValidatePath)}]: incorrect path [{path}]: {ex.Message}");
+                return false;
+            }
+        }
+
+        private void SetVariable(IEngineWrapper engine, string name, string value)
+        {
+            var changed = !string.Equals(engine[name], value, StringComparison.Ordinal);
+            engine[name] = value;
+            if (changed)
+            {
+                InstallFolderChanged?.Invoke(this, new PropertyValuesChangedEventArgs<string>(name, value));
+            }
         }
     }
 }
