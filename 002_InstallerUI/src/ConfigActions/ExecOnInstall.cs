@@ -1,6 +1,6 @@
-using InstallerUI.src.Various;
-using InstallerUI.src.InstallerTools;
-using InstallerUI.src.InstallPrepare;
+using InstallerAPI.Common;
+using InstallerAPI.Enumeration;
+using InstallerUI.Various;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 using Newtonsoft.Json;
 using System;
@@ -9,7 +9,7 @@ using System.IO;
 using System.Linq;
 using System.Diagnostics;
 
-namespace InstallerUI.src.ConfigActions
+namespace InstallerUI.ConfigActions
 {
     /// <summary>
     /// Describes one program to run, loaded per package from the JSON variable "{package}_exec".
@@ -38,18 +38,18 @@ namespace InstallerUI.src.ConfigActions
         [JsonProperty("permissions")]
         public Permissions Permissions { get; set; }
 
-        public static void LoadDictionary(IEnumerable<string> packages, Engine engine)
+        public static void LoadDictionary(IEnumerable<string> packages, IEngineWrapper engine)
         {
             foreach (var package in packages)
             {
                 var variableName = $"{package}_exec";
-                if (engine.StringVariables.Contains(variableName))
+                if (engine.Contains(variableName))
                 {
                     try
                     {
                         // Add throws for a package already loaded, and the catch logs that, so the
                         // first list is kept. Invalid JSON leaves the package out.
-                        Storage.Add(package, JsonConvert.DeserializeObject<List<ExecOnInstall>>(engine.StringVariables[variableName]));
+                        Storage.Add(package, JsonConvert.DeserializeObject<List<ExecOnInstall>>(engine[variableName]));
                     }
                     catch (Exception ex)
                     {
@@ -66,7 +66,7 @@ namespace InstallerUI.src.ConfigActions
         /// Otherwise it returns true, even when starting throws, since the exception is only
         /// logged.
         /// </summary>
-        public bool Start(Engine engine, ChosenPath currentPath, StartMode mode)
+        public bool Start(IEngineWrapper engine, ChosenPath currentPath, StartMode mode)
         {
             if (!On.Any(x => x.Equals(currentPath.ToString(), System.StringComparison.InvariantCultureIgnoreCase)))
             {
@@ -79,8 +79,8 @@ namespace InstallerUI.src.ConfigActions
             {
                 // Path is either a Burn variable whose value is the search root or a literal
                 // directory. FileName is searched recursively and the first match is used.
-                cmdFile = engine.StringVariables.Contains(Path) ?
-                    Directory.GetFiles(engine.StringVariables[Path], FileName, SearchOption.AllDirectories).FirstOrDefault() :
+                cmdFile = engine.Contains(Path) ?
+                    Directory.GetFiles(engine[Path], FileName, SearchOption.AllDirectories).FirstOrDefault() :
                     Directory.GetFiles(Path, FileName, SearchOption.AllDirectories).FirstOrDefault();
 
                 if (string.IsNullOrEmpty(cmdFile))
@@ -118,7 +118,7 @@ namespace InstallerUI.src.ConfigActions
         /// <summary>
         /// Tries the desktop user first, then the current user. Failure is only logged.
         /// </summary>
-        private void StartAsUser(Engine engine, string filePath)
+        private void StartAsUser(IEngineWrapper engine, string filePath)
         {
             engine.Log(LogLevel.Verbose, $"Starting process with desktop user rights");
             if (!engine.RunAsDesktopUser(filePath, Args))
@@ -137,7 +137,7 @@ namespace InstallerUI.src.ConfigActions
         /// Starts the file directly from this process with no window, so it runs with the
         /// installer's own rights.
         /// </summary>
-        private void StartAsAdmin(Engine engine, string filePath, bool wait = false)
+        private void StartAsAdmin(IEngineWrapper engine, string filePath, bool wait = false)
         {
             engine.Log(LogLevel.Verbose, $"Starting process with administrator rights");
             var newProc = new Process();
@@ -168,7 +168,7 @@ namespace InstallerUI.src.ConfigActions
         [JsonProperty("on")]
         public string[] OnPath { get; set; }
 
-        public void Apply(Engine engine, ChosenPath chosenPath, CommandLine cmd)
+        public void Apply(IEngineWrapper engine, ChosenPath chosenPath, ICommandLine cmd)
         {
             if (!OnPath.Any(x => x.Equals(chosenPath.ToString(), StringComparison.InvariantCultureIgnoreCase)))
             {
@@ -179,9 +179,9 @@ namespace InstallerUI.src.ConfigActions
             foreach (var flag in Flags)
             {
                 // For example, flag "Foo" is skipped when the command line contains "-Foo".
-                if (engine.StringVariables.Contains(flag.Key) && !cmd.ContainsKey($"-{flag.Key}"))
+                if (engine.Contains(flag.Key) && !cmd.ContainsKey($"-{flag.Key}"))
                 {
-                    engine.StringVariables[flag.Key] = flag.Value;
+                    engine[flag.Key] = flag.Value;
                 }
             }
         }

@@ -1,11 +1,12 @@
-using InstallerUI.src.Various;
-using InstallerUI.src.InstallerTools;
-using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
+using InstallerAPI.Common;
+using InstallerAPI.Enumeration;
+using InstallerUI.ConfigActions.Interfaces;
+using InstallerUI.Various;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace InstallerUI.src.ConfigActions
+namespace InstallerUI.ConfigActions
 {
     public class ExternalServiceActionsData
     {
@@ -25,24 +26,22 @@ namespace InstallerUI.src.ConfigActions
         public ServiceActions Rollback { get; set; } = ServiceActions.Start;
     }
 
-    public class ExternalServiceActions : ConfigActionsCommon
+    public class ExternalServiceActions : ConfigActionsCommon, IExternalServiceActions
     {
-        private Engine _engine;
+        private IEngineWrapper _engine;
 
         public List<ExternalServiceActionsData> Data = new List<ExternalServiceActionsData>();
 
         public ExternalServiceActions(string str)
         {
-            var type = Data.GetType();
-            Data = GetTest(str, type) as List<ExternalServiceActionsData>;
+            Data = GetTest<List<ExternalServiceActionsData>>(str);
         }
 
-        public ExternalServiceActions(Engine engine)
+        public ExternalServiceActions(IEngineWrapper engine)
             : base(engine)
         {
             _engine = engine;
-            var type = Data.GetType();
-            Data = Get("External_service_actions", type) as List<ExternalServiceActionsData>;
+            Data = Get<List<ExternalServiceActionsData>>("External_service_actions");
         }
 
         /// <summary>

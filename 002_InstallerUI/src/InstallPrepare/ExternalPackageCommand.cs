@@ -8,7 +8,6 @@ using InstallerAPI.MefImpl;
 using InstallerUI.Graph.Interfaces;
 using InstallerUI.InstallerTools;
 using InstallerUI.InstallPrepare.BootstrapperModel;
-using InstallerResources.Constants;
 using InstallerUI.InstallProcess.PackageCommands;
 using InstallerUI.InstallPrepare.Cache;
 

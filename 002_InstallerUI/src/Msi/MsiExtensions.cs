@@ -240,7 +240,7 @@ namespace InstallerUI.Msi
             engine.Log(LogLevel.Verbose, "Result information about package - " + JsonConvert.SerializeObject(package));
             return result;
         }
-        public static void GetInformationAboutMsi(IEngineWrapper engine, ref Package package)
+        public static void GetInformationAboutMsi(this IEngineWrapper engine, ref Package package)
         {
             GetProductFeatures(engine, ref package);
             GetInstalledInformation(engine, ref package);
@@ -529,7 +529,7 @@ namespace InstallerUI.Msi
                 return value;
             }
         }
-        public static int GetProductCodeByUpgradeCode(IEngineWrapper engine, string upgradeCode, out string productCode, int iProductIndex = 0)
+        public static int GetProductCodeByUpgradeCode(this IEngineWrapper engine, string upgradeCode, out string productCode, int iProductIndex = 0)
         {
             StringBuilder productCodeBuilder = new StringBuilder(39);
             engine.LogVerbose("Looking for product with upgrade code - " + upgradeCode + "!");

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
+using InstallerAPI.Common;
 using InstallerAPI.Extensions;
 using InstallerAPI.MefImpl;
 using InstallerUI.InstallPrepare.BootstrapperModel;

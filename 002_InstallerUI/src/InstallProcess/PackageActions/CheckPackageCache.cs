@@ -3,14 +3,10 @@ using System.Linq;
 using InstallerAPI.Common;
 using InstallerAPI.MefImpl;
 using InstallerResources;
-using InstallerResources.Extension;
-using InstallerUI.InstallerDBActions;
 using InstallerUI.InstallerTools;
-using InstallerUI.InstallerWorkflow;
 using InstallerUI.InstallPrepare;
 using InstallerUI.InstallPrepare.BootstrapperModel;
 using InstallerUI.InstallPrepare.Cache;
-using InstallerUI.InstallPrepare.Conditions;
 
 namespace InstallerUI.InstallProcess.PackageActions
 {

@@ -25,6 +25,10 @@ namespace InstallerUI.InstallProcess.PackageCommands
         InstallInUpgradeRollback =  0x80,
         Modify =                    0x100,
         ModifyRollback =            0x200,
-        Repair =                    0x400
+        Repair =                    0x400,
+        /// <summary>
+        /// Install of one package at a time, outside the engine's chain (restore of the packages).
+        /// </summary>
+        InstallOneByOne =           0x800
     }
 }

@@ -27,11 +27,11 @@ namespace InstallerUI.InstallProcess.PackageCommands
         {
             switch (_chosenPath)
             {
-                case ChosenPath.RemoveProduct:
+                case ChosenPath.Remove:
                     return new RemoveCommands(_prePackages, package);
-                case ChosenPath.ModifyProduct:
+                case ChosenPath.Edit:
                     return new ModifyCommands(_prePackages, package);
-                case ChosenPath.RepairProduct:
+                case ChosenPath.Repair:
                     return new RepairCommands(_prePackages, package);
                 default:
                     return new InstallCommands(_prePackages, package);
