@@ -9,5 +9,10 @@ namespace InstallerUI
         /// Null when not yet known.
         /// </summary>
         public bool? FeatureWillBeInstalled { get; set; }
+
+        /// <summary>
+        /// The feature is chosen in the selection (the tree or the command line).
+        /// </summary>
+        public bool FeatureChosenToInstall { get; set; }
     }
 }

@@ -1,12 +1,28 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using InstallerAPI.Common;
 using InstallerAPI.Extensions;
 
 namespace InstallerUI.Extensions
 {
     internal static class TaskExtensions
     {
+        /// <summary>
+        /// Runs the action; an exception of the type TException is logged and goes no further.
+        /// </summary>
+        public static void SkipErrors<TException>(this Action action, IEngineWrapper engine) where TException : Exception
+        {
+            try
+            {
+                action();
+            }
+            catch (TException e) when (e.IsOverallHandledException())
+            {
+                engine?.LogVerbose($"[{nameof(SkipErrors)}]: {e.GetType().Name}: {e.Message}");
+            }
+        }
+
         /// <summary>
         /// The task completes as soon as the thread starts, not when the action finishes;
         /// exceptions in the action do not reach the returned task.

@@ -93,7 +93,7 @@ namespace InstallerUI.InstallerTools
             return texts;
         }
 
-        private static ILocalizedInfo CreateInfo(CultureInfo culture)
+        internal static ILocalizedInfo CreateInfo(CultureInfo culture)
         {
             // The language's own name, without the country: "English" for en-US.
             return new CultureItem(culture.ThreeLetterISOLanguageName, culture.Parent.NativeName, culture);
