@@ -1,6 +1,7 @@
 using System.ComponentModel.Composition;
 using System.ComponentModel.Composition.Hosting;
 using System.ComponentModel.Composition.Primitives;
+using System.IO;
 using InstallerAPI.Common;
 using InstallerAPI.MefImpl;
 using InstallerUI.InstallerTools;
@@ -21,9 +22,8 @@ namespace InstallerUI
         protected override void Run()
         {
             var engine = new EngineWrapper(Engine);
-            var catalog = new AggregateCatalog(
-                new AssemblyCatalog(typeof(InstallerApplication).Assembly),
-                new AssemblyCatalog(typeof(Mef).Assembly));
+            // The parts of InstallerUI, InstallerAPI and the plug-ins beside them (option pages).
+            var catalog = new DirectoryCatalog(Path.GetDirectoryName(typeof(InstallerApplication).Assembly.Location));
             if (Start(engine, catalog, out var exitCode))
             {
                 RunMainWindow(ref exitCode);
@@ -52,8 +52,7 @@ namespace InstallerUI
         }
 
         /// <summary>
-        /// The window's part of Run (InstallerApplication.Window.cs): it joins the build with
-        /// MainWindow and MainWindowInteractionService; until then Run ends after Start.
+        /// The window's part of Run (InstallerApplication.Window.cs).
         /// </summary>
         partial void RunMainWindow(ref int exitCode);
     }

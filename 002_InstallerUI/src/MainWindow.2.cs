@@ -24,10 +24,7 @@ namespace InstallerUI
 
     using InstallerResources;
 
-    using InstallerUI.Basic;
     using InstallerUI.ConfigActions;
-    using InstallerUI.Definitions;
-    using InstallerUI.Definitions.Enumeration;
     using InstallerUI.Extensions;
     using InstallerUI.Graph;
     using InstallerUI.Graph.Validation;
@@ -37,10 +34,6 @@ namespace InstallerUI
     using InstallerUI.InstallProcess;
     using InstallerUI.InstallProcess.PackageActions;
     using InstallerUI.InstallProcess.PackageCommands;
-    using InstallerUI.Integration;
-    using InstallerUI.Services;
-    using InstallerUI.Services.Implementations;
-    using InstallerUI.StartUSB;
     using InstallerUI.Various;
     using InstallerUI.Various.Disposables;
 
@@ -457,10 +450,10 @@ namespace InstallerUI
         {
             engine.Log(LogLevel.Verbose, "Cleaning reboot flags for package - " + package.Id);
 
-            var allPackageFeatures = package.PackageFeatures.Where(x => !string.IsNullOrWhiteSpace(x.ServiceFeatureName)).Select(x => x.ServiceFeatureName).ToList();
+            var allPackageFeatures = package.PackageFeatures.Where(x => !string.IsNullOrWhiteSpace(x.Feature)).Select(x => x.Feature).ToList();
 
             // Only features that have an entry in ServiceFeature are processed. Features with a
-            // blank ServiceFeatureName are dropped before this loop, and they are also left out of
+            // blank Feature are dropped before this loop, and they are also left out of
             // the returned list.
             foreach (var f in allPackageFeatures.Where(f => package.ServiceFeature.ContainsKey(f)))
             {
@@ -493,7 +486,7 @@ namespace InstallerUI
 
             switch (chosenPath)
             {
-                case ChosenPath.Repair:
+                case ChosenPath.Edit:
                 {
                     _externalPackageInformation = new ExternalPackagesInformation(_engine, actualPackages, _usedComponents);
                     break;
@@ -507,7 +500,7 @@ namespace InstallerUI
                     _externalPackageInformation = new ExternalPackagesInformation(_engine, actualPackages, chosenPath, msiProperties);
                     break;
                 }
-                case ChosenPath.Uninstall:
+                case ChosenPath.Remove:
                 {
                     // DeleteUdata is "yes" unless the command line asked to keep user data.
                     var msiProperties = new MsiPropertyInformation { DeleteUdata = !_cmdline.SaveUserData ? "yes" : string.Empty };
@@ -517,7 +510,7 @@ namespace InstallerUI
 
                 default:
                 {
-                    // Any scenario other than Repair, Install or Uninstall leaves
+                    // Any scenario other than Edit, Install or Remove leaves
                     // _externalPackageInformation as it was.
                     _engine.LogVerbose(string.Format(@"[{0}]: {1:G} is not supported.", nameof(GetInfoAboutPackages), chosenPath));
 

@@ -1,5 +1,6 @@
 using System.Windows;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
+using StartupEventArgs = Microsoft.Tools.WindowsInstallerXml.Bootstrapper.StartupEventArgs;
 
 namespace InstallerUI
 {

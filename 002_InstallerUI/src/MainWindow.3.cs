@@ -306,14 +306,14 @@ namespace InstallerUI
             Cancel_MainMenu.Style = (Style) FindResource("ButtonStyleEnabled");
             CancelInstallButton.Content = InstallerTools.Defines.GetLocalizedString("MainMenu_butCancel");
 
-            // The branches are tested in order. Remove, or any Maintenance state, takes the edit
-            // path before MajorUpgrade is checked, so a MajorUpgrade in Maintenance state
+            // The branches are tested in order. Remove, or the Modify state (installed bundle), takes the edit
+            // path before MajorUpgrade is checked, so a MajorUpgrade in Modify state
             // configures as an edit.
             if (_currentOperation == RelatedOperation.Install)
             {
                 InstallationConfigInstall();
             }
-            else if (_currentOperation == RelatedOperation.Remove || _stateValue == InstallationState.Maintenance)
+            else if (_currentOperation == RelatedOperation.Remove || _stateValue == InstallationState.Modify)
             {
                 InstallationConfigEdit();
             }

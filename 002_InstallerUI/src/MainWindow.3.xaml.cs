@@ -4,21 +4,15 @@ using InstallerAPI.MefImpl;
 using InstallerResources;
 using InstallerUI.ConfigActions;
 using InstallerUI.ConfigActions.Interfaces;
-using InstallerUI.ConfigFiles;
 using InstallerUI.Extensions;
 using InstallerUI.Graph.Interfaces;
 using InstallerUI.InstallerTools;
 using InstallerUI.InstallPrepare;
 using InstallerUI.InstallPrepare.BootstrapperModel;
-using InstallerUI.InstallerToolsExtensions;
 using InstallerUI.InstallProcess;
-using InstallerUI.InstallProcess.ExtractAdditionalFiles;
 using InstallerUI.InstallProcess.PackageActions;
-using InstallerUI.LaunchConditions;
 using InstallerUI.ModalWindows;
 using InstallerUI.ModalWindows.Messaging.Events;
-using InstallerUI.ModalWindows.ViewModels;
-using InstallerUI.ModalWindows.Views;
 using InstallerUI.Various;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 using Newtonsoft.Json;
@@ -35,7 +29,7 @@ using WPFControls;
 
 namespace InstallerUI
 {
-	public partial class MainWindow : Window, IComponentConnector, IStyleConnector
+	public partial class MainWindow : Window
 	{
 		private void OnApplyBeginRemoveMode(ApplyBeginEventArgs ea)
 		{
@@ -62,8 +56,8 @@ namespace InstallerUI
 			PrepareFinalActions();
 			switch (_chosenPath)
 			{
-				case ChosenPath.CommonInstall:
-				case ChosenPath.CommonUpdate:
+				case ChosenPath.Install:
+				case ChosenPath.Upgrade:
 					// Cache files are copied only on successful install or update, so the
 					// distributive can be found later for repair or removal.
 					Tools.CopyCacheFiles(_engine, _cmdline["-productPath"], _bootstrapperApplicationData.Data.Id);
@@ -74,12 +68,12 @@ namespace InstallerUI
 						Tools.SetSystemComponentFlagForProduct(_engine, package, 1);
 					});
 					break;
-				case ChosenPath.AllPackagesRemove:
+				case ChosenPath.Remove:
 					Tools.AddStartMenuShortcut(_engine, clearOldShortcuts: false);
 					Tools.SetSystemComponentsFlagToUncontrolledPackage(_engine, _allPreinstalledPackages, _externalUnifiedBootstrappersInfo, _engine["GlobalUpgradeKey"]);
 					Tools.RemoveCachePackages(_engine, _allPreinstalledPackages);
 					break;
-				case ChosenPath.InstallerRepair:
+				case ChosenPath.Repair:
 					// Repair can restore the distributive only when the installer state is not
 					// Installed; otherwise it only logs a warning.
 					if (InstallerStates.Installed != _cmdline.InstallerState)
@@ -113,14 +107,14 @@ namespace InstallerUI
 		{
 			switch (_chosenPath)
 			{
-				case ChosenPath.AllPackagesRemove:
+				case ChosenPath.Remove:
 					RemoveMsiPackagesRollback();
 					break;
-				case ChosenPath.InstallerModify:
+				case ChosenPath.Edit:
 					ModifyMsiPackagesRollback();
 					break;
-				case ChosenPath.CommonInstall:
-				case ChosenPath.CommonUpdate:
+				case ChosenPath.Install:
+				case ChosenPath.Upgrade:
 					{
 						// Stays empty unless a previous bundle is repaired first;
 						// RepairPreviousBundle may fill it through the ref, and it is then passed
@@ -146,7 +140,7 @@ namespace InstallerUI
 
 		/// <summary>
 		/// Silent completion: run success or rollback actions, launch end-mode processes, then exit
-		/// with a code mapped from the restart flag: None gives 0, InitiateRestart gives 1604,
+		/// with a code mapped from the restart flag: None gives 0, RestartInitiated gives 1604,
 		/// RestartRequired gives 3010. A non-zero errorCode is passed straight through as the exit
 		/// code.
 		/// </summary>
@@ -173,7 +167,7 @@ namespace InstallerUI
 					case ApplyRestart.None:
 						interactionService.CloseUIAndExit(0);
 						break;	
-					case ApplyRestart.InitiateRestart:
+					case ApplyRestart.RestartInitiated:
 						interactionService.CloseUIAndExit(1604);
 						break;
 					case ApplyRestart.RestartRequired:
@@ -202,7 +196,7 @@ namespace InstallerUI
 			// A reboot is offered when the engine reported a restart and an external package asked
 			// for one, or when a reboot was planned regardless of the engine flag.
 			var options = FinalWindowVm.CreateOptions((restart != ApplyRestart.None && _needRebootAfterExternalPackage) || CheckPlannedReboot(), CancelFromUser);
-			FinalWindowVm.ViewKind viewKind = (restart == ApplyRestart.InitiateRestart) ? FinalWindowVm.ViewKind.ApplicationRestart : FinalWindowVm.ViewKind.SystemRestart;
+			FinalWindowVm.ViewKind viewKind = (restart == ApplyRestart.RestartInitiated) ? FinalWindowVm.ViewKind.Suspend : FinalWindowVm.ViewKind.Success;
 			FinalWindow.ConfigureWindow(viewKind, options, 0, _chosenPath);
 			// Success means no reboot flag was set; the early return leaves _exitCode untouched,
 			// so a clean run keeps its prior value.
@@ -211,9 +205,9 @@ namespace InstallerUI
 			if (_installSuccess)
 				return;
 
-			// Same mapping as the silent path: InitiateRestart gives 1604, any other reboot case
+			// Same mapping as the silent path: RestartInitiated gives 1604, any other reboot case
 			// gives 3010.
-			_exitCode = restart == ApplyRestart.InitiateRestart ? 1604 : 3010;
+			_exitCode = restart == ApplyRestart.RestartInitiated ? 1604 : 3010;
 
 			if (_cmdline.Autoreboot)
 			{
@@ -571,9 +565,9 @@ namespace InstallerUI
 					return false;
 				}
 
-				// Preinstalled packages are cached together with their MSP and CAB files before
+				// Preinstalled packages are cached (every file, MSP and CAB included) before
 				// the product distributive is locked.
-				CopyCache(_allPreinstalledPackages, needCopyMsp: true, needCopyCab: true);
+				CopyCache(_allPreinstalledPackages, restoreCache: true, checkBundle: true);
 				GetInformationAboutExternalMsiActions();
 				BlockProductDistributive();
 
@@ -601,13 +595,13 @@ namespace InstallerUI
 
 			if (_bootstrapper.Command.Action == LaunchAction.Uninstall)
 			{
-				_chosenPath = ChosenPath.AllPackagesRemove;
+				_chosenPath = ChosenPath.Remove;
 				CompatibilityEndedNonInteractive();
 			}
 			else
 			{
 				if (_currentOperation == RelatedOperation.MajorUpgrade)
-					_chosenPath = ChosenPath.CommonUpdate;
+					_chosenPath = ChosenPath.Upgrade;
 
 				CompatibilityCheckingNotUninstall();
 			}

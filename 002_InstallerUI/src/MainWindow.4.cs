@@ -42,7 +42,7 @@ namespace InstallerUI
         #region ConfigEditMode
         private void InstallationConfigEdit()
         {
-            _initialPath = InstallerAPI.Enumeration.InitialPath.Edit;
+            _initialPath = InstallerAPI.Enumeration.InitialPath.Modify;
             License.Visibility = Visibility.Collapsed;
             Next_MainMenu.Content = InstallerTools.Defines.GetLocalizedString("MainMenu_butForward");
             Next_MainMenu.Style = (Style)FindResource("ButtonStyleEnabled");
@@ -116,7 +116,7 @@ namespace InstallerUI
 
         private void InitializeStartWindow()
         {
-            Redists.CheckAllPreinstalledRedists(_engine);
+            InstallerTools.Redists.CheckAllPreinstalledRedists(_engine);
             ModalWindows.WindowTools.SetDefaultIcon(this);
             MainMenuTitle.Text = InstallerTools.Defines.GetLocalizedString("MainMenu_greetingText");
             Title = string.Format(InstallerTools.Defines.GetLocalizedString("WindowTitle"), _engine["DisplayProductName"]);
@@ -485,7 +485,7 @@ namespace InstallerUI
             {
                 InstallInstallationPath();
             }
-            else if (_currentOperation == RelatedOperation.Remove || _stateValue == InstallerAPI.Enumeration.InstallationState.Super)
+            else if (_currentOperation == RelatedOperation.Remove || _stateValue == InstallerAPI.Enumeration.InstallationState.Modify)
             {
                 if (r1.IsChecked == true)
                 {

@@ -17,6 +17,7 @@ using InstallerUI.Msi;
 using InstallerUI.ModalWindows.Messaging.Events;
 using Newtonsoft.Json;
 using LogLevel = Microsoft.Tools.WindowsInstallerXml.Bootstrapper.LogLevel;
+using BootstrapperModel = InstallerUI.InstallPrepare.BootstrapperModel;
 
 namespace InstallerUI
 {
@@ -110,7 +111,7 @@ namespace InstallerUI
                     _oldVersion = ea.Version.Major + "." + ea.Version.Minor + "." + ea.Version.Build + "." + ea.Version.Revision;
                 }
             }
-            else if (!_downgradeValue && _currentOperation != RelatedOperation.MajorUpgrade && _stateValue != InstallationState.InconsistentStateDetected)
+            else if (!_downgradeValue && _currentOperation != RelatedOperation.MajorUpgrade && _stateValue != InstallationState.Modify)
             {
                 _currentOperation = RelatedOperation.Install;
             }
@@ -557,7 +558,7 @@ namespace InstallerUI
 
             // When a complete install is re-run with no related bundle, a package that is already
             // present gets the default actions.
-            if (!_isRelatedBundlePresent && _stateValue == InstallationState.Complete &&
+            if (!_isRelatedBundlePresent && _stateValue == InstallationState.Modify &&
                 ea.State == RequestState.Present && _currentPackages[ea.PackageId] == PackageState.Present)
             {
                 _allPreinstalledPackages.AssignDefaultActions(ea.PackageId);

@@ -13,11 +13,11 @@ using InstallerUI.ConfigActions;
 using InstallerUI.InstallPrepare;
 using System.Collections.Generic;
 using InstallerUI.InstallPrepare.BootstrapperModel;
-using InstallerUI.InstallUnpacking;
 using System.Runtime.InteropServices;
 using InstallerAPI.MefImpl;
 using InstallerAPI.Extensions;
 using InstallerAPI.Enumeration;
+using Condition = InstallerUI.ConfigActions.Condition;
 
 namespace InstallerUI
 {
@@ -142,9 +142,9 @@ namespace InstallerUI
                 }
                 else
                 {
-                    // Only the Clean and RepairOrModify paths refresh the feature data of every
+                    // Only the Remove, Repair and Edit paths refresh the feature data of every
                     // preinstalled package after an error.
-                    if (_chosenPath == ChosenPath.Clean || _chosenPath == ChosenPath.RepairOrModify)
+                    if (_chosenPath == ChosenPath.Remove || _chosenPath == ChosenPath.Repair || _chosenPath == ChosenPath.Edit)
                     {
                         _engine.Log(LogLevel.Verbose, "Error in " + _chosenPath + " path. Need to clean delete flags.");
                         foreach (var package in _allPreinstalledPackages)
@@ -392,7 +392,7 @@ namespace InstallerUI
             logMessage = logMessage ?? $"{_chosenPath:G} final actions. Disabling cancel button";
             _engine.LogVerbose(logMessage);
             CancelInstallButton.Style = (Style)FindResource("ButtonStyleDisabled");
-            // The resource key is built from the path name, for example "CleanProcess_finalStep".
+            // The resource key is built from the path name, for example "RemoveProcess_finalStep".
             tb_installMessage.Text = Defines.GetLocalizedString($"{_chosenPath:G}Process_finalStep");
             _cancelButtonWasDisabled = true;
         }
@@ -402,12 +402,14 @@ namespace InstallerUI
             _customProgress.BurnProgress = 100;
             switch (_chosenPath)
             {
-                case ChosenPath.RepairOrModify:
-                    _customProgress.CurrentTab = _currentTab.Tab = Tabs.FinalRepairProcess; break;
-                case ChosenPath.UpdateOrCreate:
-                    _customProgress.CurrentTab = _currentTab.Tab = Tabs.FinalCreateProcess; break;
+                case ChosenPath.Install:
+                case ChosenPath.Repair:
+                case ChosenPath.Edit:
+                    _customProgress.CurrentTab = _currentTab.Tab = Tabs.InstallFinalActions; break;
+                case ChosenPath.Upgrade:
+                    _customProgress.CurrentTab = _currentTab.Tab = Tabs.UpgradeFinalActions; break;
                 default:
-                    _customProgress.CurrentTab = _currentTab.Tab = Tabs.FinalCleanProcess; break;
+                    _customProgress.CurrentTab = _currentTab.Tab = Tabs.RemoveFinalActions; break;
             }
         }
 

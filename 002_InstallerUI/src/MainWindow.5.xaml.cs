@@ -39,7 +39,7 @@ namespace InstallerUI
 			_packagesStates = new PackagesStates(_engine, packageCommandsFactory, _finalPlanedPackages);
 			_engine.Log(LogLevel.Verbose, "Final planed packages - " + JsonConvert.SerializeObject(_finalPlanedPackages));
 			_engine.Log(LogLevel.Verbose, "Final planed packages/features - " + JsonConvert.SerializeObject(_finalPlanedComponents));
-			if (_bootstrapper.Command.Display == Display.None && (_chosenPath == ChosenPath.Install || _chosenPath == ChosenPath.Repair || _chosenPath == ChosenPath.CleanInstall) && !_cmdline.ContainsKey("-silentrepair"))
+			if (_bootstrapper.Command.Display == Display.None && (_chosenPath == ChosenPath.Install || _chosenPath == ChosenPath.Repair) && !_cmdline.ContainsKey("-silentrepair"))
 			{
 				_compatNodes = new ObservableCollection<CompatNode>();
 				_xmlData.GetIncompatibilities(_engine, _finalPlanedPackages, _finalPlanedComponents, _usefulData, ref _compatNodes);
@@ -120,7 +120,7 @@ namespace InstallerUI
 			}
 			else if (_somethingInstallInPackage.ContainsAndEqual(ea.PackageId, true))
 			{
-				if (_chosenPath == ChosenPath.RestoreDesktopShortcut)
+				if (_chosenPath == ChosenPath.Repair)
 				{
 					ea.State = RequestState.Repair;
 					DesktopShortcuts.RestorePackageDesktopShortcutValue(_engine, ea.PackageId, GetProductRegistryEntry(ea.PackageId));
@@ -155,7 +155,7 @@ namespace InstallerUI
 			}
 			else if (_somethingInstallInPackage.ContainsAndEqual(ea.PackageId, true) && _actualPackages.ContainsAndEqual(ea.PackageId, true))
 			{
-				ea.State = ((_chosenPath == ChosenPath.RestoreDesktopShortcut) ? RequestState.Repair : RequestState.Present);
+				ea.State = ((_chosenPath == ChosenPath.Repair) ? RequestState.Repair : RequestState.Present);
 			}
 			else if (_currentPackages[ea.PackageId] != PackageState.Present)
 			{
@@ -309,26 +309,6 @@ namespace InstallerUI
 				return false;
 			}
 			return true;
-		}
-
-		/// <summary>
-		/// InitializeComponent
-		/// </summary>
-		[System.Diagnostics.DebuggerNonUserCodeAttribute()]
-		[System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-		public void InitializeComponent() {
-			if (_contentLoaded) {
-				return;
-			}
-			_contentLoaded = true;
-			System.Uri resourceLocater = new System.Uri("/InstallerUI;component/src/mainwindow.xaml", System.UriKind.Relative);
-			System.Windows.Application.LoadComponent(this, resourceLocater);
-		}
-		
-		[System.Diagnostics.DebuggerNonUserCodeAttribute()]
-		[System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-		internal System.Delegate _CreateDelegate(System.Type delegateType, string handler) {
-			return System.Delegate.CreateDelegate(delegateType, this, handler);
 		}
 	}
 }

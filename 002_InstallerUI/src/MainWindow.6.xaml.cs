@@ -9,23 +9,22 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media.Animation;
+using System.Windows.Data;
+using InstallerUI.Graph;
+using WPFControls;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 using Newtonsoft.Json;
 using Ookii.Dialogs.Wpf;
 using InstallerAPI.Extensions;
 using InstallerAPI.Messaging;
 using InstallerUI.ConfigActions;
-using InstallerUI.DomainExtensions;
 using InstallerUI.Extensions;
 using InstallerUI.GuiExtensions;
 using InstallerUI.InstallPrepare;
 using InstallerUI.InstallPrepare.Cache;
-using InstallerUI.InstallPrepare.Registry;
-using InstallerUI.InstallProcess.FilesCopy;
 using InstallerUI.InstallProcess.PackageCommands;
 using InstallerUI.ModalWindows;
 using InstallerUI.Properties;
-using InstallerUI.Update;
 using Application = System.Windows.Application;
 using MessageBox = System.Windows.MessageBox;
 using System.IO.Compression;
@@ -39,10 +38,31 @@ using System.Management;
 namespace InstallerUI
 {
     ///<summary> Логика взаимодействия для MainWindow.xaml </summary>
-    [Export(typeof(MainWindow))]
-    [PartCreationPolicy(CreationPolicy.Shared)]
     public partial class MainWindow : Window
     {
+        // The elements InitializeComponent builds, internal as XAML would declare them.
+        internal TabItem StartWindow, CompatibilityTab, MainMenu, AdjustComp, CheckBoxesTab, InstallProcess, FinalTab;
+        internal Grid StartWindowGrid, Grid_MainMenu;
+        internal Image StartImage, LicenseImage, NetworkWarnIcon, InstallProgressImage, InstallDoneImage;
+        internal TextBlock StartName, StartDesc, tb_CompatTitle, tb_CompatTitle_desc, MainMenuTitle, MainMenuTitleDesc, UpdateDesc,
+            NetworkWarnText, rt_license, rt1, rt2, rt3, tb_AdjustComp, tb_AdjustComp_desc, tb_StandartSet, tb_NoMemory,
+            tb_InstallPathTitle, tb_CheckBoxesParams, tb_installMessage, tb_finalMessage, tb_finalMessage_desc, tb_finalMessage_err;
+        internal GifImage Preloader, CompatLoader;
+        internal TreeView treeViewCompat, treeView;
+        internal Button Back_Compat, Repeat_Compat, Continue_Compat, Cancel_Compat, Params_MainMenu, Next_MainMenu, Cancel_MainMenu,
+            InstallPathButton, Back_AdjustComp, Next_AdjustComp, Cancel_AdjustComp, Back_CheckBoxes, Install_CheckBoxes,
+            Cancel_CheckBoxes, CancelInstallButton, FinalButton2, FinalButton3;
+        internal StackPanel WarnPanel;
+        internal CheckBox AutorebootUpgrade, License, CreateShortcuts, Autoreboot;
+        internal RichTextBox LicenseText;
+        internal RadioButton r1, r2, r3;
+        internal LanguagePickerUserControl UserAgreementTextLanguagePicker;
+        internal Hyperlink StandartSet;
+        internal Border NoMemoryBorder;
+        internal TextBox tb_DefaultPathText;
+        internal AccessText CreateShortcutsText, AutorebootText;
+        internal ProgressBar AllPackage;
+
         private static bool _cancelButtonWasDisabled = false;
 
         public static readonly double MsiGraphViewHeight = 290;
@@ -69,6 +89,13 @@ namespace InstallerUI
         private void InitializeComponent()
         {
             Closing += MainWindow_Closing;
+            // The button states the code switches between (FindResource).
+            var enabledStyle = new Style(typeof(Button));
+            enabledStyle.Setters.Add(new Setter(IsEnabledProperty, true));
+            Resources.Add("ButtonStyleEnabled", enabledStyle);
+            var disabledStyle = new Style(typeof(Button));
+            disabledStyle.Setters.Add(new Setter(IsEnabledProperty, false));
+            Resources.Add("ButtonStyleDisabled", disabledStyle);
 
             var tabs = new TabControl();
 
@@ -154,11 +181,14 @@ namespace InstallerUI
             StandartSet = new Hyperlink(new InlineUIContainer(tb_StandartSet));
             StandartSet.Click += StandartSet_Click;
             var standartSetHolder = new TextBlock(StandartSet);
-            treeView = new TreeView();
+            treeView = new TreeView { Height = MsiGraphViewHeight };
             var checkBoxFactory = new FrameworkElementFactory(typeof(CheckBox));
             checkBoxFactory.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler(OnCheckBoxClick));
-            treeView.ItemTemplate = new DataTemplate { VisualTree = checkBoxFactory };
-            tb_NoMemory = new TextBlock();
+            checkBoxFactory.SetBinding(ContentControl.ContentProperty, new Binding(nameof(Node.Text)));
+            checkBoxFactory.SetBinding(ToggleButton.IsCheckedProperty, new Binding(nameof(Node.IsChecked)));
+            checkBoxFactory.SetBinding(ToggleButton.IsThreeStateProperty, new Binding(nameof(Node.IsThreeState)) { Mode = BindingMode.OneWay });
+            treeView.ItemTemplate = new HierarchicalDataTemplate { VisualTree = checkBoxFactory, ItemsSource = new Binding(nameof(Node.Children)) };
+            tb_NoMemory = new TextBlock { Height = 40 };
             NoMemoryBorder = new Border { Child = tb_NoMemory };
             tb_InstallPathTitle = new TextBlock();
             tb_DefaultPathText = new TextBox();

@@ -3,7 +3,6 @@ using InstallerAPI.Enumeration;
 using InstallerAPI.Extensions;
 using InstallerAPI.MefImpl;
 using InstallerResources.Img;
-using ISManagedElevation;
 using Microsoft.Win32;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 using Newtonsoft.Json;
@@ -34,9 +33,7 @@ using InstallerUI.Graph.Interfaces;
 using InstallerUI.InstallerTools;
 using InstallerUI.InstallPrepare.Interfaces;
 using InstallerUI.InstallProcess;
-using InstallerUI.Repair.components;
 using InstallerUI.SetupEventHandlers.Interfaces;
-using VisibilityController = InstallerUI.InstallProcess.VisibilityController;
 using System.Runtime.Versioning;
 using InstallerUI.Various;
 using InstallerUI.InstallPrepare;
@@ -348,10 +345,10 @@ namespace InstallerUI
             Continue_Compat.Visibility = Visibility.Visible;
 
             // The Back button is hidden when either setup variable is "Yes" or when the start path
-            // is SelectPath, because in those cases there is no component editor to return to.
+            // is Upgrade, because in those cases there is no component editor to return to.
             var doNotShowEditButton = _engine.ContainsAndEqual("DO_NOT_ALLOW_MODIFY_SETUP", $"{Microsoft.Tools.WindowsInstallerXml.YesNoType.Yes:G}")
                                    || _engine.ContainsAndEqual("DO_NOT_ALLOW_CONFIGURE_SETUP", $"{Microsoft.Tools.WindowsInstallerXml.YesNoType.Yes:G}")
-                                   || _initialPath == InitialPath.SelectPath;
+                                   || _initialPath == InitialPath.Upgrade;
             Back_Compat.Visibility = doNotShowEditButton ? Visibility.Hidden : Visibility.Visible;
 
             CompatLoader.Visibility = Visibility.Hidden;
@@ -600,7 +597,7 @@ namespace InstallerUI
         private void Next_MainMenu_Click(object sender, RoutedEventArgs e)
         {
             _engine.Log(Microsoft.Tools.WindowsInstallerXml.Bootstrapper.LogLevel.Verbose, "Pushed Next in main menu");
-            if (_initialPath == InitialPath.Default)
+            if (_initialPath == InitialPath.Install)
             {
                 _currentTab.PreviousTab = Tabs.MainMenu;
                 // The default path applies the standard component set before the checks, so the
@@ -608,7 +605,7 @@ namespace InstallerUI
                 UseStandartSet();
                 OpenCompatWindow();
             }
-            else if (_initialPath == InitialPath.SelectPath)
+            else if (_initialPath == InitialPath.Upgrade)
             {
                 _currentTab.PreviousTab = Tabs.MainMenu;
                 //Проверяем компоненты, которые могут быть ранее установлены
@@ -617,7 +614,7 @@ namespace InstallerUI
                 _dependencies?.Check(_graph.Nodes);
                 OpenCompatWindow();
             }
-            else if (_initialPath == InitialPath.InPlaceManager)
+            else if (_initialPath == InitialPath.Modify)
             {
                 // The radio buttons select the maintenance action: r1 edits components, r2 repairs
                 // them, and anything else opens removal.

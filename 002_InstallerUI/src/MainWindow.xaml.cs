@@ -17,8 +17,6 @@ using InstallerAPI.Common;
 using InstallerAPI.Enumeration;
 using InstallerAPI.Extensions;
 using InstallerUI.Extensions;
-using InstallerUI.FeatureManager;
-using InstallerUI.FeatureManager.Exceptions;
 using InstallerUI.Graph.Interfaces;
 using InstallerUI.Graph.Validation;
 using InstallerUI.Graph.Validation.Implementation;
@@ -28,12 +26,8 @@ using InstallerUI.InstallPrepare;
 using InstallerUI.InstallPrepare.BootstrapperModel;
 using InstallerUI.InstallPrepare.Cache;
 using InstallerUI.InstallPrepare.Interfaces;
-using InstallerUI.ProcessMonitor.Exceptions;
 using InstallerUI.SetupEventHandlers;
 using InstallerUI.SetupEventHandlers.Interfaces;
-using InstallerUI.UserDecisions.Implementation;
-using InstallerUI.UserDecisions.Interfaces;
-using InstallerUI.Utils;
 using Microsoft.Tools.WindowsInstallerXml;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 using Microsoft.Win32;
@@ -80,9 +74,7 @@ namespace InstallerUI
 			    return;
 		    }
 
-            // Every package is cast to ExternalPackage, so a package of any other type throws an
-            // InvalidCastException here, before any restore has started.
-            var restores = packages.Select(package => new RestoreInformation((ExternalPackage)package, burnPath)).ToList();
+            var restores = packages.Select(package => new RestoreInformation(package) { BundlePath = burnPath }).ToList();
 
             foreach (var restoreInfo in restores)
             {
@@ -111,7 +103,7 @@ namespace InstallerUI
 		    var installerBundleId = _engine.Contains("WixBundleProviderKey") ? 
 				    _engine["WixBundleProviderKey"] : 
 				    _bootstrapperApplicationData?.Data?.Id;
-		    var commandLineBurnPath = CommandLine.GetSourcePath(_engine, Environment.GetCommandLineArgs());
+		    var commandLineBurnPath = InstallPrepare.CommandLine.GetSourcePath(_engine, Environment.GetCommandLineArgs());
 
 		    // Forced self-contained bundle
 		    var needAssignBurnPathFromCommandLine =

@@ -18,7 +18,10 @@ using InstallerUI.Graph.Validation;
 using InstallerUI.Graph.Validation.Implementation;
 using InstallerUI.Graph.Validation.ValidationDataContracts;
 using InstallerUI.InstallerTools;
+using InstallerUI.InstallPrepare;
 using InstallerUI.InstallPrepare.BootstrapperModel;
+using InstallerUI.SetupEventHandlers;
+using InstallerUI.SetupEventHandlers.Interfaces;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 using Xunit;
 
@@ -244,6 +247,39 @@ namespace InstallerUI.Tests
             Assert.Equal((true, false, true, true), (used["Core"]["Main"], used["Core"]["Docs"], used["Client"]["Client"], used["Client"]["Cli"]));
             Assert.Equal((true, true, false), (something["Core"], something["Client"], something["Addon"]));
             Assert.Equal(something, packages);
+        }
+
+        /// <summary>
+        /// Silent install: -p/-f as MainWindow.Initialize reads them, then the window's PlanBegin
+        /// (PlanBeginActions): only the packages named install, with the feature and package that a
+        /// chosen feature needs (single dependency).
+        /// </summary>
+        [Fact]
+        public void TheSilentSelectionFollowsPAndFAndTheDependencies()
+        {
+            _burn.StringVariables["Core_Dependencies"] = "[{\"F\":\"Docs\",\"Dp\":[\"Client\"],\"Df\":[[\"Cli\"]],\"Type\":\"single\"}]";
+            var graph = Build();
+            var cmdline = new CommandLine().Initialize(_engine, new[] { "-p=Core", "-f=Docs" }, Display.None, LaunchAction.Install, null);
+            var features = new Dictionary<string, Dictionary<string, FeatureState>>();
+            foreach (var pair in new[] { ("Core", "Main"), ("Core", "Docs"), ("Client", "Client"), ("Client", "Cli"), ("Addon", "Addon"), ("Secret", "Secret") })
+            {
+                (features.TryGetValue(pair.Item1, out var f) ? f : features[pair.Item1] = new Dictionary<string, FeatureState>())[pair.Item2] = FeatureState.Absent;
+            }
+            var used = new Dictionary<string, Dictionary<string, bool>>();
+            var something = new Dictionary<string, bool>();
+            var usefulData = Mef.GetService<IUsefulData>();
+
+            cmdline.CheckCmdLineForPackageAndFeatures(used, something);
+            IPlanBeginActions plan = new PlanBeginActions(_engine, cmdline, ChosenPath.Install, Display.None, LaunchAction.Install);
+            plan.PlanBeginDisplayNone(graph, used, features, features.Keys.ToDictionary(k => k, k => true), something,
+                new LocDefaultSet(_engine, graph.Nodes), Mef.GetService<IWindowsRestrictions>());
+            var future = plan.PlanBeginAnalyzeFeaturesFuture(used, new Dictionary<string, Dictionary<string, FeatureState>>(),
+                new Dictionary<string, RelatedOperation>(), usefulData, Mef.GetService<IDependencies>());
+            plan.AfterCheckFeaturesFutureState(something, future, usefulData);
+
+            Assert.Equal((true, true), (future["Core_Docs"].FeatureChosenToInstall, future["Core_Docs"].FeatureWillBeInstalled == true));
+            Assert.Equal((false, true), (future["Client_Cli"].FeatureChosenToInstall, future["Client_Cli"].FeatureWillBeInstalled == true));
+            Assert.Equal((true, true, false), (something["Core"], something["Client"], something.ContainsKey("Addon")));
         }
     }
 }

@@ -101,12 +101,12 @@ namespace InstallerUI.Tests
         }
 
         [Theory]
-        [InlineData(RelatedOperation.Install, null, InitialPath.Default, InstallationState.Install, ChosenPath.Install)]
-        [InlineData(RelatedOperation.None, ChosenPath.Edit, InitialPath.Edit, InstallationState.Maintenance, ChosenPath.Edit)]
-        [InlineData(RelatedOperation.MajorUpgrade, ChosenPath.Repair, InitialPath.Edit, InstallationState.Maintenance, ChosenPath.Repair)]
+        [InlineData(RelatedOperation.Install, null, InitialPath.Install, InstallationState.Install, ChosenPath.Install)]
+        [InlineData(RelatedOperation.None, ChosenPath.Edit, InitialPath.Modify, InstallationState.Modify, ChosenPath.Edit)]
+        [InlineData(RelatedOperation.MajorUpgrade, ChosenPath.Repair, InitialPath.Modify, InstallationState.Modify, ChosenPath.Repair)]
         [InlineData(RelatedOperation.MajorUpgrade, ChosenPath.Install, InitialPath.Upgrade, InstallationState.Detected, ChosenPath.Upgrade)]
         [InlineData(RelatedOperation.None, ChosenPath.Install, InitialPath.Upgrade, InstallationState.Detected, ChosenPath.Upgrade)]
-        [InlineData(RelatedOperation.Remove, ChosenPath.Remove, InitialPath.Edit, InstallationState.Modify, ChosenPath.Remove)]
+        [InlineData(RelatedOperation.Remove, ChosenPath.Remove, InitialPath.Modify, InstallationState.Modify, ChosenPath.Remove)]
         public void ThePathGivenToOptionPagesFollowsTheDetectedOperation(RelatedOperation operation, ChosenPath? chosen, InitialPath initial,
             InstallationState state, ChosenPath expected)
         {

@@ -29,5 +29,10 @@ namespace InstallerAPI.Common
         /// Fills the packages and features chosen with -p/-f for a silent run.
         /// </summary>
         void CheckCmdLineForPackageAndFeatures(Dictionary<string, Dictionary<string, bool>> usedComponents, Dictionary<string, bool> somethingInstallInPackage);
+
+        /// <summary>
+        /// -pc with -f: changes the silent selection of the packages named (install only).
+        /// </summary>
+        void CheckCmdLineForPackageChangesAndFeatures(Dictionary<string, Dictionary<string, bool>> usedComponents, Dictionary<string, bool> somethingInstallInPackage, Dictionary<string, bool> actualPackages, ChosenPath chosenPath);
     }
 }

@@ -5,12 +5,8 @@ namespace InstallerAPI.Enumeration
     /// </summary>
     public enum InitialPath
     {
-        Default,
         Install,
         Upgrade,
-        Edit,
-        Modify,
-        SelectPath,
-        InPlaceManager
+        Modify
     }
 }

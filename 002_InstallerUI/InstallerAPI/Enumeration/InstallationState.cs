@@ -8,10 +8,6 @@ namespace InstallerAPI.Enumeration
         Detected,
         Install,
         Modify,
-        Maintenance,
-        InconsistentStateDetected,
-        Super,
-        Applying,
-        Complete
+        Applying
     }
 }

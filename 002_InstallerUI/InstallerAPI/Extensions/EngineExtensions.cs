@@ -22,7 +22,7 @@ namespace InstallerAPI.Extensions
             {
                 return ChosenPath.Install;
             }
-            if (operation == RelatedOperation.Remove || state == InstallationState.Maintenance)
+            if (operation == RelatedOperation.Remove || state == InstallationState.Modify)
             {
                 return chosen;
             }

@@ -31,12 +31,12 @@ namespace InstallerUI.Extensions
         }
 
         /// <summary>
-        /// Install always counts as a change; Change counts only if the tree differs from its
+        /// Install always counts as a change; Edit counts only if the tree differs from its
         /// initial state; other scenarios never do.
         /// </summary>
         public static bool UserMadeChanges(this IMsiGraph graph, ChosenPath scenario)
         {
-            return ((scenario == ChosenPath.Change) && graph.IsNotEqualInitialState(graph.Nodes)) || (scenario == ChosenPath.Install);
+            return ((scenario == ChosenPath.Edit) && graph.IsNotEqualInitialState(graph.Nodes)) || (scenario == ChosenPath.Install);
         }
 
         /// <summary>

@@ -2,15 +2,17 @@ using System;
 using System.Timers;
 using System.Windows;
 using System.Windows.Controls;
-using InstallerUI.src.InstallerTools;
+using InstallerAPI.Common;
+using InstallerAPI.Enumeration;
+using InstallerUI.InstallerTools;
 
-namespace InstallerUI.src.InstallProcess
+namespace InstallerUI.InstallProcess
 {
     /// <summary>
     /// Moves the displayed percentage toward Burn's reported progress plus a slow drift, so the bar
     /// keeps moving through long packages that report nothing.
     /// </summary>
-    public class Progress
+    public class Progress : IDisposable
     {
         private readonly IUIInteractionService _interactionService;
         private ProgressBar _bar;
@@ -83,6 +85,11 @@ namespace InstallerUI.src.InstallProcess
         public void Stop()
         {
             _updateTimer?.Stop();
+        }
+
+        public void Dispose()
+        {
+            _updateTimer?.Dispose();
         }
 
         #endregion
