@@ -74,8 +74,10 @@ namespace InstallerUI.Tests
             {
                 Assert.NotNull(Mef.Container.GetExports(import, null, null).Single().Value);
             }
-            // Read with the engine's display and action: an embedded uninstall without -productPath is silent.
+            // Read with the engine's display and action: an embedded uninstall without -productPath is
+            // silent, and it runs from the installed copy, whose distributive a repair cannot restore.
             Assert.True(Mef.GetService<ICommandLine>().ContainsKey("-burnsilentuninstall"));
+            Assert.Equal(InstallerStates.Installed, Mef.GetService<ICommandLine>().InstallerState);
         }
 
         [Fact]

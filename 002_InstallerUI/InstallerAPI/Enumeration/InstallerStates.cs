@@ -1,7 +1,8 @@
 namespace InstallerAPI.Enumeration
 {
     /// <summary>
-    /// Whether the installer runs for the first time (no -productPath) or from an installed product.
+    /// Whether the installer was started from its distributive (setup.exe passes -productPath) or
+    /// from the installed copy (no -productPath).
     /// </summary>
     public enum InstallerStates
     {

@@ -666,7 +666,7 @@ namespace InstallerUI.InstallPrepare
 			if (!Cmdline.ContainsKey("-productPath"))
 			{
 				_engine.Log(LogLevel.Error, "WARNING!!! No -productPath in cmdLine");
-				InstallerState = InstallerStates.First;
+				InstallerState = InstallerStates.Installed;
 				// With no -productPath, an embedded uninstall is forced into silent uninstall
 				// mode.
 				if (LaunchAction.Uninstall == action && Display.Embedded == display)
