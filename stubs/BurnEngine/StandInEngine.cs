@@ -1,6 +1,6 @@
 // Stand-in for Burn's native engine (the host program that loads a WiX bootstrapper application
-// and cannot run here). It implements WiX's IBootstrapperEngine the plain way: string and number
-// variables in memory, log lines kept, Detect/Plan/Apply/Quit recorded. Nothing is detected,
+// and cannot run here). It implements WiX's IBootstrapperEngine the plain way: string variables
+// in memory, log lines kept, Detect/Plan/Apply/Quit recorded. Nothing is detected,
 // planned or installed.
 using System;
 using System.Collections.Generic;
@@ -20,8 +20,6 @@ namespace BurnEngine
 
         public Dictionary<string, string> StringVariables { get; } = new Dictionary<string, string>();
 
-        public Dictionary<string, long> NumericVariables { get; } = new Dictionary<string, long>();
-
         public List<KeyValuePair<LogLevel, string>> LogLines { get; } = new List<KeyValuePair<LogLevel, string>>();
 
         /// <summary>Detect, Plan, Apply and Quit as they were asked for, e.g. "Plan Install", "Quit 0".</summary>
@@ -34,7 +32,8 @@ namespace BurnEngine
 
         public int GetVariableNumeric(string wzVariable, out long pllValue)
         {
-            return NumericVariables.TryGetValue(wzVariable, out pllValue) ? 0 : E_NOTFOUND;
+            pllValue = 0;
+            return E_NOTFOUND;
         }
 
         /// <summary>
@@ -112,7 +111,6 @@ namespace BurnEngine
 
         public void SetVariableNumeric(string wzVariable, long llValue)
         {
-            NumericVariables[wzVariable] = llValue;
         }
 
         /// <summary>
