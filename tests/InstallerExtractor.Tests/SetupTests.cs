@@ -45,8 +45,9 @@ namespace InstallerExtractor.Tests
         private static string SetupLog => File.ReadAllText(Path.Combine(LogFolder, "setup.ex.log"));
 
         [Fact]
-        public void LaunchForwardsTheArgumentsToTheBundleAndReturnsItsExitCode()
+        public void LaunchShowsTheSplashForwardsTheArgumentsToTheBundleLogsAndReturnsItsExitCode()
         {
+            // The splash must close when the bundle ends, or setup.exe never exits.
             var exitCode = Run("mono", Quote(Setup, "INSTALLDIR=/opt/My App", "-burn.filehandle.self=42", "A=b=c", "plain"));
 
             Assert.Equal(0, exitCode);
@@ -55,14 +56,12 @@ namespace InstallerExtractor.Tests
             Assert.Matches(@"Setup\.msi_[0-9._]+\.log$", bundle[1]);
             Assert.Equal(new[] { "-productPath=" + Setup, "INSTALLDIR=/opt/My App", "A=b=c", "plain" }, bundle.Skip(2));
             Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(_work, "temp")));
-            Assert.Contains("Return code - 0", SetupLog);
-        }
-
-        [Fact]
-        public void SplashIsShownWhileTheBundleRunsAndClosesWhenItEnds()
-        {
-            Assert.Equal(0, Run("mono", Quote(Setup)));
-            Assert.Contains("Opening pre-install splash-screen", SetupLog);
+            var log = SetupLog;
+            Assert.Matches(@"Product name - InstallerExtractor\. Product version - \S+", log);
+            Assert.Contains("Bootstrapper version - ", log);
+            Assert.Contains("OS Version: " + Environment.OSVersion.VersionString, log);
+            Assert.Contains("Opening pre-install splash-screen", log);
+            Assert.Contains("Return code - 0", log);
         }
 
         [Theory]
@@ -122,17 +121,6 @@ namespace InstallerExtractor.Tests
 
             Assert.Equal(1, Run("mono", Quote(Setup), "^InstallerExtractor$", emptyRegistry));
             Assert.Null(BundleArguments);
-        }
-
-        [Fact]
-        public void LogStartsWithProductVersionAndOperatingSystem()
-        {
-            Run("mono", Quote(Setup, "-q"));
-
-            var log = SetupLog;
-            Assert.Matches(@"Product name - InstallerExtractor\. Product version - \S+", log);
-            Assert.Contains("Bootstrapper version - ", log);
-            Assert.Contains("OS Version: " + Environment.OSVersion.VersionString, log);
         }
 
         [Theory]
