@@ -226,6 +226,7 @@ namespace InstallerUI.Tests
         [Fact]
         public void PreparedGraphGivesTheUsedComponentsAndTracksChangesFromThere()
         {
+            _burn.StringVariables[Group] = "{\"Id\":\"" + Group + "\",\"Title\":\"Extras\",\"Include\":[\"Addon\"]}";
             var graph = Build();
             var installed = new Dictionary<string, Dictionary<string, FeatureState>>
             {
@@ -233,7 +234,8 @@ namespace InstallerUI.Tests
                 ["Client"] = new Dictionary<string, FeatureState> { ["Client"] = FeatureState.Absent, ["Cli"] = FeatureState.Absent }
             };
 
-            graph.CheckComponentsStateAndPrepareGraph(InitialPath.Modify, installed, new List<Package>());
+            graph.CheckComponentsStateAndPrepareGraph(InitialPath.Modify, installed, new List<Package> { new Package { Id = "Addon", Upgrade = true } });
+            Assert.False(graph["Addon", "Addon"].IsEnabled);
             Assert.False(graph.IsNotEqualInitialState(graph.Nodes));
             Assert.False(graph.HasNewProductsToInstall(graph.Nodes));
             graph["Client", "Cli"].IsChecked = true;

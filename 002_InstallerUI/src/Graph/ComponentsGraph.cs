@@ -140,7 +140,7 @@ namespace InstallerUI.Graph
                     node.SetNewMarkValue(node.FeatureData.StateModel.AlreadyInstalled);
                 }
             }));
-            allPreInstalledPackages?.ForEach(package => Nodes.ForEach(root => FeatureDataContext.SetWillUpgradeState(root, package)));
+            allPreInstalledPackages?.ForEach(package => Nodes.ForEach(root => root.TunnelRecursiveExecute(node => FeatureDataContext.SetWillUpgradeState(node, package))));
             CheckDisallowAbsent(Nodes);
             NodeFactory.InitializeNodes(NodeCollection);
         }
