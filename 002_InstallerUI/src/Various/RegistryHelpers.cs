@@ -55,11 +55,6 @@ namespace InstallerUI.Various
             return SetValue(RegistryView.Registry32, path, name, value, RegistryValueKind.String);
         }
 
-        public static bool SetDwordValueRegistryKey(string path, string name, int value, bool view32 = false)
-        {
-            return SetValue(view32 ? RegistryView.Registry32 : DefaultView, path, name, value, RegistryValueKind.DWord);
-        }
-
         /// <summary>
         /// Deletes the value in the machine's view, or in the 32-bit view when view32 is set; a
         /// missing value is not an error.
