@@ -245,10 +245,6 @@ namespace InstallerUI.InstallPrepare
         /// </summary>
         private void AppendExternalProperties(ref string cmdline)
         {
-            if (_command.PropertyValue == null)
-            {
-                return;
-            }
             foreach (var pair in _command.PropertyValue)
             {
                 if (!cmdline.Contains(pair.Key))
