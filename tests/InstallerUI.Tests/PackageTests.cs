@@ -1,8 +1,10 @@
+using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.ComponentModel.Composition.Hosting;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BurnEngine;
 using InstallerAPI.Common;
 using InstallerAPI.Enumeration;
@@ -171,11 +173,16 @@ namespace InstallerUI.Tests
         {
             string Problem(string node, string level, string text, string order, string time) =>
                 $"<{node}><Level>{level}</Level><Description>{text}</Description><Recommendation>fix {text}</Recommendation><Order>{order}</Order><Checktime>{time}</Checktime></{node}>";
+            // The policy's root element is the one the reader's XPath ("<root>/Product") selects.
+            var parse = typeof(CompatibilityData).GetMethod("ParseResult", BindingFlags.NonPublic | BindingFlags.Static);
+            var il = parse.GetMethodBody().GetILAsByteArray();
+            var root = Enumerable.Range(0, il.Length - 4).Where(i => il[i] == 0x72 && il[i + 4] == 0x70) // ldstr of a string token
+                .Select(i => parse.Module.ResolveString(BitConverter.ToInt32(il, i + 1))).First(s => s.EndsWith("/Product")).Split('/')[0];
             var xml = Path.GetTempFileName();
-            File.WriteAllText(xml, "<VipNetCompatibilityPolicy><Product><Id>Core</Id>"
+            File.WriteAllText(xml, $"<{root}><Product><Id>Core</Id>"
                 + Problem("Issue", "warning", "old driver", "2", "OnInstall")
                 + Problem("Requirement", "critical", "no service pack", "1", "OnInstall")
-                + "</Product></VipNetCompatibilityPolicy>");
+                + $"</Product></{root}>");
             _burn.StringVariables["XmlPath"] = xml;
             var cmdline = new CommandLine();
             CompatibilityData data = null;
