@@ -71,6 +71,7 @@ namespace InstallerUI
 
         public void Quit(int exitCode)
         {
+            ExitCode = exitCode;
             try
             {
                 _engineWrapper.LogVerbose(nameof(MainWindowInteractionService) + ":" + nameof(Quit));

@@ -15,8 +15,8 @@ namespace InstallerUI
         private readonly IEngineWrapper _engine;
 
         /// <summary>
-        /// e belongs to the caller's Closing event; closing this dialog sets Cancel on it, as
-        /// CancelInstallWindow does. ShowDialog returns true when the user chooses to leave.
+        /// e belongs to the caller's Closing event; closing this dialog without choosing to leave
+        /// sets Cancel on it. ShowDialog returns true when the user chooses to leave.
         /// </summary>
         public RealyExitWindow(IEngineWrapper engine, CancelEventArgs e)
         {
@@ -49,7 +49,7 @@ namespace InstallerUI
 
         private void Window_Closing(object sender, CancelEventArgs e)
         {
-            _e.Cancel = true;
+            _e.Cancel = DialogResult != true;
         }
     }
 }
