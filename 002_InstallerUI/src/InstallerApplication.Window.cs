@@ -11,7 +11,7 @@ namespace InstallerUI
         /// On this (UI) thread: the window and its interaction service, the package alerts before
         /// detection and before apply, detection, the checks, the flow (the window, or the silent
         /// plan), and the window's dispatcher until the window closes; the exit code is the one
-        /// the interaction service ended with.
+        /// the interaction service ended with, or else the window's.
         /// </summary>
         partial void RunMainWindow(ref int exitCode)
         {
@@ -41,7 +41,8 @@ namespace InstallerUI
             {
                 Dispatcher.Run();
             }
-            exitCode = interactionService.ExitCode;
+            // A final page closed with the title bar quits through no service call: the window's own code stands.
+            exitCode = interactionService.ExitCode != 0 ? interactionService.ExitCode : window.ExitCode;
         }
     }
 }

@@ -35,7 +35,7 @@ namespace InstallerUI
         /// <summary>
         /// The container behind Mef (the parts of the catalog, this application as
         /// BootstrapperApplication and the engine wrapper), the texts and the command line. False
-        /// when the command line ends the run (-x: extraction), with the exit code.
+        /// when the command line ends the run (a wrong command line, -x: extraction), with the exit code.
         /// </summary>
         internal bool Start(IEngineWrapper engine, ComposablePartCatalog catalog, out int exitCode)
         {
@@ -48,7 +48,7 @@ namespace InstallerUI
             var commandLine = (CommandLine)Mef.GetService<ICommandLine>();
             commandLine.Initialize(engine, Command.GetCommandLineArgs(), Command.Display, Command.Action, Mef.GetService<IBootstrapperApplicationData>());
             exitCode = commandLine.ValidateError ? MsiReturnCodes.CUSTOM_ERROR_WRONG_COMMAND_LINE : MsiReturnCodes.ERROR_SUCCESS;
-            return !commandLine.DetectInterruptedProcessFlag();
+            return !commandLine.ValidateError && !commandLine.DetectInterruptedProcessFlag();
         }
 
         /// <summary>

@@ -246,10 +246,11 @@ namespace InstallerUI
         private void OnInstallFolderInEngineChanged(object sender, InstallerUI.ViewModel.PropertyValuesChangedEventArgs<string> e)
         {
             // The manager raises this event for other properties too. Only InstallFolder updates
-            // the textbox, compared case-insensitively.
+            // the textbox, compared case-insensitively. It may be raised on the engine's thread, so
+            // the textbox is written on the window's.
             if (StringComparer.InvariantCultureIgnoreCase.Equals(e.PropertyName, "InstallFolder"))
             {
-                tb_DefaultPathText.Text = e.NewValue;
+                Dispatcher?.BeginInvoke((Action)(() => tb_DefaultPathText.Text = e.NewValue));
             }
         }
 

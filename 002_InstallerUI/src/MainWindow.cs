@@ -97,6 +97,12 @@ namespace InstallerUI
 
         private int _exitCode;
 
+        /// <summary>
+        /// The exit code the window settled on (the start ends with it when no quit went through
+        /// the interaction service).
+        /// </summary>
+        internal int ExitCode => _exitCode;
+
         private string _currentPackageId;
 
         private InstallationState _stateValue;

@@ -367,11 +367,6 @@ namespace InstallerUI
             else
             {
                 ShowGui();
-                // Passive: the shown window runs the flow that the silent plan chose.
-                if (_installerMainWindow?.IsVisible == true && GetBootstrapperApplication()?.Command.Display == Display.Passive)
-                {
-                    _installerMainWindow.RunInstallationFlow();
-                }
             }
         }
 

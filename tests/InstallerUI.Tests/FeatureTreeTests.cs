@@ -252,8 +252,8 @@ namespace InstallerUI.Tests
         }
 
         /// <summary>
-        /// Silent install: -p/-f as MainWindow.Initialize reads them, then the window's PlanBegin
-        /// (PlanBeginActions): only the packages named install, with the feature and package that a
+        /// Silent install: -p/-f as MainWindow.Initialize reads them, the tree's marks saved at
+        /// DetectComplete, then the window's PlanBegin (PlanBeginActions): only the packages named install, with the feature and package that a
         /// chosen feature needs (single dependency).
         /// </summary>
         [Fact]
@@ -272,6 +272,7 @@ namespace InstallerUI.Tests
             var usefulData = Mef.GetService<IUsefulData>();
 
             cmdline.CheckCmdLineForPackageAndFeatures(used, something);
+            graph.CheckUsedComponents(used, something, new Dictionary<string, bool>());
             IPlanBeginActions plan = new PlanBeginActions(_engine, cmdline, ChosenPath.Install, Display.None, LaunchAction.Install);
             plan.PlanBeginDisplayNone(graph, used, features, features.Keys.ToDictionary(k => k, k => true), something,
                 new LocDefaultSet(_engine, graph.Nodes), Mef.GetService<IWindowsRestrictions>());

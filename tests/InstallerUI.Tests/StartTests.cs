@@ -81,6 +81,15 @@ namespace InstallerUI.Tests
         }
 
         [Fact]
+        public void AWrongCommandLineEndsTheStartWithItsExitCode()
+        {
+            _burn.StringVariables["Cmdline_add"] = "{\"flags\":{\"-pc\":\"client\"}}";
+
+            Assert.False(Start(out var exitCode, LaunchAction.Install, Display.None));
+            Assert.Equal(0x20000003, exitCode);
+        }
+
+        [Fact]
         public void HandlersStayOnTheApplicationsEventsUntilDisposalAndTheirExceptionsAreLogged()
         {
             Start(out _);

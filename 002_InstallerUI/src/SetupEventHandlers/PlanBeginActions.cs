@@ -46,7 +46,7 @@ namespace InstallerUI.SetupEventHandlers
         }
 
         /// <summary>
-        /// Silent selection: -p/-f (already in usedComponents) is taken as it is; otherwise the
+        /// Silent selection: -p/-f, read again from the command line, is taken as it is; otherwise the
         /// default set, which -pc/-f changes. The Windows restrictions then exclude features.
         /// </summary>
         public void PlanBeginDisplayNone(
@@ -65,6 +65,13 @@ namespace InstallerUI.SetupEventHandlers
             if (!_cmdline.ContainsKey("-p"))
             {
                 locDefaultSet.SetComponentsSilentInstall(graph, currentFeatures, usedComponents);
+            }
+            else
+            {
+                // The detection wrote the tree's first marks into the maps; -p/-f are the whole selection.
+                usedComponents.Clear();
+                somethingInstallInPackage.Clear();
+                _cmdline.CheckCmdLineForPackageAndFeatures(usedComponents, somethingInstallInPackage);
             }
             _cmdline.CheckCmdLineForPackageChangesAndFeatures(usedComponents, somethingInstallInPackage, actualPackages, _chosenPath);
             windowsRestrictions.CheckSilentInstall(currentFeatures, usedComponents);
