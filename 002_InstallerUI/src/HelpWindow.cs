@@ -9,6 +9,7 @@ using InstallerUI.Graph.Interfaces;
 using InstallerUI.Graph.Validation;
 using InstallerUI.Graph.Validation.Implementation;
 using InstallerUI.Graph.Validation.ValidationDataContracts;
+using InstallerUI.InstallerTools;
 using InstallerUI.ModalWindows;
 using InstallerUI.ViewModel;
 using InstallerAPI.Enumeration;
@@ -32,6 +33,8 @@ namespace InstallerUI
             _graph = graph;
             InitializeComponent();
             this.SetDefaultIcon();
+            ButtonCopy.Content = Defines.GetLocalizedString("HelpCopy");
+            ButtonExit.Content = Defines.GetLocalizedString("FinalTab_finalButtonCloseMaster");
             _model = new HelpModel(engine, _graph, new SilentComponentsFlags(_graph));
             DataContext = _model;
         }

@@ -115,6 +115,14 @@ namespace InstallerUI
             tb_CompatTitle = new TextBlock();
             tb_CompatTitle_desc = new TextBlock();
             treeViewCompat = new TreeView();
+            var compatPanelFactory = new FrameworkElementFactory(typeof(StackPanel));
+            var compatTextFactory = new FrameworkElementFactory(typeof(TextBlock));
+            compatTextFactory.SetBinding(TextBlock.TextProperty, new Binding(nameof(CompatNode.Text)));
+            var compatDescriptionFactory = new FrameworkElementFactory(typeof(TextBlock));
+            compatDescriptionFactory.SetBinding(TextBlock.TextProperty, new Binding(nameof(CompatNode.Description)));
+            compatPanelFactory.AppendChild(compatTextFactory);
+            compatPanelFactory.AppendChild(compatDescriptionFactory);
+            treeViewCompat.ItemTemplate = new HierarchicalDataTemplate { VisualTree = compatPanelFactory, ItemsSource = new Binding(nameof(CompatNode.Children)) };
             CompatLoader = new GifImage();
             Back_Compat = new Button();
             Back_Compat.Click += Back_Compat_Click;
@@ -136,20 +144,21 @@ namespace InstallerUI
             MainMenuTitle = new TextBlock();
             MainMenuTitleDesc = new TextBlock();
             LicenseImage = new Image();
-            UpdateDesc = new TextBlock();
-            WarnPanel = new StackPanel { Orientation = Orientation.Horizontal };
+            // The parts the code makes visible only where they apply start collapsed.
+            UpdateDesc = new TextBlock { Visibility = Visibility.Collapsed };
+            WarnPanel = new StackPanel { Orientation = Orientation.Horizontal, Visibility = Visibility.Collapsed };
             NetworkWarnIcon = new Image();
             NetworkWarnText = new TextBlock();
             AddChildren(WarnPanel, NetworkWarnIcon, NetworkWarnText);
-            AutorebootUpgrade = new CheckBox();
+            AutorebootUpgrade = new CheckBox { Visibility = Visibility.Collapsed };
             AutorebootUpgrade.Click += AutorebootClicked;
-            LicenseText = new RichTextBox { IsReadOnly = true };
+            LicenseText = new RichTextBox { IsReadOnly = true, Height = 200, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Visibility = Visibility.Collapsed };
             var hyperlinkStyle = new Style(typeof(Hyperlink));
             hyperlinkStyle.Setters.Add(new EventSetter(ContentElement.MouseLeftButtonDownEvent,
                 new MouseButtonEventHandler(HyperLink_MouseLeftButtonDown)));
             LicenseText.Resources.Add(typeof(Hyperlink), hyperlinkStyle);
             rt_license = new TextBlock();
-            License = new CheckBox { Content = rt_license };
+            License = new CheckBox { Content = rt_license, Visibility = Visibility.Collapsed };
             License.Checked += License_Checked;
             License.Unchecked += License_Unchecked;
             rt1 = new TextBlock();
@@ -158,7 +167,7 @@ namespace InstallerUI
             r2 = new RadioButton { Content = rt2 };
             rt3 = new TextBlock();
             r3 = new RadioButton { Content = rt3 };
-            UserAgreementTextLanguagePicker = new LanguagePickerUserControl();
+            UserAgreementTextLanguagePicker = new LanguagePickerUserControl { Visibility = Visibility.Collapsed };
             Params_MainMenu = new Button();
             Params_MainMenu.Click += Params_MainMenu_Click;
             Next_MainMenu = new Button();
@@ -187,6 +196,11 @@ namespace InstallerUI
             checkBoxFactory.SetBinding(ContentControl.ContentProperty, new Binding(nameof(Node.Text)));
             checkBoxFactory.SetBinding(ToggleButton.IsCheckedProperty, new Binding(nameof(Node.IsChecked)));
             checkBoxFactory.SetBinding(ToggleButton.IsThreeStateProperty, new Binding(nameof(Node.IsThreeState)) { Mode = BindingMode.OneWay });
+            checkBoxFactory.SetBinding(IsEnabledProperty, new Binding(nameof(Node.IsEnabled)));
+            var treeItemStyle = new Style(typeof(TreeViewItem));
+            treeItemStyle.Setters.Add(new Setter(VisibilityProperty, new Binding(nameof(Node.IsVisible)) { Converter = new BooleanToVisibilityConverter() }));
+            treeItemStyle.Setters.Add(new Setter(TreeViewItem.IsExpandedProperty, new Binding(nameof(Node.IsExpanded))));
+            treeView.ItemContainerStyle = treeItemStyle;
             treeView.ItemTemplate = new HierarchicalDataTemplate { VisualTree = checkBoxFactory, ItemsSource = new Binding(nameof(Node.Children)) };
             tb_NoMemory = new TextBlock { Height = 40 };
             NoMemoryBorder = new Border { Child = tb_NoMemory };
