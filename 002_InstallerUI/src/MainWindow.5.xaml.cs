@@ -310,5 +310,11 @@ namespace InstallerUI
 			}
 			return true;
 		}
+		
+		[System.Diagnostics.DebuggerNonUserCodeAttribute()]
+		[System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
+		internal System.Delegate _CreateDelegate(System.Type delegateType, string handler) {
+			return System.Delegate.CreateDelegate(delegateType, this, handler);
+		}
 	}
 }

@@ -1,7 +1,7 @@
 // Stand-in for Burn's native engine (the host program that loads a WiX bootstrapper application
 // and cannot run here). It implements WiX's IBootstrapperEngine the plain way: string variables
 // in memory, log lines kept, Detect/Plan/Apply/Quit recorded. Nothing is detected,
-// planned or installed.
+// planned or installed. The members the program never calls throw NotSupportedException.
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -27,13 +27,12 @@ namespace BurnEngine
 
         public void GetPackageCount(out int pcPackages)
         {
-            pcPackages = 0;
+            throw new NotSupportedException();
         }
 
         public int GetVariableNumeric(string wzVariable, out long pllValue)
         {
-            pllValue = 0;
-            return E_NOTFOUND;
+            throw new NotSupportedException();
         }
 
         /// <summary>
@@ -59,27 +58,22 @@ namespace BurnEngine
 
         public int GetVariableVersion(string wzVariable, out long pqwValue)
         {
-            pqwValue = 0;
-            return E_NOTFOUND;
+            throw new NotSupportedException();
         }
 
         public int FormatString(string wzIn, StringBuilder wzOut, ref int pcchOut)
         {
-            wzOut.Append(wzIn);
-            pcchOut = wzIn.Length;
-            return 0;
+            throw new NotSupportedException();
         }
 
         public int EscapeString(string wzIn, StringBuilder wzOut, ref int pcchOut)
         {
-            wzOut.Append(wzIn);
-            pcchOut = wzIn.Length;
-            return 0;
+            throw new NotSupportedException();
         }
 
         public void EvaluateCondition(string wzCondition, out bool pf)
         {
-            pf = false;
+            throw new NotSupportedException();
         }
 
         public void Log(LogLevel level, string wzMessage)
@@ -89,28 +83,32 @@ namespace BurnEngine
 
         public void SendEmbeddedError(int dwErrorCode, string wzMessage, int dwUIHint, out int pnResult)
         {
-            pnResult = 0;
+            throw new NotSupportedException();
         }
 
         public void SendEmbeddedProgress(int dwProgressPercentage, int dwOverallProgressPercentage, out int pnResult)
         {
-            pnResult = 0;
+            throw new NotSupportedException();
         }
 
         public void SetUpdate(string wzLocalSource, string wzDownloadSource, long qwValue, UpdateHashType hashType, byte[] rgbHash, int cbHash)
         {
+            throw new NotSupportedException();
         }
 
         public void SetLocalSource(string wzPackageOrContainerId, string wzPayloadId, string wzPath)
         {
+            throw new NotSupportedException();
         }
 
         public void SetDownloadSource(string wzPackageOrContainerId, string wzPayloadId, string wzUrl, string wzUser, string wzPassword)
         {
+            throw new NotSupportedException();
         }
 
         public void SetVariableNumeric(string wzVariable, long llValue)
         {
+            throw new NotSupportedException();
         }
 
         /// <summary>
@@ -128,10 +126,12 @@ namespace BurnEngine
 
         public void SetVariableVersion(string wzVariable, long qwValue)
         {
+            throw new NotSupportedException();
         }
 
         public void CloseSplashScreen()
         {
+            throw new NotSupportedException();
         }
 
         public void Detect(IntPtr hwndParent)
@@ -146,7 +146,7 @@ namespace BurnEngine
 
         public int Elevate(IntPtr hwndParent)
         {
-            return 0;
+            throw new NotSupportedException();
         }
 
         public void Apply(IntPtr hwndParent)
@@ -161,6 +161,7 @@ namespace BurnEngine
 
         public void LaunchApprovedExe(IntPtr hwndParent, string wzApprovedExeForElevationId, string wzArguments, int dwWaitForInputIdleTimeout)
         {
+            throw new NotSupportedException();
         }
     }
 }

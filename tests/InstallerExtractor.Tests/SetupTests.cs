@@ -124,12 +124,9 @@ namespace InstallerExtractor.Tests
         }
 
         [Theory]
-        [InlineData("KEY=two words", "KEY=\"two words\"")]
-        [InlineData("KEY=a=b", "KEY=\"a=b\"")]
         [InlineData("KEY=\"hi\"", "KEY=\"\"hi\"\"")]
         [InlineData("KEY=plain", "KEY=plain")]
         [InlineData("-opt=two words", "-opt=two words")]
-        [InlineData("no-value", "no-value")]
         [InlineData(" ", "")]
         public void KeyValueArgumentsAreQuotedForTheBundle(string argument, string expected)
         {

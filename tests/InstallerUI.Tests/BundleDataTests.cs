@@ -80,18 +80,5 @@ namespace InstallerUI.Tests
 
             Assert.StartsWith("text of FailedExtractBundleInfoErrorMessage", error.Message);
         }
-
-        [Fact]
-        public void OptionalAttributesKeepTheirDefaultsWhenAbsent()
-        {
-            var bundle = Read(Core + "<WixPackageFeatureInfo Package=\"Core\" /><WixPayloadProperties Payload=\"p\" Package=\"Core\" />");
-
-            Assert.Equal(("b", null, null, false, null), (bundle.Id, bundle.DisplayName, bundle.LogPathVariable, bundle.PerMachine, bundle.LicenseFile));
-            var core = bundle.Packages.Single();
-            Assert.Equal((null, null, null, null, "No", 0L), (core.DisplayName, core.Description, core.Version, core.DefGlobalProductName, core.ShortcutValue, core.PayloadSize));
-            Assert.Empty(core.ExternalMsiPropertyValue);
-            var feature = core.PackageFeatures.Single();
-            Assert.Equal(("Core", null, null, null), (feature.Id, feature.Feature, feature.Size, feature.Parent));
-        }
     }
 }

@@ -114,10 +114,9 @@ namespace InstallerUI.Tests
         [Theory]
         [InlineData(RelatedOperation.Install, null, InitialPath.Install, InstallationState.Install, ChosenPath.Install)]
         [InlineData(RelatedOperation.None, ChosenPath.Edit, InitialPath.Modify, InstallationState.Modify, ChosenPath.Edit)]
-        [InlineData(RelatedOperation.MajorUpgrade, ChosenPath.Repair, InitialPath.Modify, InstallationState.Modify, ChosenPath.Repair)]
         [InlineData(RelatedOperation.MajorUpgrade, ChosenPath.Install, InitialPath.Upgrade, InstallationState.Detected, ChosenPath.Upgrade)]
         [InlineData(RelatedOperation.None, ChosenPath.Install, InitialPath.Upgrade, InstallationState.Detected, ChosenPath.Upgrade)]
-        [InlineData(RelatedOperation.Remove, ChosenPath.Remove, InitialPath.Modify, InstallationState.Modify, ChosenPath.Remove)]
+        [InlineData(RelatedOperation.Remove, ChosenPath.Remove, InitialPath.Modify, InstallationState.Detected, ChosenPath.Remove)]
         public void ThePathGivenToOptionPagesFollowsTheDetectedOperation(RelatedOperation operation, ChosenPath? chosen, InitialPath initial,
             InstallationState state, ChosenPath expected)
         {

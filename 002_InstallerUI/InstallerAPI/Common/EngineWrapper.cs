@@ -13,7 +13,7 @@ namespace InstallerAPI.Common
 
         public EngineWrapper(Engine engine)
         {
-            _engine = engine ?? throw new ArgumentNullException(nameof(engine));
+            _engine = engine;
         }
 
         public string this[string name]
@@ -45,11 +45,6 @@ namespace InstallerAPI.Common
         public void LogInfo(string message)
         {
             Log(LogLevel.Standard, message);
-        }
-
-        public void LogDebug(string message)
-        {
-            Log(LogLevel.Debug, message);
         }
 
         public void LogSeverity(string message, Exception exception = null, SeverityLevel severity = SeverityLevel.Severity)

@@ -25,8 +25,6 @@ namespace InstallerAPI.Common
 
         void LogInfo(string message);
 
-        void LogDebug(string message);
-
         /// <summary>
         /// Logs the message, and the exception when there is one, with its severity.
         /// </summary>

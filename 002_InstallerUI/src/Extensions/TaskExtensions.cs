@@ -11,7 +11,7 @@ namespace InstallerUI.Extensions
         /// <summary>
         /// Runs the action; an exception of the type TException is logged and goes no further.
         /// </summary>
-        public static void SkipErrors<TException>(this Action action, IEngineWrapper engine) where TException : Exception
+        public static void SkipErrors<TException>(Action action, IEngineWrapper engine) where TException : Exception
         {
             try
             {
@@ -54,6 +54,17 @@ namespace InstallerUI.Extensions
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
             return tcs.Task;
+        }
+    }
+
+    internal static class ActionExtensions
+    {
+        /// <summary>
+        /// TaskExtensions.SkipErrors called on the action.
+        /// </summary>
+        public static void SkipErrors<TException>(this Action action, IEngineWrapper engine) where TException : Exception
+        {
+            TaskExtensions.SkipErrors<TException>(action, engine);
         }
     }
 }

@@ -60,8 +60,8 @@ namespace InstallerUI.Various
             _newProcessIds.Clear();
             // Cancel and dispose the previous token source before replacing it, so a timer tick
             // still running against the old token stops instead of racing the new search.
-            TaskExtensions.SkipErrors<ObjectDisposedException>(() => _findProcessSynchronizer?.Cancel(), _engine);
-            TaskExtensions.SkipErrors<ObjectDisposedException>(() => _findProcessSynchronizer?.Dispose(), _engine);
+            SkipErrors<ObjectDisposedException>(() => _findProcessSynchronizer?.Cancel(), _engine);
+            SkipErrors<ObjectDisposedException>(() => _findProcessSynchronizer?.Dispose(), _engine);
             _findProcessSynchronizer = new CancellationTokenSource();
             _token = _findProcessSynchronizer.Token;
 
@@ -78,7 +78,7 @@ namespace InstallerUI.Various
 
             try
             {
-                TaskExtensions.SkipErrors<ObjectDisposedException>(() => _mBaProcessSearchingTimer?.Start(), _engine);
+                SkipErrors<ObjectDisposedException>(() => _mBaProcessSearchingTimer?.Start(), _engine);
             }
             catch (Exception ex) when (ex.IsOverallHandledException())
             {
@@ -180,8 +180,8 @@ namespace InstallerUI.Various
             }
             // Cancel and stop before raising the event so no further tick can report a second
             // process.
-            TaskExtensions.SkipErrors<ObjectDisposedException>(() => _findProcessSynchronizer?.Cancel(), _engine);
-            TaskExtensions.SkipErrors<ObjectDisposedException>(() => _mBaProcessSearchingTimer?.Stop(), _engine);
+            SkipErrors<ObjectDisposedException>(() => _findProcessSynchronizer?.Cancel(), _engine);
+            SkipErrors<ObjectDisposedException>(() => _mBaProcessSearchingTimer?.Stop(), _engine);
             ProcessFound?.Invoke(this, process);
 
             LogCommandLines(processes);
@@ -268,10 +268,10 @@ namespace InstallerUI.Various
         /// </summary>
         public void Dispose()
         {
-            TaskExtensions.SkipErrors<ObjectDisposedException>(() => _findProcessSynchronizer?.Cancel(), _engine);
-            TaskExtensions.SkipErrors<ObjectDisposedException>(() => _mBaProcessSearchingTimer?.Stop(), _engine);
-            TaskExtensions.SkipErrors<ObjectDisposedException>(() => _mBaProcessSearchingTimer?.Dispose(), _engine);
-            TaskExtensions.SkipErrors<ObjectDisposedException>(() => _findProcessSynchronizer?.Dispose(), _engine);
+            SkipErrors<ObjectDisposedException>(() => _findProcessSynchronizer?.Cancel(), _engine);
+            SkipErrors<ObjectDisposedException>(() => _mBaProcessSearchingTimer?.Stop(), _engine);
+            SkipErrors<ObjectDisposedException>(() => _mBaProcessSearchingTimer?.Dispose(), _engine);
+            SkipErrors<ObjectDisposedException>(() => _findProcessSynchronizer?.Dispose(), _engine);
         }
     }
 }
