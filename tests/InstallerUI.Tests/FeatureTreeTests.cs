@@ -20,6 +20,7 @@ using InstallerUI.Graph.Validation.ValidationDataContracts;
 using InstallerUI.InstallerTools;
 using InstallerUI.InstallPrepare;
 using InstallerUI.InstallPrepare.BootstrapperModel;
+using InstallerUI.InstallProcess.RestrictionsRules;
 using InstallerUI.SetupEventHandlers;
 using InstallerUI.SetupEventHandlers.Interfaces;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
@@ -40,7 +41,7 @@ namespace InstallerUI.Tests
         public FeatureTreeTests()
         {
             var container = new CompositionContainer(new TypeCatalog(typeof(ComponentsGraph), typeof(UsefulData),
-                typeof(PackagesDependencies), typeof(FreeSpaceValidator), typeof(WindowsRestrictions)));
+                typeof(PackagesDependencies), typeof(FreeSpaceValidator), typeof(WindowsRestrictions), typeof(WindowsRestrictionsValidator)));
             _engine = TestEngine.Create(out _burn);
             container.ComposeExportedValue<IEngineWrapper>(_engine);
             container.ComposeExportedValue<ILocalizedResourcesStorage>(new KeyTexts());
@@ -169,7 +170,8 @@ namespace InstallerUI.Tests
             var related = new Dictionary<string, RelatedOperation> { ["Core"] = downgrade ? RelatedOperation.Downgrade : RelatedOperation.None };
 
             var restrictions = Mef.GetService<IWindowsRestrictions>();
-            restrictions.Check(graph.Nodes, installedFeatures, related);
+            graph.ValidateStandard(new GraphExtensions.StandardValidationData
+                { InstallPath = Path.GetTempPath(), Scenario = ChosenPath.Install, RelatedOperations = related, InstalledComponents = installedFeatures });
 
             Assert.Equal(stays, graph["Core", "Docs"].IsChecked);
             Assert.True(graph["Core", "Main"].IsChecked != false);

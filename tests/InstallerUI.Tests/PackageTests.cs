@@ -161,6 +161,12 @@ namespace InstallerUI.Tests
                 var again = ExternalPackageMsiRestore.RestoreCache(_engine, new RestoreInformation(package));
                 Assert.Empty(again.Key);
                 Assert.Empty(again.Value);
+                // No installer in the source or the cache: the earlier bundle is left to repair the package.
+                Directory.Delete(source, true);
+                File.Delete(Path.Combine(cache, "ext.msi"));
+                var bundle = new RestoreInformation(package) { BundlePath = Path.Combine(root, "old.exe") };
+                Assert.Empty(ExternalPackageMsiRestore.RestoreCache(_engine, bundle).Value);
+                Assert.Contains(_burn.LogLines, l => l.Value == $"Create task for Launch previous bootstrapper {bundle.BundlePath} for repair.");
             }
             finally
             {

@@ -3,6 +3,7 @@ using InstallerUI.Graph.Interfaces;
 using InstallerUI.Graph.Validation;
 using InstallerUI.Graph.Validation.ValidationDataContracts;
 using InstallerUI.Graph.Validation.Implementation;
+using InstallerUI.InstallProcess.RestrictionsRules;
 using System;
 using System.Collections.Generic;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;

@@ -18,6 +18,8 @@ namespace InstallerUI.InstallPrepare.Cache
         /// returns false for it. Files already at the destination are never replaced. Any
         /// exception is logged and stops the copy, leaving the files copied so far in place.
         /// Returns the folders (Key) and files (Value) it created, so that they can be removed.
+        /// When CachedPath holds no MSI either, nothing is copied: the info goes to
+        /// RestoreCacheTaskManager, so that the earlier bundle (BundlePath) repairs the package.
         /// </summary>
         public static KeyValuePair<IEnumerable<string>, IEnumerable<string>> RestoreCache(IEngineWrapper engine, RestoreInformation info)
         {
@@ -26,6 +28,11 @@ namespace InstallerUI.InstallPrepare.Cache
             engine.Log(LogLevel.Verbose, $"Restoring cache for {info.PackageId}");
             if (!Tools.AnalyzeCacheFolder(info.LastUsedSourcePackage))
             {
+                if (!Tools.AnalyzeCacheFolder(info.CachedPath))
+                {
+                    RestoreCacheTaskManager.Instance.CreateTask(info);
+                    return new KeyValuePair<IEnumerable<string>, IEnumerable<string>>(createdFolders, createdFiles);
+                }
                 try
                 {
 
