@@ -155,7 +155,7 @@ namespace InstallerUI.Tests
         [Theory]
         [InlineData("ENU", false, false, false)]
         [InlineData("RUS", true, false, true)]
-        [InlineData("ENU", true, false, false)]
+        [InlineData("RUS", false, false, false)]
         [InlineData("ENU", false, true, true)]
         public void AWindowsRestrictionUnchecksTheFeature(string lang, bool installed, bool downgrade, bool stays)
         {
