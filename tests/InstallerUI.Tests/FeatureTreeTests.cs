@@ -23,6 +23,7 @@ using InstallerUI.InstallPrepare.BootstrapperModel;
 using InstallerUI.InstallProcess.RestrictionsRules;
 using InstallerUI.SetupEventHandlers;
 using InstallerUI.SetupEventHandlers.Interfaces;
+using InstallerUI.ViewModel;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 using Xunit;
 
@@ -285,6 +286,24 @@ namespace InstallerUI.Tests
             Assert.Equal((true, true), (future["Core_Docs"].FeatureChosenToInstall, future["Core_Docs"].FeatureWillBeInstalled == true));
             Assert.Equal((false, true), (future["Client_Cli"].FeatureChosenToInstall, future["Client_Cli"].FeatureWillBeInstalled == true));
             Assert.Equal((true, true, false), (something["Core"], something["Client"], something.ContainsKey("Addon")));
+        }
+
+        /// <summary>
+        /// Help mode (job 10): the help window's model lists the options and turns the changes made
+        /// to the tree into the quiet command line that repeats them.
+        /// </summary>
+        [Fact]
+        public void TheHelpModelTurnsTheChangedTreeIntoAQuietCommandLine()
+        {
+            var graph = Build();
+            var help = new HelpModel(_engine, graph, new SilentComponentsFlags(graph));
+            graph["Addon", "Addon"].IsChecked = false;
+            graph["Core", "Docs"].IsChecked = true;
+
+            help.GenerateCommandParametersText.Execute(null);
+
+            Assert.Equal("-q -pc=Core,Addon -f=+Docs;;", help.CommandParametersText);
+            Assert.Equal("-q", help.Elements.First().Key);
         }
     }
 }

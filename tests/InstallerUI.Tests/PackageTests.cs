@@ -15,6 +15,7 @@ using InstallerUI.InstallPrepare;
 using InstallerUI.InstallPrepare.BootstrapperModel;
 using InstallerUI.InstallPrepare.Cache;
 using InstallerUI.InstallProcess.PackageCommands;
+using InstallerUI.Various;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 using Xunit;
 
@@ -50,7 +51,7 @@ namespace InstallerUI.Tests
         [InlineData(ChosenPath.Remove, "Old", true, "None", "None")]
         [InlineData(ChosenPath.Repair, "Old", true, "Repair", "None")]
         [InlineData(ChosenPath.Repair, "New", true, "None", "None")]
-        public void Package_requests_follow_the_chosen_path(ChosenPath path, string package, bool chosen, string forward, string rollback)
+        public void PackageRequestsFollowTheChosenPath(ChosenPath path, string package, bool chosen, string forward, string rollback)
         {
             var states = new PackagesStates(_engine, new PackageCommandsFactory(path, new List<string> { "Old" }),
                 new Dictionary<string, bool> { [package] = chosen });
@@ -69,7 +70,7 @@ namespace InstallerUI.Tests
         };
 
         [Fact]
-        public void Install_and_remove_lines_of_an_installed_package_carry_their_rollback()
+        public void InstallAndRemoveLinesOfAnInstalledPackageCarryTheirRollback()
         {
             var info = new MsiPropertyInformation { InstallLocation = @"C:\Ext", DeleteUdata = "yes" };
             var package = Installed(("A", FeatureState.Local), ("B", FeatureState.Absent));
@@ -95,7 +96,7 @@ namespace InstallerUI.Tests
         }
 
         [Fact]
-        public void Modify_line_adds_and_removes_the_changed_features_and_uninstalls_when_none_stays()
+        public void ModifyLineAddsAndRemovesTheChangedFeaturesAndUninstallsWhenNoneStays()
         {
             var package = Installed(("A", FeatureState.Local), ("B", FeatureState.Absent), ("C", FeatureState.Local));
             var used = new Dictionary<string, Dictionary<string, bool>> { ["Ext"] = new Dictionary<string, bool> { ["A"] = false, ["B"] = true, ["C"] = true } };
@@ -120,7 +121,7 @@ namespace InstallerUI.Tests
         }
 
         [Fact]
-        public void External_properties_take_engine_variables_and_drop_unknown_ones()
+        public void ExternalPropertiesTakeEngineVariablesAndDropUnknownOnes()
         {
             _burn.StringVariables["InstallFolder"] = @"C:\App";
             var package = Installed(("A", FeatureState.Local));
@@ -139,7 +140,7 @@ namespace InstallerUI.Tests
         }
 
         [Fact]
-        public void Cache_restore_copies_the_cached_installer_back_to_its_source_folder()
+        public void CacheRestoreCopiesTheCachedInstallerBackToItsSourceFolder()
         {
             var root = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             var cache = Directory.CreateDirectory(Path.Combine(root, "cache")).FullName;
@@ -175,7 +176,7 @@ namespace InstallerUI.Tests
         }
 
         [Fact]
-        public void Compatibility_policy_is_read_from_the_xml_named_on_the_command_line()
+        public void CompatibilityPolicyIsReadFromTheXmlNamedOnTheCommandLine()
         {
             string Problem(string node, string level, string text, string order, string time) =>
                 $"<{node}><Level>{level}</Level><Description>{text}</Description><Recommendation>fix {text}</Recommendation><Order>{order}</Order><Checktime>{time}</Checktime></{node}>";
@@ -215,7 +216,7 @@ namespace InstallerUI.Tests
         [InlineData(ChosenPath.Install, StartMode.End, true)]
         [InlineData(ChosenPath.Remove, StartMode.End, false)]
         [InlineData(ChosenPath.Install, StartMode.Gui, false)]
-        public void Program_runs_on_install_for_its_path_and_mode(ChosenPath path, StartMode mode, bool runs)
+        public void ProgramRunsOnInstallForItsPathAndMode(ChosenPath path, StartMode mode, bool runs)
         {
             var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
             var marker = Path.Combine(folder, "ran");
@@ -238,6 +239,49 @@ namespace InstallerUI.Tests
             {
                 ExecOnInstall.Storage.Clear();
                 Directory.Delete(folder, true);
+            }
+        }
+
+        /// <summary>
+        /// After install (job 18): the bundle's record under HKLM, Mono's registry store here, and the
+        /// installed package hidden from Programs and Features; after remove the record goes and the
+        /// package that no other bundle controls is shown again.
+        /// </summary>
+        [Fact]
+        public void TheDistributiveIsRecordedInTheRegistryAndItsPackagesFlaggedAsSystemComponents()
+        {
+            var store = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", store);
+            var key = Guid.NewGuid().ToString("B");
+            _burn.StringVariables["GlobalUpgradeKey"] = key;
+            _burn.StringVariables["WixBundleVersion"] = "1.2.3";
+            _burn.StringVariables["InstallFolder"] = "/opt/Product";
+            var package = Installed();
+            var uninstallEntry = string.Format(RegeditPaths.WindowsUninstallPathFormat, package.ProductCode);
+            RegistryHelpers.CreateRegistryKey(uninstallEntry).Dispose();
+            var record = RegeditPaths.LantevanProductsUbPath + key;
+            var data = new BootstrapperFinalData { engine = _engine, chosenPath = ChosenPath.Install, requestedPackages = "Ext", requestedPackagesGuids = package.ProductCode };
+            try
+            {
+                Tools.SetSystemComponentFlagForProduct(_engine, package, 1);
+                Tools.SetInfoAboutDistributiveInRegedit(data);
+
+                Assert.Equal(1, RegistryHelpers.GetRegistryValue(uninstallEntry, InstallerConstants.arpSystemComponent));
+                Assert.Equal(new object[] { "1.2.3", "Ext", package.ProductCode, "/opt/Product" }, new[] { RegeditPaths.LantevanProductsUbPathProductVersion,
+                    RegeditPaths.LantevanProductsUbPathSetOfPackagesKey, RegeditPaths.LantevanProductsUbPathSetOfPackagesGuidsKey,
+                    RegeditPaths.LantevanProductsUbPathInstallLocation }.Select(name => RegistryHelpers.GetRegistryValue32(record, name)));
+
+                data.chosenPath = ChosenPath.Remove;
+                Tools.SetInfoAboutDistributiveInRegedit(data);
+                Tools.SetSystemComponentsFlagToUncontrolledPackage(_engine, new List<Package> { package }, new Dictionary<string, string[]> { [key] = new[] { "Ext" } }, key);
+
+                Assert.Null(RegistryHelpers.GetRegistryKey32(record));
+                Assert.Equal(0, RegistryHelpers.GetRegistryValue(uninstallEntry, InstallerConstants.arpSystemComponent));
+            }
+            finally
+            {
+                Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(uninstallEntry, false);
+                Directory.Delete(store, true);
             }
         }
     }
