@@ -13,7 +13,9 @@ using InstallerAPI.Events;
 using InstallerAPI.MefImpl;
 using InstallerAPI.Messaging;
 using InstallerAPI.Messaging.Events;
+using InstallerUI.InstallerTools;
 using InstallerUI.InstallPrepare.BootstrapperModel;
+using InstallerUI.InstallProcess.PackageCommands;
 using InstallerUI.ModalWindows.Messaging;
 using InstallerUI.ModalWindows.Messaging.Events;
 using BurnEngine;
@@ -25,14 +27,17 @@ namespace InstallerUI.Tests
     {
         private readonly StandInEngine _burn;
         private readonly AlertWizard _wizard;
+        private readonly TestUI _ui = new TestUI();
 
         public AlertTests()
         {
             // Composed as the start composes it: the engine wrapper, the UI service and the exported parts.
-            var container = new CompositionContainer(new TypeCatalog(typeof(AlertWizard), typeof(BootstrapperApplicationData), typeof(TestAlert)));
+            var container = new CompositionContainer(new TypeCatalog(typeof(AlertWizard), typeof(BootstrapperApplicationData), typeof(TestAlert),
+                typeof(CheckingBuildVersionEqualityMessageGenerator), typeof(PreventUpdateOnWrongVersionMessageGenerator), typeof(LocalizedResourcesStorage)));
             container.ComposeExportedValue<IEngineWrapper>(TestEngine.Create(out _burn));
-            container.ComposeExportedValue<IUIInteractionService>(new TestUI());
+            container.ComposeExportedValue<IUIInteractionService>(_ui);
             Mef.Container = container;
+            new Defines(Mef.GetService<ILocalizedResourcesStorage>());
             TestAlert.Shown.Clear();
             TestAlert.Answer = MessageBoxResult.Yes;
             TestAlert.Failure = null;
@@ -114,6 +119,43 @@ namespace InstallerUI.Tests
             }
         }
 
+        [Fact]
+        public void TheBuildVersionCheckLooksUpTheVersionsInstalledUnderThePackagesUpgradeCode()
+        {
+            // Installed versions come from msi.dll, which Mono lacks: Core_x64's look-up fails into the
+            // wizard's error path (a warning goes on); Tools has no upgrade code, so nothing is installed.
+            _burn.StringVariables["Core_x64_Alerts"] = "[{\"Type\":\"CheckingBuildVersionEquality\",\"Before\":\"Detect\",\"Severity\":\"Warning\"}]";
+            _burn.StringVariables["Tools_Alerts"] = "[{\"Type\":\"CheckingBuildVersionEquality\",\"Before\":\"Detect\"}]";
+            _wizard.Initialize();
+
+            var detect = Args<BeforeDetectionEventArgs>();
+            _wizard.BeforeActionEventHandler(this, detect);
+
+            Assert.False(detect.Cancel);
+            Assert.Empty(_ui.Dialogs);
+            Assert.Contains(_burn.LogLines, l => l.Value.Contains("Looking for product with upgrade code - {AAAAAAAA-BBBB-CCCC-DDDD-EEEEEEEEEEEE}!"));
+            Assert.Contains(_burn.LogLines, l => l.Value.Contains("msi.dll"));
+        }
+
+        [Theory]
+        [InlineData("2.0.0.0", true)]
+        [InlineData("1.0.0.0", false)]
+        public void APlannedUpgradeOverANewerInstalledVersionIsStoppedWithAnError(string installedVersion, bool stopped)
+        {
+            _burn.StringVariables["Core_x64_Alerts"] = "[{\"Type\":\"PreventUpdateOnWrongVersion\",\"Before\":\"Apply\"}]";
+            _wizard.Initialize();
+
+            // The installed package as detection records it, planned for upgrade as it was present.
+            var installed = new Package { Id = "Core_x64", DisplayName = "Core", Version = installedVersion };
+            var upgrade = new InstallCommands(new List<string> { "Core_x64" }, new KeyValuePair<string, bool>("Core_x64", true));
+            var apply = Args<PlanCompletedBeforeApplyingEventArgs>(new List<PlannedPackageInfo> { Args<PlannedPackageInfo>(installed, upgrade) });
+            _wizard.BeforeActionEventHandler(this, apply);
+
+            Assert.Equal(stopped, apply.Cancel);
+            var error = (MessageBoxImage.Error, "Core 2.0.0.0 is installed on this computer. This setup contains the older version 1.2.3.4 and cannot update it.", "Cancel setup of");
+            Assert.Equal(stopped ? new[] { error } : new (MessageBoxImage, string, string)[0], _ui.Dialogs);
+        }
+
         [Theory]
         [InlineData(MessageBoxButton.OK, "Yes")]
         [InlineData(MessageBoxButton.OKCancel, "Yes Cancel")]
@@ -185,7 +227,12 @@ namespace InstallerUI.Tests
         public void SwitchContentBack() { }
         public event MainWindowContentRenderedEventHandler MainWindowContentRendered { add { } remove { } }
         public event EventHandler<ContentLoadingEventArgs> ContentExtensionLoading { add { } remove { } }
-        public bool? ShowDialog(string message, string caption, MessageBoxImage icon, IMessageBoxButtons buttons, Exception exception) => null;
+        public readonly List<(MessageBoxImage, string, string)> Dialogs = new List<(MessageBoxImage, string, string)>();
+        public bool? ShowDialog(string message, string caption, MessageBoxImage icon, IMessageBoxButtons buttons, Exception exception)
+        {
+            Dialogs.Add((icon, message, string.Join(", ", buttons.Buttons.Select(b => b.Text))));
+            return null;
+        }
         public bool? ShowDialog(string message, string caption, MessageBoxImage icon, MessageBoxButton buttons = MessageBoxButton.OK, Exception exception = null) => null;
         public bool IsRunningSilent() => false;
         public bool IsHelp() => false;
