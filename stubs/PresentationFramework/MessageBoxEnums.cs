@@ -1,5 +1,5 @@
-// Stand-in for WPF's PresentationFramework under Mono (see the csproj): the message box enums with
-// WPF's values.
+// Stand-in for WPF's PresentationFramework under Mono (see the csproj): the message box enum members
+// that the code names, with WPF's values.
 namespace System.Windows
 {
     public enum MessageBoxResult
@@ -23,12 +23,7 @@ namespace System.Windows
     {
         None = 0,
         Hand = 16,
-        Stop = 16,
         Error = 16,
-        Question = 32,
-        Exclamation = 48,
-        Warning = 48,
-        Asterisk = 64,
-        Information = 64
+        Warning = 48
     }
 }
