@@ -21,24 +21,15 @@ namespace InstallerUI.ModalWindows.Messaging
    [Export(typeof(IBeforeActionMessageGenerator))]
    [ExportMetadata("Type", SupportedMessageTypes.CheckingBuildVersionEquality)]
    [PartCreationPolicy(CreationPolicy.NonShared)]
-   internal sealed class CheckingBuildVersionEqualityMessageGenerator: IBeforeActionMessageGenerator, ICloneable
+   internal sealed class CheckingBuildVersionEqualityMessageGenerator: PackageMessageGenerator
    {
-      private readonly IEngineWrapper _engine;
-      private readonly IBootstrapperApplicationData _bootstrapperApplicationData;
-      private String _packageId;
-      private IMessageMetaData _metaData;
-      private String _message;
-
       [ImportingConstructor]
       public CheckingBuildVersionEqualityMessageGenerator( [Import(typeof(IEngineWrapper))] IEngineWrapper engine, [Import(typeof(IBootstrapperApplicationData))] IBootstrapperApplicationData bootstrapperApplicationData )
+         : base( engine, bootstrapperApplicationData )
       {
-         _engine = engine;
-         _bootstrapperApplicationData = bootstrapperApplicationData;
       }
 
-      public Boolean IsSet => _metaData != null;
-
-      public Boolean GenerateMessage( EventArgs args )
+      public override Boolean GenerateMessage( EventArgs args )
       {
          if (!StringComparer.OrdinalIgnoreCase.Equals( (args as IActionEventArgs)?.Action, _metaData.Before )) {
             return false;
@@ -57,7 +48,7 @@ namespace InstallerUI.ModalWindows.Messaging
          return true;
       }
 
-      public MessageBoxResult ShowMessage( IUIInteractionService service )
+      public override MessageBoxResult ShowMessage( IUIInteractionService service )
       {
          var buttons = new MessagingBoxButtons( MessageBoxButton.OKCancel );
          buttons[MessageBoxButtonType.DialogYesButton].SetContinueButton();
@@ -66,15 +57,5 @@ namespace InstallerUI.ModalWindows.Messaging
          // Cancel (or closing the window) gives false; a silent run shows nothing and goes on.
          return answer == false ? MessageBoxResult.Cancel : MessageBoxResult.Yes;
       }
-
-      public void SetMessageConfiguration( String packageId, IMessageMetaData metaData )
-      {
-         _packageId = packageId;
-         _metaData = metaData;
-      }
-
-      public IMessageMetaData GetMessageConfiguration() => _metaData;
-
-      public Object Clone() => MemberwiseClone();
    }
 }

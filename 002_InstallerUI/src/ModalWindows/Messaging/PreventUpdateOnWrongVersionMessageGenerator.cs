@@ -20,24 +20,15 @@ namespace InstallerUI.ModalWindows.Messaging
    [Export(typeof(IBeforeActionMessageGenerator))]
    [ExportMetadata("Type", SupportedMessageTypes.PreventUpdateOnWrongVersion)]
    [PartCreationPolicy(CreationPolicy.NonShared)]
-   internal sealed class PreventUpdateOnWrongVersionMessageGenerator: IBeforeActionMessageGenerator, ICloneable
+   internal sealed class PreventUpdateOnWrongVersionMessageGenerator: PackageMessageGenerator
    {
-      private readonly IEngineWrapper _engine;
-      private readonly IBootstrapperApplicationData _bootstrapperApplicationData;
-      private String _packageId;
-      private IMessageMetaData _metaData;
-      private String _message;
-
       [ImportingConstructor]
       public PreventUpdateOnWrongVersionMessageGenerator( [Import(typeof(IEngineWrapper))] IEngineWrapper engine, [Import(typeof(IBootstrapperApplicationData))] IBootstrapperApplicationData bootstrapperApplicationData )
+         : base( engine, bootstrapperApplicationData )
       {
-         _engine = engine;
-         _bootstrapperApplicationData = bootstrapperApplicationData;
       }
 
-      public Boolean IsSet => _metaData != null;
-
-      public Boolean GenerateMessage( EventArgs args )
+      public override Boolean GenerateMessage( EventArgs args )
       {
          var plan = args as PlanCompletedBeforeApplyingEventArgs;
          if (plan == null || !StringComparer.OrdinalIgnoreCase.Equals( plan.Action, _metaData.Before )) {
@@ -55,22 +46,12 @@ namespace InstallerUI.ModalWindows.Messaging
          return true;
       }
 
-      public MessageBoxResult ShowMessage( IUIInteractionService service )
+      public override MessageBoxResult ShowMessage( IUIInteractionService service )
       {
          var buttons = new MessagingBoxButtons( MessageBoxButton.OK );
          buttons[MessageBoxButtonType.DialogYesButton].SetCloseErrorWindowButton();
          service.RunOnUIThreadSynchronously( () => service.ShowDialog( _message, ExceptionExtensions.DisplayProductName(), MessageBoxImage.Error, buttons, null ) );
          return MessageBoxResult.Cancel;
       }
-
-      public void SetMessageConfiguration( String packageId, IMessageMetaData metaData )
-      {
-         _packageId = packageId;
-         _metaData = metaData;
-      }
-
-      public IMessageMetaData GetMessageConfiguration() => _metaData;
-
-      public Object Clone() => MemberwiseClone();
    }
 }
