@@ -48,13 +48,13 @@ namespace InstallerExtractor.Tests
         public void LaunchShowsTheSplashForwardsTheArgumentsToTheBundleLogsAndReturnsItsExitCode()
         {
             // The splash must close when the bundle ends, or setup.exe never exits.
-            var exitCode = Run("mono", Quote(Setup, "INSTALLDIR=/opt/My App", "-burn.filehandle.self=42", "A=b=c", "plain"));
+            var exitCode = Run("mono", Quote(Setup, "INSTALLDIR=/opt/My App", "-burn.filehandle.self=42", "A=b=c", "plain", "/opt/My Dir", @"DIR=C:\My App\"));
 
             Assert.Equal(0, exitCode);
             var bundle = BundleArguments;
             Assert.Equal("/log", bundle[0]);
             Assert.Matches(@"Setup\.msi_[0-9._]+\.log$", bundle[1]);
-            Assert.Equal(new[] { "-productPath=" + Setup, "INSTALLDIR=/opt/My App", "A=b=c", "plain" }, bundle.Skip(2));
+            Assert.Equal(new[] { "-productPath=" + Setup, "INSTALLDIR=/opt/My App", "A=b=c", "plain", "/opt/My Dir", @"DIR=C:\My App\" }, bundle.Skip(2));
             Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(_work, "temp")));
             var log = SetupLog;
             Assert.Matches(@"Product name - InstallerExtractor\. Product version - \S+", log);
@@ -87,7 +87,7 @@ namespace InstallerExtractor.Tests
         [Fact]
         public void RefusesWithoutAdministratorRights()
         {
-            // Only root is an administrator to Mono. The log folder is open to all users, as
+            // Only root is an administrator to Mono. The log folder is writable by all users, as
             // setup.exe itself grants on Windows.
             Directory.CreateDirectory(LogFolder);
             Run("chmod", Quote("-R", "a+rwX", LogFolder.Substring(0, LogFolder.IndexOf("LanteVan") + 8), _work));
@@ -126,7 +126,7 @@ namespace InstallerExtractor.Tests
         [Theory]
         [InlineData("KEY=\"hi\"", "KEY=\"\"hi\"\"")]
         [InlineData("KEY=plain", "KEY=plain")]
-        [InlineData("-opt=two words", "-opt=two words")]
+        [InlineData("-opt=two words", "\"-opt=two words\"")]
         [InlineData(" ", "")]
         public void KeyValueArgumentsAreQuotedForTheBundle(string argument, string expected)
         {

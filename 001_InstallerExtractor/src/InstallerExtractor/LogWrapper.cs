@@ -34,8 +34,8 @@ namespace InstallerExtractor
                 if (Options.LogPath.IsNotNullOrWhiteSpace())
                 {
                     var log = new ExtractorLog(Path.Combine(Options.LogPath, LogFileName));
-                    log.WriteLine(msg);
-                    log.Close();
+                    try { log.WriteLine(msg); }
+                    finally { log.Close(); }
                     return;
                 }
                 ShowError(msg);
@@ -49,8 +49,8 @@ namespace InstallerExtractor
                 if (Options.LogPath.IsNotNullOrWhiteSpace())
                 {
                     var eventLog = new ExtractorLog(Path.Combine(Options.LogPath, LogFileName));
-                    eventLog.WriteWithoutDataLine(msg);
-                    eventLog.Close();
+                    try { eventLog.WriteWithoutDataLine(msg); }
+                    finally { eventLog.Close(); }
                 }
             }
         }
@@ -102,7 +102,7 @@ namespace InstallerExtractor
                 var assemblyLocalDataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "LanteVan");
                 Directory.CreateDirectory(assemblyLocalDataFolder);
                 var fsSecurity = new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null),
-                    FileSystemRights.FullControl, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, 
+                    FileSystemRights.ReadAndExecute | FileSystemRights.Write, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, 
                     PropagationFlags.InheritOnly, AccessControlType.Allow);
                 RecGrantAccess(assemblyLocalDataFolder, fsSecurity);
                 Options.LogPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),

@@ -56,6 +56,7 @@ namespace InstallerExtractor
             {
                 var uiThread = new Thread(ShowWindow);
                 uiThread.SetApartmentState(ApartmentState.STA);
+                uiThread.IsBackground = true;
                 uiThread.Start();
                 while (!Thread.Yield()) ;
             }
@@ -129,7 +130,7 @@ namespace InstallerExtractor
             LogWrapper.WriteLine($"Launching boot.exe with command line - {cmd}");
             var boot = Path.Combine(_tempFolder, "boot.exe");
             File.WriteAllBytes(boot, Resource1.boot);
-            var process = new Process
+            using var process = new Process
             {
                 StartInfo =
                 {
@@ -208,10 +209,10 @@ namespace InstallerExtractor
                 return string.Empty;
             var chips = argument.Split(new[] { "=" }, StringSplitOptions.RemoveEmptyEntries).ToList();
             if (chips.Count <= 1)
-                return argument;
+                return QuoteWhenSpaced(argument);
             var firstChip = chips.First().Trim();
             if (Regex.IsMatch(firstChip, @"(^[$-/:-?{-~!^_`\[\]@#\\""\t ])?[$-/:-?{-~!^`\[\]@#\\""\t ]")) 
-                return argument;
+                return QuoteWhenSpaced(argument);
             chips.RemoveAt(0);
             var preparedArgument = new StringBuilder(argument);
             if (chips.Any(c => c.Contains("\"")))
@@ -221,10 +222,16 @@ namespace InstallerExtractor
             if (chips.Any(c => c.Contains(" ") || c.Contains("\t") || chips.Count > 1))
             {
                 preparedArgument.Insert(argument.IndexOf("=", StringComparison.OrdinalIgnoreCase) + 1, "\"");
-                preparedArgument.Insert(preparedArgument.Length, "\"");
+                preparedArgument.Insert(preparedArgument.Length, TrailingBackslashes(argument) + "\"");
             }
             return preparedArgument.ToString();
         }
+
+        // Backslashes before a closing quote are doubled, or the quote would be read as escaped.
+        private static string TrailingBackslashes(string argument) => Regex.Match(argument, @"\\*$").Value;
+
+        private static string QuoteWhenSpaced(string argument) =>
+            argument.Contains(" ") || argument.Contains("\t") ? $"\"{argument}{TrailingBackslashes(argument)}\"" : argument;
 
         #endregion
     }
