@@ -32,6 +32,6 @@ namespace InstallerUI.src.InstallerTools
     public enum tagMSICODE
     {
         MSICODE_PRODUCT = 0,
-        MSICODE_PATCH = 4,
+        MSICODE_PATCH = 0x40000000,
     }
 }

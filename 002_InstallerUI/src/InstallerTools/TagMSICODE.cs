@@ -6,6 +6,6 @@ namespace InstallerUI.InstallerTools
     public enum tagMSICODE
     {
         MSICODE_PRODUCT = 0,
-        MSICODE_PATCH = 4,
+        MSICODE_PATCH = 0x40000000,
     }
 }
