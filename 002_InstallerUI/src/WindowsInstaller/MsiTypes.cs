@@ -10,7 +10,7 @@ namespace WindowsInstaller
         Direct = 2,
         Create = 3,
         CreateDirect = 4,
-        PatchFile = 8
+        PatchFile = 16
     }
     /// <summary>
     /// Chooses whether column info returns names or types.
