@@ -202,9 +202,11 @@ namespace InstallerUI.src.Msi
             }
             int hrec = MsiInterop.MsiCreateRecord(0); //no parameters
             res = (MsiError)MsiInterop.MsiViewExecute(viewHandle, hrec);
+            MsiInterop.MsiCloseHandle(hrec);
 
             if (res != MsiError.NoError)
             {
+                MsiInterop.MsiCloseHandle(viewHandle);
                 return res;
             }
 
@@ -215,6 +217,7 @@ namespace InstallerUI.src.Msi
 
             //так получаем количество реально заполненных полей
             uint fields = MsiInterop.MsiRecordGetFieldCount(hrec);
+            MsiInterop.MsiCloseHandle(hrec);
             uint countr = 0;
 
             while ((res = (MsiError)MsiInterop.MsiViewFetch(viewHandle, ref hrec)) == MsiError.NoError)
@@ -223,18 +226,19 @@ namespace InstallerUI.src.Msi
                 GetString(@hrec, @fields, ref realFieldValues);
                 allFields[countr] = realFieldValues;
                 countr++;
+                MsiInterop.MsiCloseHandle(@hrec);
             }
 
             // NoMoreItems is the normal end of the fetch loop. Any other code is returned to the
             // caller.
             if (res != MsiError.NoMoreItems)
             {
+                MsiInterop.MsiCloseHandle(viewHandle);
                 return res;
             }
 
-            MsiInterop.MsiCloseHandle(@hrec);
-
             res = (MsiError)MsiInterop.MsiViewClose(viewHandle);
+            MsiInterop.MsiCloseHandle(viewHandle);
             return res;
         }
 

@@ -97,8 +97,10 @@ namespace InstallerUI.Msi
             }
             int record = MsiInterop.MsiCreateRecord(0);
             result = MsiInterop.MsiViewExecute(viewRecord, record);
+            MsiInterop.MsiCloseHandle(record);
             if (result != MsiError.NoError)
             {
+                MsiInterop.MsiCloseHandle(viewRecord);
                 return result;
             }
             // Column names are read into a fixed array of 30 slots. A table with more columns
@@ -109,6 +111,7 @@ namespace InstallerUI.Msi
             string[] headerNames = new String[maxFieldsCount];
             GetStringBeforeEmpty(record, maxFieldsCount, ref headerNames);
             uint columnCount = MsiInterop.MsiRecordGetFieldCount(record);
+            MsiInterop.MsiCloseHandle(record);
             uint rowCount = 0;
             while ((result = MsiInterop.MsiViewFetch(viewRecord, ref record)) == MsiError.NoError)
             {
@@ -118,15 +121,17 @@ namespace InstallerUI.Msi
                 // existing entry with the same key is overwritten.
                 allFields[rowCount] = packageDetailValue;
                 rowCount++;
+                MsiInterop.MsiCloseHandle(record);
             }
             // MSI signals the end of the rows with NoMoreItems. Any other code is a real fetch
-            // error and is returned before the handles are closed.
+            // error and is returned after the view handle is closed.
             if(result != MsiError.NoMoreItems)
             {
+                MsiInterop.MsiCloseHandle(viewRecord);
                 return result;
             }
-            MsiInterop.MsiCloseHandle(record);
             result = MsiInterop.MsiViewClose(viewRecord);
+            MsiInterop.MsiCloseHandle(viewRecord);
             return result;
         }
         public static MsiError GetInfoAboutFeatures(IEngineWrapper engine, int hBase, ref Package package, ref Dictionary<uint, string[]> allFields)
