@@ -249,13 +249,14 @@ namespace InstallerUI.src.Msi
             int hBase;
 
             //opening database
-            var resOpenningDatabase = MsiInterop.MsiOpenDatabase(path, MsiDbPersistMode.ReadOnly, out hBase);
+            var resOpenningDatabase = MsiInterop.MsiOpenDatabase(path, persistMode, out hBase);
             if (resOpenningDatabase == MsiError.NoError)
             {
                 //and querying it
                 var result = GetView(hBase, sql, ref allFields);
                 if (result != MsiError.NoError)
                 {
+                    MsiInterop.MsiCloseHandle(hBase);
                     return result;
                 }
             }
