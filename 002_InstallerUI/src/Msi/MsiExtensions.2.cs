@@ -135,14 +135,19 @@ namespace InstallerUI.src.Msi
 
 
         /// <summary>
-        /// Values longer than the 512-character buffer give a non-zero code and leave field
-        /// unchanged.
+        /// Values longer than the 512-character buffer are read again into a buffer of the length
+        /// the first call returns.
         /// </summary>
         public static MsiError GetField(int @hRec, uint fieldIndex, ref string field)
         {
             uint buffSize = 512;
             StringBuilder sb = new StringBuilder((int)buffSize);
             var func = MsiInterop.MsiRecordGetString(@hRec, fieldIndex, sb, ref buffSize);
+            if (func == MsiError.MoreData)
+            {
+                sb.EnsureCapacity((int)++buffSize);
+                func = MsiInterop.MsiRecordGetString(@hRec, fieldIndex, sb, ref buffSize);
+            }
             if (func == MsiError.NoError)
             {
                 field = sb.ToString();

@@ -49,6 +49,11 @@ namespace InstallerUI.Msi
             uint iFieldSize = 512;
             StringBuilder sbBuffer = new StringBuilder((int)iFieldSize);
             MsiError result = MsiInterop.MsiRecordGetString(hRec, fieldIndex, sbBuffer, ref iFieldSize);
+            if (result == MsiError.MoreData)
+            {
+                sbBuffer.EnsureCapacity((int)++iFieldSize);
+                result = MsiInterop.MsiRecordGetString(hRec, fieldIndex, sbBuffer, ref iFieldSize);
+            }
             if (result == MsiError.NoError)
             {
                 field = sbBuffer.ToString();
