@@ -135,14 +135,19 @@ namespace InstallerUI.src.Msi
 
 
         /// <summary>
-        /// Values longer than the 512-character buffer give a non-zero code and leave field
-        /// unchanged.
+        /// Values longer than the 512-character buffer are read again into a buffer of the length
+        /// the first call returns.
         /// </summary>
         public static MsiError GetField(int @hRec, uint fieldIndex, ref string field)
         {
             uint buffSize = 512;
             StringBuilder sb = new StringBuilder((int)buffSize);
             var func = MsiInterop.MsiRecordGetString(@hRec, fieldIndex, sb, ref buffSize);
+            if (func == MsiError.MoreData)
+            {
+                sb.EnsureCapacity((int)++buffSize);
+                func = MsiInterop.MsiRecordGetString(@hRec, fieldIndex, sb, ref buffSize);
+            }
             if (func == MsiError.NoError)
             {
                 field = sb.ToString();
@@ -202,9 +207,11 @@ namespace InstallerUI.src.Msi
             }
             int hrec = MsiInterop.MsiCreateRecord(0); //no parameters
             res = (MsiError)MsiInterop.MsiViewExecute(viewHandle, hrec);
+            MsiInterop.MsiCloseHandle(hrec);
 
             if (res != MsiError.NoError)
             {
+                MsiInterop.MsiCloseHandle(viewHandle);
                 return res;
             }
 
@@ -215,6 +222,7 @@ namespace InstallerUI.src.Msi
 
             //так получаем количество реально заполненных полей
             uint fields = MsiInterop.MsiRecordGetFieldCount(hrec);
+            MsiInterop.MsiCloseHandle(hrec);
             uint countr = 0;
 
             while ((res = (MsiError)MsiInterop.MsiViewFetch(viewHandle, ref hrec)) == MsiError.NoError)
@@ -223,18 +231,19 @@ namespace InstallerUI.src.Msi
                 GetString(@hrec, @fields, ref realFieldValues);
                 allFields[countr] = realFieldValues;
                 countr++;
+                MsiInterop.MsiCloseHandle(@hrec);
             }
 
             // NoMoreItems is the normal end of the fetch loop. Any other code is returned to the
             // caller.
             if (res != MsiError.NoMoreItems)
             {
+                MsiInterop.MsiCloseHandle(viewHandle);
                 return res;
             }
 
-            MsiInterop.MsiCloseHandle(@hrec);
-
             res = (MsiError)MsiInterop.MsiViewClose(viewHandle);
+            MsiInterop.MsiCloseHandle(viewHandle);
             return res;
         }
 
@@ -245,13 +254,14 @@ namespace InstallerUI.src.Msi
             int hBase;
 
             //opening database
-            var resOpenningDatabase = MsiInterop.MsiOpenDatabase(path, MsiDbPersistMode.ReadOnly, out hBase);
+            var resOpenningDatabase = MsiInterop.MsiOpenDatabase(path, persistMode, out hBase);
             if (resOpenningDatabase == MsiError.NoError)
             {
                 //and querying it
                 var result = GetView(hBase, sql, ref allFields);
                 if (result != MsiError.NoError)
                 {
+                    MsiInterop.MsiCloseHandle(hBase);
                     return result;
                 }
             }
