@@ -266,7 +266,7 @@ namespace InstallerUI
 
             // Without a reboot, the description is null, so UpdateOwner hides the description line
             // and only the caption and close button remain.
-            InternalConfigureWindow(caption, needReboot ? Defines.GetLocalizedString(@"FinalTab_finalTextSuccessRebootDes") : null, cancelBtnText, okBtnText, false);
+            InternalConfigureWindow(caption, needReboot ? Defines.GetLocalizedString(@"FinalTab_finalTextSuccessRebootDesc") : null, cancelBtnText, okBtnText, false);
 
             UpdateOwner(Tabs.FinalTabCancel);
         }
