@@ -437,7 +437,7 @@ namespace InstallerUI
                 return;
             }
 
-            if (EqualityComparer<double>.Default.Equals(e.VerticalOffset + e.ViewportHeight, e.ExtentHeight))
+            if (Math.Abs(e.VerticalOffset + e.ViewportHeight - e.ExtentHeight) < 1e-3)
             {
                 License.IsEnabled = IsLicenseOverview = !LicenseText.IsEmptyContent();
             }
