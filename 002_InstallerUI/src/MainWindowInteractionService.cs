@@ -117,7 +117,7 @@ namespace InstallerUI
             var uiDispatcher = GetUIDispatcher();
             if (uiDispatcher == null)
             {
-                RunBackgroundTask(body, callerMember);
+                RunOnUIThreadSynchronously<object>(() => { body(); return null; }, callerMember);
                 return;
             }
 
