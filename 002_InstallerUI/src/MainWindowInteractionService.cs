@@ -289,15 +289,14 @@ namespace InstallerUI
         }
 
         /// <summary>
-        /// A dispatcher is usable only on an STA thread that is running or running in the
-        /// background.
+        /// A dispatcher is usable only on an STA thread that is running, in the background or in a
+        /// wait as well.
         /// </summary>
         private static bool IsThreadRunning(Dispatcher dispatcher)
         {
             return dispatcher != null
                    && dispatcher.Thread.GetApartmentState() == ApartmentState.STA
-                   && (dispatcher.Thread.ThreadState == ThreadState.Running ||
-                       dispatcher.Thread.ThreadState == ThreadState.Background);
+                   && (dispatcher.Thread.ThreadState & ~(ThreadState.Background | ThreadState.WaitSleepJoin)) == ThreadState.Running;
         }
 
         private BootstrapperApplication GetBootstrapperApplication()
