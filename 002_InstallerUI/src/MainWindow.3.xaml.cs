@@ -193,9 +193,9 @@ namespace InstallerUI
 
 		private void OnApplyCompleteSuccess_GUI_FinalActions(ApplyRestart restart)
 		{
-			// A reboot is offered when the engine reported a restart and an external package asked
+			// A reboot is offered when the engine reported a restart or an external package asked
 			// for one, or when a reboot was planned regardless of the engine flag.
-			var options = FinalWindowVm.CreateOptions((restart != ApplyRestart.None && _needRebootAfterExternalPackage) || CheckPlannedReboot(), CancelFromUser);
+			var options = FinalWindowVm.CreateOptions(restart != ApplyRestart.None || _needRebootAfterExternalPackage || CheckPlannedReboot(), CancelFromUser);
 			FinalWindowVm.ViewKind viewKind = (restart == ApplyRestart.RestartInitiated) ? FinalWindowVm.ViewKind.Suspend : FinalWindowVm.ViewKind.Success;
 			FinalWindow.ConfigureWindow(viewKind, options, 0, _chosenPath);
 			// Success means no reboot flag was set; the early return leaves _exitCode untouched,
