@@ -392,7 +392,7 @@ namespace InstallerUI
 
 			// An approved downgrade follows the major upgrade path, including loading the previous
 			// set of packages.
-			if (ea.Operation == RelatedOperation.MajorUpgrade || _cmdline.DowngradeApproved)
+			if (ea.Operation == RelatedOperation.MajorUpgrade || (ea.Operation == RelatedOperation.Downgrade && _cmdline.DowngradeApproved))
 			{
 				_currentOperation = RelatedOperation.MajorUpgrade;
 				_engine.Log(LogLevel.Verbose, string.Format("Operation after detecting RelatedBundle - {0}", _currentOperation));
