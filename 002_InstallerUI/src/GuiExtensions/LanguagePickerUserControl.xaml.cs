@@ -118,7 +118,7 @@ namespace InstallerUI.GuiExtensions
             {
                 return SimpleTemplate;
             }
-            else if (type == typeof(ILocalizedInfo))
+            else if (item is ILocalizedInfo)
             {
                 return DefaultTemplate;
             }
