@@ -59,8 +59,8 @@ namespace InstallerUI.InstallProcess
             };
 
             // The thread only builds and enables the timer and then ends, and Elapsed runs on
-            // thread-pool threads. _updateTimer is set asynchronously, so Start or Stop called
-            // right after Create may find it null and do nothing.
+            // thread-pool threads. Create waits for the thread, so Start or Stop called right
+            // after Create finds the timer.
             var thread = new System.Threading.Thread(() =>
             {
 
@@ -75,6 +75,7 @@ namespace InstallerUI.InstallProcess
             });
 
             thread.Start();
+            thread.Join();
         }
 
         public void Start()
