@@ -193,9 +193,9 @@ namespace InstallerUI
 
 		private void OnApplyCompleteSuccess_GUI_FinalActions(ApplyRestart restart)
 		{
-			// A reboot is offered when the engine reported a restart and an external package asked
+			// A reboot is offered when the engine reported a restart or an external package asked
 			// for one, or when a reboot was planned regardless of the engine flag.
-			var options = FinalWindowVm.CreateOptions((restart != ApplyRestart.None && _needRebootAfterExternalPackage) || CheckPlannedReboot(), CancelFromUser);
+			var options = FinalWindowVm.CreateOptions(restart != ApplyRestart.None || _needRebootAfterExternalPackage || CheckPlannedReboot(), CancelFromUser);
 			FinalWindowVm.ViewKind viewKind = (restart == ApplyRestart.RestartInitiated) ? FinalWindowVm.ViewKind.Suspend : FinalWindowVm.ViewKind.Success;
 			FinalWindow.ConfigureWindow(viewKind, options, 0, _chosenPath);
 			// Success means no reboot flag was set; the early return leaves _exitCode untouched,
@@ -392,7 +392,7 @@ namespace InstallerUI
 
 			// An approved downgrade follows the major upgrade path, including loading the previous
 			// set of packages.
-			if (ea.Operation == RelatedOperation.MajorUpgrade || _cmdline.DowngradeApproved)
+			if (ea.Operation == RelatedOperation.MajorUpgrade || (ea.Operation == RelatedOperation.Downgrade && _cmdline.DowngradeApproved))
 			{
 				_currentOperation = RelatedOperation.MajorUpgrade;
 				_engine.Log(LogLevel.Verbose, string.Format("Operation after detecting RelatedBundle - {0}", _currentOperation));
