@@ -119,6 +119,7 @@ namespace InstallerUI.Tests
         [InlineData("-pc can't be empty", "-pc=", "-f=Main")]
         [InlineData("-f can't be empty", "-pc=core", "-f=")]
         [InlineData("-f length can't be less then -pc length", "-pc=core,tools", "-f=Main")]
+        [InlineData("-f length can't be less then -p length", "-p=Core_x64,Tools", "-f=Main")]
         [InlineData("Unknown package id - nothing", "-pc=nothing", "-f=Main")]
         [InlineData("Unknown feture id - Nope in package - Core_x64", "-pc=core", "-f=+Nope")]
         [InlineData("Something wrong with path", "-x:/tmp/extracted", "-q")]

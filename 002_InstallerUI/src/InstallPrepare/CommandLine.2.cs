@@ -334,12 +334,18 @@ namespace InstallerUI.src.InstallPrepare
         }
 
         /// <summary>
-        /// -pc needs a non-empty -f with at least as many ';' groups as packages. The first failed
-        /// check sets ValidateError and stops.
+        /// -pc needs a non-empty -f with at least as many ';' groups as packages, and -p with -f
+        /// as many groups as packages. The first failed check sets ValidateError and stops.
         /// </summary>
         private void CheckCmdFlagsValid()
         {
             WriteLog(LogLevel.Verbose, "Validate command line");
+            if (Cmdline.ContainsKey("-p") && Cmdline.ContainsKey("-f") && Cmdline["-f"].Split(';').Length < Cmdline["-p"].Split(',').Length)
+            {
+                WriteLog(LogLevel.Error, "-f length can't be less then -p length");
+                ValidateError = true;
+                return;
+            }
             if (Cmdline.ContainsKey("-pc"))
             {
                 if (!Cmdline.ContainsKey("-f"))

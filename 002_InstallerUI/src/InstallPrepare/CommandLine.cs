@@ -115,8 +115,8 @@ namespace InstallerUI.InstallPrepare
 				for (int i = 0; i < packages.Length; i++)
 				{
 					var resultDict = new Dictionary<string, bool>();
-					// Pairs -p and -f by position; more packages than feature groups throws here,
-					// as -p is not length-checked against -f.
+					// Pairs -p and -f by position; CheckCmdFlagsValid rejects more packages than
+					// feature groups.
 					foreach (string x in features[i].Split(','))
 					{
 						resultDict[x] = true;
@@ -577,6 +577,12 @@ namespace InstallerUI.InstallPrepare
 		private void CheckCmdFlagsValid()
 		{
 			_engine.Log(LogLevel.Verbose, "Validate command line");
+			if (Cmdline.ContainsKey("-p") && Cmdline.ContainsKey("-f") && Cmdline["-f"].Split(';').Length < Cmdline["-p"].Split(',').Length)
+			{
+				_engine.Log(LogLevel.Error, "-f length can't be less then -p length");
+				ValidateError = true;
+				return;
+			}
 			if (Cmdline.ContainsKey("-pc"))
 			{
 				if (!Cmdline.ContainsKey("-f"))
