@@ -122,6 +122,7 @@ namespace InstallerUI.Tests
         [InlineData("-f length can't be less then -p length", "-p=Core_x64,Tools", "-f=Main")]
         [InlineData("Unknown package id - nothing", "-pc=nothing", "-f=Main")]
         [InlineData("Unknown feture id - Nope in package - Core_x64", "-pc=core", "-f=+Nope")]
+        [InlineData("Unknown feture id -  in package - Core_x64", "-pc=core", "-f=Main,")]
         [InlineData("Something wrong with path", "-x:/tmp/extracted", "-q")]
         public void WrongOptionsAreRefused(string logged, params string[] args)
         {

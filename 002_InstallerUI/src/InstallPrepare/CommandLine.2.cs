@@ -401,7 +401,7 @@ namespace InstallerUI.src.InstallPrepare
                     i++;
                     continue;
                 }
-                foreach(var featureId in allFeatures[i].Split(',').Select(x => (x[0] == '+' ? x.Substring(1) : x)))
+                foreach(var featureId in allFeatures[i].Split(',').Select(x => (x.StartsWith("+") ? x.Substring(1) : x)))
                 {
                     if(package.PackageFeatures.FirstOrDefault(x => x.Feature.Equals(featureId, StringComparison.InvariantCultureIgnoreCase)) == null)
                     {

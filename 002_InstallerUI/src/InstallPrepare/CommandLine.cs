@@ -648,8 +648,8 @@ namespace InstallerUI.InstallPrepare
 					var features = allFeatures[idxFeatures].Split(',');
 					foreach (var feature in features)
 					{
-						// An empty name from text like "A,,B" throws here on feature[0].
-						string featureId = feature[0] == '+' ? feature.Substring(1) : feature;
+						// An empty name from text like "A,,B" is no feature and is refused below.
+						string featureId = feature.StartsWith("+", StringComparison.Ordinal) ? feature.Substring(1) : feature;
 						PackageFeature pkgFeature = package.PackageFeatures.FirstOrDefault(x => x.Feature.Equals(featureId, StringComparison.InvariantCultureIgnoreCase));
 						if (pkgFeature == null)
 						{
