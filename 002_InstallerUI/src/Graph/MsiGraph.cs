@@ -364,7 +364,10 @@ namespace InstallerUI.src.Graph
                     //Формируем структуру
                     if (alwaysInstallItems.Count > 0)
                     {
-                        highLevelItems[0].AlwaysInstallSize = CountAlwaysInstallSize(alwaysInstallItems[0]);
+                        if (highLevelItems.Count > 0)
+                        {
+                            highLevelItems[0].AlwaysInstallSize = CountAlwaysInstallSize(alwaysInstallItems[0]);
+                        }
                         NodesAlwaysInstall.Add(alwaysInstallItems[0]);
                     }
 
