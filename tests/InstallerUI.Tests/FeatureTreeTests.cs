@@ -208,6 +208,25 @@ namespace InstallerUI.Tests
             Assert.False(graph["Client", "Cli"].IsChecked);
         }
 
+        /// <summary>
+        /// A root feature that may not be absent (attribute 16), under the node over its package's
+        /// two roots, is checked and locked when the graph is prepared.
+        /// </summary>
+        [Fact]
+        public void ARootFeatureThatMayNotBeAbsentIsCheckedAndLocked()
+        {
+            var packages = Packages();
+            var cli = packages.Single(p => p.Id == "Client").PackageFeatures.Single(f => f.Feature == "Cli");
+            (cli.Parent, cli.Attributes) = ("", "16");
+            var graph = Mef.GetService<IMsiGraph>();
+            graph.InitializeFromXml(new List<Package>(), packages);
+            graph["Client", "Cli"].IsChecked = false;
+
+            graph.CheckComponentsStateAndPrepareGraph(InitialPath.Install, null, null);
+
+            Assert.Equal((true, false, true), (graph["Client", "Cli"].IsChecked, graph["Client", "Cli"].IsEnabled, graph["Client", "Client"].IsEnabled));
+        }
+
         [Fact]
         public void MarksPassDownToEnabledChildrenAndUpAsPartlyChecked()
         {

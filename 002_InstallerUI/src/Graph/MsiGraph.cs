@@ -216,6 +216,7 @@ namespace InstallerUI.src.Graph
             // An empty Attributes value means 0. Non-numeric text makes int.Parse throw and aborts
             // building the tree.
             highLevelItem.Attribute = !string.IsNullOrEmpty(curFeature.Attributes) ? int.Parse(curFeature.Attributes) : 0;
+            highLevelItem.IsDisallowAbsent = Tools.CheckIfFeatureDisallowAbsent(highLevelItem.Attribute);
 
             // PayloadSize is set only together with Size, so a root without Size keeps the default
             // payload.

@@ -264,6 +264,7 @@ namespace InstallerUI.Graph
             // This exact placeholder description is shown as empty.
             featureNode.Description = feature.Description != "[Complite_Feature_Description]" ? feature.Description : string.Empty;
             featureNode.FeatureData.Attribute = feature.Attributes.ParseInt(0);
+            featureNode.FeatureData.IsDisallowAbsent = Tools.CheckIfFeatureDisallowAbsent(featureNode.FeatureData.Attribute);
             if (feature.Size.IsNotNullOrWhiteSpace())
             {
                 var size = feature.Size.ParseInt(0);
