@@ -766,7 +766,7 @@ namespace InstallerUI.src.Graph
                                     var foundComponent = usedComponents[packageInDictionaty].Keys.FirstOrDefault(x => x.Equals(componentValue, StringComparison.InvariantCultureIgnoreCase));
                                     if (foundComponent == null)
                                     {
-                                        _engine.Log(LogLevel.Error, string.Format("WARNING!!! Strange, but {0} doesn't contain feature: {1}", usedComponents[packageInDictionaty], componentValue));                                        
+                                        _engine.Log(LogLevel.Error, string.Format("WARNING!!! Strange, but {0} doesn't contain feature: {1}", packageInDictionaty, componentValue));                                        
                                     }
                                     else
                                     {
