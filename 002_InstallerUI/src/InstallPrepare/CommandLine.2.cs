@@ -223,19 +223,19 @@ namespace InstallerUI.src.InstallPrepare
                 {
                     var variable = string.Format("{0}{1}", pattern.Substring(1), package);
                     if (pattern.Equals(FailPatterns.Failatend) &&
-                        _engine.StringVariables.Contains(variable))
+                        _engine != null && _engine.StringVariables.Contains(variable))
                     {
-                        _engine.StringVariables[variable] = "1";
+                        SetEngineVariable(variable, "1");
                     }
                     if (pattern.Equals(FailPatterns.Failafter))
                     {
-                        _engine.StringVariables[variable] = "1";
+                        SetEngineVariable(variable, "1");
                     }
                 }
                 if (id.Equals("all", StringComparison.InvariantCultureIgnoreCase))
                 {
                     var variable = $"{pattern.Substring(1)}{id.ToLower()}";
-                    _engine.StringVariables[variable] = "1";
+                    SetEngineVariable(variable, "1");
                 }
             }
         }
@@ -454,7 +454,7 @@ namespace InstallerUI.src.InstallPrepare
                 case DstUnpacker.KeySetup: return "KeySetup.exe";
                 case DstUnpacker.RolloutClient: return "Lantevan.RolloutClient.exe";
                 default:
-                    _engine.Log(LogLevel.Error, $"Unexpected switch case: {DstUnpacker}");
+                    WriteLog(LogLevel.Error, $"Unexpected switch case: {DstUnpacker}");
                     return string.Empty;
             }
         }
