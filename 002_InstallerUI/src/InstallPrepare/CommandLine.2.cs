@@ -241,8 +241,8 @@ namespace InstallerUI.src.InstallPrepare
         }
 
         /// <summary>
-        /// InstallFolder is always set. It takes the argument as given when its full path is
-        /// writable, and Defines.DefaultPathText otherwise, including for a malformed path.
+        /// InstallFolder is always set. It takes the argument's full path when that is writable,
+        /// and Defines.DefaultPathText otherwise, including for a malformed path.
         /// </summary>
         private void CheckCmdLineForInstallFolder()
         {
@@ -259,7 +259,7 @@ namespace InstallerUI.src.InstallPrepare
                 if (Tools.HasWritePermissionOnDir(path))
                 {
                     WriteLog(LogLevel.Verbose, $"Path is correct - {path}");
-                    SetEngineVariable("InstallFolder", Cmdline["-InstallFolder"]);
+                    SetEngineVariable("InstallFolder", path);
                     return;
                 }
                 WriteLog(LogLevel.Error, $"No permissions for writing to {path}");

@@ -139,9 +139,9 @@ namespace InstallerUI.InstallerTools
 				if (Tools.HasWritePermissionOnDir(path))
 				{
 					engine.LogVerbose("Path is correct - " + path);
-					// The raw argument is stored, not the full path that was checked, so a
-					// relative argument is passed on as written.
-					CommandLinePath = cmdLine["-InstallFolder"];
+					// The full path that was checked is stored, so a relative argument is passed on
+					// resolved.
+					CommandLinePath = path;
 				}
 				else
 				{
