@@ -216,6 +216,7 @@ namespace InstallerUI.src.Graph
             // An empty Attributes value means 0. Non-numeric text makes int.Parse throw and aborts
             // building the tree.
             highLevelItem.Attribute = !string.IsNullOrEmpty(curFeature.Attributes) ? int.Parse(curFeature.Attributes) : 0;
+            highLevelItem.IsDisallowAbsent = Tools.CheckIfFeatureDisallowAbsent(highLevelItem.Attribute);
 
             // PayloadSize is set only together with Size, so a root without Size keeps the default
             // payload.
@@ -364,7 +365,10 @@ namespace InstallerUI.src.Graph
                     //Формируем структуру
                     if (alwaysInstallItems.Count > 0)
                     {
-                        highLevelItems[0].AlwaysInstallSize = CountAlwaysInstallSize(alwaysInstallItems[0]);
+                        if (highLevelItems.Count > 0)
+                        {
+                            highLevelItems[0].AlwaysInstallSize = CountAlwaysInstallSize(alwaysInstallItems[0]);
+                        }
                         NodesAlwaysInstall.Add(alwaysInstallItems[0]);
                     }
 
@@ -762,7 +766,7 @@ namespace InstallerUI.src.Graph
                                     var foundComponent = usedComponents[packageInDictionaty].Keys.FirstOrDefault(x => x.Equals(componentValue, StringComparison.InvariantCultureIgnoreCase));
                                     if (foundComponent == null)
                                     {
-                                        _engine.Log(LogLevel.Error, string.Format("WARNING!!! Strange, but {0} doesn't contain feature: {1}", usedComponents[packageInDictionaty], componentValue));                                        
+                                        _engine.Log(LogLevel.Error, string.Format("WARNING!!! Strange, but {0} doesn't contain feature: {1}", packageInDictionaty, componentValue));                                        
                                     }
                                     else
                                     {

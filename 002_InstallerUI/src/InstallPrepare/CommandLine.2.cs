@@ -223,26 +223,26 @@ namespace InstallerUI.src.InstallPrepare
                 {
                     var variable = string.Format("{0}{1}", pattern.Substring(1), package);
                     if (pattern.Equals(FailPatterns.Failatend) &&
-                        _engine.StringVariables.Contains(variable))
+                        _engine != null && _engine.StringVariables.Contains(variable))
                     {
-                        _engine.StringVariables[variable] = "1";
+                        SetEngineVariable(variable, "1");
                     }
                     if (pattern.Equals(FailPatterns.Failafter))
                     {
-                        _engine.StringVariables[variable] = "1";
+                        SetEngineVariable(variable, "1");
                     }
                 }
                 if (id.Equals("all", StringComparison.InvariantCultureIgnoreCase))
                 {
                     var variable = $"{pattern.Substring(1)}{id.ToLower()}";
-                    _engine.StringVariables[variable] = "1";
+                    SetEngineVariable(variable, "1");
                 }
             }
         }
 
         /// <summary>
-        /// InstallFolder is always set. It takes the argument as given when its full path is
-        /// writable, and Defines.DefaultPathText otherwise, including for a malformed path.
+        /// InstallFolder is always set. It takes the argument's full path when that is writable,
+        /// and Defines.DefaultPathText otherwise, including for a malformed path.
         /// </summary>
         private void CheckCmdLineForInstallFolder()
         {
@@ -259,7 +259,7 @@ namespace InstallerUI.src.InstallPrepare
                 if (Tools.HasWritePermissionOnDir(path))
                 {
                     WriteLog(LogLevel.Verbose, $"Path is correct - {path}");
-                    SetEngineVariable("InstallFolder", Cmdline["-InstallFolder"]);
+                    SetEngineVariable("InstallFolder", path);
                     return;
                 }
                 WriteLog(LogLevel.Error, $"No permissions for writing to {path}");
@@ -334,12 +334,18 @@ namespace InstallerUI.src.InstallPrepare
         }
 
         /// <summary>
-        /// -pc needs a non-empty -f with at least as many ';' groups as packages. The first failed
-        /// check sets ValidateError and stops.
+        /// -pc needs a non-empty -f with at least as many ';' groups as packages, and -p with -f
+        /// as many groups as packages. The first failed check sets ValidateError and stops.
         /// </summary>
         private void CheckCmdFlagsValid()
         {
             WriteLog(LogLevel.Verbose, "Validate command line");
+            if (Cmdline.ContainsKey("-p") && Cmdline.ContainsKey("-f") && Cmdline["-f"].Split(';').Length < Cmdline["-p"].Split(',').Length)
+            {
+                WriteLog(LogLevel.Error, "-f length can't be less then -p length");
+                ValidateError = true;
+                return;
+            }
             if (Cmdline.ContainsKey("-pc"))
             {
                 if (!Cmdline.ContainsKey("-f"))
@@ -395,7 +401,7 @@ namespace InstallerUI.src.InstallPrepare
                     i++;
                     continue;
                 }
-                foreach(var featureId in allFeatures[i].Split(',').Select(x => (x[0] == '+' ? x.Substring(1) : x)))
+                foreach(var featureId in allFeatures[i].Split(',').Select(x => (x.StartsWith("+") ? x.Substring(1) : x)))
                 {
                     if(package.PackageFeatures.FirstOrDefault(x => x.Feature.Equals(featureId, StringComparison.InvariantCultureIgnoreCase)) == null)
                     {
@@ -448,7 +454,7 @@ namespace InstallerUI.src.InstallPrepare
                 case DstUnpacker.KeySetup: return "KeySetup.exe";
                 case DstUnpacker.RolloutClient: return "Lantevan.RolloutClient.exe";
                 default:
-                    _engine.Log(LogLevel.Error, $"Unexpected switch case: {DstUnpacker}");
+                    WriteLog(LogLevel.Error, $"Unexpected switch case: {DstUnpacker}");
                     return string.Empty;
             }
         }
