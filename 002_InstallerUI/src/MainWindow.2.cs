@@ -605,8 +605,11 @@ namespace InstallerUI
                     sbFeatures.Append(@",");
                 }
 
-                //delete ","
-                sbFeatures = sbFeatures.Remove(sbFeatures.Length - 1, 1);
+                //delete "," (a package with no features keeps an empty group)
+                if (sbFeatures[sbFeatures.Length - 1] == ',')
+                {
+                    sbFeatures = sbFeatures.Remove(sbFeatures.Length - 1, 1);
+                }
 
                 // separator of features (after each product)
                 sbFeatures.Append(@";");

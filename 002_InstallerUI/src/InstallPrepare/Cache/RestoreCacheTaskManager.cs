@@ -146,9 +146,10 @@ namespace InstallerUI.InstallPrepare.Cache
                         argF.Append(",");
                     }
 
-                    // If a package has no features this removes the '=' or the previous ';'
-                    // instead of a comma.
-                    argF = argF.Remove(argF.Length - 1, 1); // remove ","
+                    // A package with no features has no comma to remove and keeps an empty
+                    // group, so the groups stay in step with the packages.
+                    if (argF[argF.Length - 1] == ',')
+                        argF = argF.Remove(argF.Length - 1, 1); // remove ","
                     argF.Append(";");
                 }
 
