@@ -14,6 +14,7 @@ using InstallerUI.InstallerTools;
 using InstallerUI.InstallPrepare;
 using InstallerUI.InstallPrepare.BootstrapperModel;
 using InstallerUI.InstallPrepare.Cache;
+using InstallerUI.InstallProcess.PackageActions;
 using InstallerUI.InstallProcess.PackageCommands;
 using InstallerUI.Various;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
@@ -173,6 +174,19 @@ namespace InstallerUI.Tests
             {
                 Directory.Delete(root, true);
             }
+        }
+
+        [Fact]
+        public void CacheCheckRolledBackBeforeItWasAppliedFailsNothing()
+        {
+            var package = Installed();
+            package.Id = "NotApplied";
+            new List<Package> { package }.AssignDefaultActions(package.Id);
+
+            package.RollBackAssignedActions();
+
+            Assert.Contains(_burn.LogLines, l => l.Value == "CheckPackageCache: RollBack for NotApplied.");
+            Assert.DoesNotContain(_burn.LogLines, l => l.Value.Contains("RollBack failed"));
         }
 
         [Fact]

@@ -43,10 +43,10 @@ namespace InstallerUI.InstallProcess.PackageActions
             return ActionExecute(
                 (p) =>
                 {
-                    // This assumes Apply ran first; until then _createdCacheFiles is null. The
-                    // folders list is checked for null, but the files list is not.
+                    // Until Apply has restored the cache both lists are null, and there is
+                    // nothing to remove.
                     Tools.RemoveFiles(Engine, _createdCacheFiles);
-                    _createdCacheFiles.Clear();
+                    _createdCacheFiles?.Clear();
                     if (_createdCacheFolders == null)
                     {
                         return;
