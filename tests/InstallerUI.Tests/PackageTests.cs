@@ -124,7 +124,7 @@ namespace InstallerUI.Tests
         [Fact]
         public void ExternalPropertiesTakeEngineVariablesAndDropUnknownOnes()
         {
-            _burn.StringVariables["InstallFolder"] = @"C:\App";
+            _burn.StringVariables["InstallFolder"] = @"C:\My App";
             var package = Installed(("A", FeatureState.Local));
             package.ExternalMsiPropertyValue = new Dictionary<string, string>
             {
@@ -134,7 +134,7 @@ namespace InstallerUI.Tests
             var line = new ExternalPackagesInformation(_engine, new List<Package> { package }, ChosenPath.Install, new MsiPropertyInformation())
                 .Information["Ext"].GetCommandLine(BootstrapperMode.Install);
 
-            Assert.EndsWith(@"BootstrapperMode=Install BINDIR=C:\App\bin PLAIN=1 ", line);
+            Assert.EndsWith(@"BootstrapperMode=Install BINDIR=""C:\My App\bin"" PLAIN=""1"" ", line);
             Assert.DoesNotContain("LOST", line);
             Assert.DoesNotContain("Force", line);
             Assert.Equal(@"[InstallFolder]\bin", package.ExternalMsiPropertyValue["BINDIR"]);

@@ -168,7 +168,7 @@ namespace InstallerUI.src.InstallPrepare
             {
                 if (!cmdline.Contains(pair.Key))
                 {
-                    cmdline += $"{pair.Key}={pair.Value} ";
+                    cmdline += $"{pair.Key}=\"{pair.Value}\" ";
                 }
             }
         }

@@ -249,7 +249,7 @@ namespace InstallerUI.InstallPrepare
             {
                 if (!cmdline.Contains(pair.Key))
                 {
-                    cmdline += $"{pair.Key}={pair.Value} ";
+                    cmdline += $"{pair.Key}=\"{pair.Value}\" ";
                 }
             }
         }
