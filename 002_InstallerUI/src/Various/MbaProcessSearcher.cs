@@ -205,9 +205,13 @@ namespace InstallerUI.Various
                 {
                     _engine.LogVerbose($@"[{GetType().Name}.{nameof(DetermineMbaProcess)}]: {DateTime.Now:O} processID: {process.Id} parentID: {pid}. ({_code})");
 
-                    using (var parentProcess = Process.GetProcessById(pid))
+                    // A parent that has already exited cannot be looked up; the new process then
+                    // stands for itself, as when its parent has another name.
+                    Process parentProcess = null;
+                    SkipErrors<ArgumentException>(() => parentProcess = Process.GetProcessById(pid), _engine);
+                    using (parentProcess)
                     {
-                        if (!parentProcess.ProcessName.Equals(ProcessName, StringComparison.InvariantCultureIgnoreCase))
+                        if (parentProcess == null || !parentProcess.ProcessName.Equals(ProcessName, StringComparison.InvariantCultureIgnoreCase))
                         {
                             // If the parent is related to the watched name, its command line is
                             // recorded; otherwise the new process's own command line is used.
