@@ -56,18 +56,22 @@ namespace InstallerUI.Various
         {
             MainProcessCmdLine = null;
 
-            _parentProcessIds.Clear();
-            _newProcessIds.Clear();
-            // Cancel and dispose the previous token source before replacing it, so a timer tick
-            // still running against the old token stops instead of racing the new search.
-            SkipErrors<ObjectDisposedException>(() => _findProcessSynchronizer?.Cancel(), _engine);
-            SkipErrors<ObjectDisposedException>(() => _findProcessSynchronizer?.Dispose(), _engine);
-            _findProcessSynchronizer = new CancellationTokenSource();
-            _token = _findProcessSynchronizer.Token;
+            // A tick still running waits on the lock until the new snapshot is taken.
+            lock (_parentProcessIds)
+            {
+                _parentProcessIds.Clear();
+                _newProcessIds.Clear();
+                // Cancel and dispose the previous token source before replacing it, so a timer tick
+                // still running against the old token stops instead of racing the new search.
+                SkipErrors<ObjectDisposedException>(() => _findProcessSynchronizer?.Cancel(), _engine);
+                SkipErrors<ObjectDisposedException>(() => _findProcessSynchronizer?.Dispose(), _engine);
+                _findProcessSynchronizer = new CancellationTokenSource();
+                _token = _findProcessSynchronizer.Token;
 
-            // Snapshot the matching processes first; any PID collected here is treated as
-            // pre-existing and can never be reported as found.
-            CollectExistProcesses();
+                // Snapshot the matching processes first; any PID collected here is treated as
+                // pre-existing and can never be reported as found.
+                CollectExistProcesses();
+            }
 
             RunSearching();
         }
@@ -126,8 +130,9 @@ namespace InstallerUI.Various
         }
 
         /// <summary>
-        /// Runs on a thread-pool thread for every timer tick, so ticks can overlap; the token check
-        /// is the only guard against work after a hit or reset.
+        /// Runs on a thread-pool thread for every timer tick, so ticks can overlap; the sets are
+        /// changed under a lock, and the token check is the only guard against work after a hit or
+        /// reset.
         /// </summary>
         private void FindMbaProcess(object source, ElapsedEventArgs e)
         {
@@ -159,8 +164,11 @@ namespace InstallerUI.Various
                 if (_token.IsCancellationRequested)
                     break;
 
-                if (!DetermineMbaProcess(p))
-                    continue;
+                lock (_parentProcessIds)
+                {
+                    if (!DetermineMbaProcess(p))
+                        continue;
+                }
 
                 // Pairs each candidate with its parent PID so the log can show the chain; break
                 // after the first hit because the search is over.
