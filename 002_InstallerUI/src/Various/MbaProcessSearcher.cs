@@ -97,15 +97,11 @@ namespace InstallerUI.Various
             var procs = Process.GetProcesses();
             foreach (var p in procs)
             {
-                if (!p.ProcessName.Contains(ProcessName))
-                {
-                    continue;
-                }
-
-                // With an alternative name configured, a process must contain both names to be
-                // recorded.
-                if (_configuration.AlternativeProcessName.IsNotNullOrWhiteSpace()
-                        && !p.ProcessName.Contains(_configuration.AlternativeProcessName))
+                // With an alternative name configured, a process with either name is recorded,
+                // as the search takes either.
+                if (!p.ProcessName.Contains(ProcessName)
+                        && !(_configuration.AlternativeProcessName.IsNotNullOrWhiteSpace()
+                        && p.ProcessName.Contains(_configuration.AlternativeProcessName)))
                 {
                     continue;
                 }
