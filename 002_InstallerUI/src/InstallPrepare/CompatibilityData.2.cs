@@ -43,10 +43,12 @@ namespace InstallerUI.src.InstallPrepare
 
         public void ParseXmlString(string xmlString)
         {
-            // Only the flags are reset here. The problem lists in _xmlData are not emptied.
+            // The flags and the problem lists of an earlier policy are reset here.
             _compatibilityDetected = false;
             _criticalCompatibilityDetected = false;
             _criticalCompatibilityDetectedOnInstall = false;
+            _xmlData.ProblemsOnStart.Clear();
+            _xmlData.ProblemsOnInstall.Clear();
 
             var xmlDoc = new XmlDocument();
             xmlDoc.LoadXml(xmlString);

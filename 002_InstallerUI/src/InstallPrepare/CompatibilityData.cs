@@ -44,13 +44,14 @@ namespace InstallerUI.InstallPrepare
         }
 
         /// <summary>
-        /// Replaces the flags from this string, but the start and install lists keep problems
-        /// classified by earlier calls.
+        /// Replaces the flags and the start and install lists with those of this string.
         /// </summary>
         public void ParseXmlString(string xmlString)
         {
             bool critical, warning, criticalInstall, hasRules;
             var products = ParseResult(xmlString, out critical, out warning, out criticalInstall, out hasRules).ToList();
+            Xmldata.ProblemsOnStart.Clear();
+            Xmldata.ProblemsOnInstall.Clear();
             CompatibilityDetected = hasRules;
             CriticalCompatibilityDetected = critical;
             CriticalCompatibilityDetectedOnInstall = criticalInstall;
