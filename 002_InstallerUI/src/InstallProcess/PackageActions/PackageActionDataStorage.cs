@@ -84,13 +84,13 @@ namespace InstallerUI.InstallProcess.PackageActions
                 return false;
             }
 
-            // The first action for a package creates its entry. If a concurrent TryAdd wins, the
-            // local entry is dropped and the action goes nowhere.
+            // The first action for a package creates its entry. If a concurrent add wins, its
+            // entry is the one used.
             ActionFlowData assignActions = GetAssignActions(package);
             if (assignActions == null)
             {
                 assignActions = new ActionFlowData(package);
-                TryAdd(package.Id, assignActions);
+                assignActions = GetOrAdd(package.Id, assignActions);
             }
 
             // A second add of the same kind is refused, and the first action assigned stays in
