@@ -47,7 +47,7 @@ namespace InstallerUI.InstallProcess.PackageActions
             var assignedAction = getActionFunc();
             if (assignedAction == null)
             {
-                Engine.LogVerbose($"Error:{nameof(getActionFunc.Method.Name)} return null for action {action:G}");
+                Engine.LogVerbose($"Error:{getActionFunc.Method.Name} return null for action {action:G}");
                 return new KeyValuePair<bool, BasePackageAction>(false, null);
             }
 
