@@ -82,6 +82,7 @@ namespace InstallerUI.InstallPrepare.Cache
 
             _engine.LogVerbose($"{nameof(RestoreCacheTaskManager)}: {nameof(RunAll)} for [{tasks.Count}] tasks.");
             
+            var started = false;
             foreach (var task in tasks)
             {
                 var cmdLine = task.BuildCommand(packages);
@@ -92,11 +93,11 @@ namespace InstallerUI.InstallPrepare.Cache
                 }
 
                 Tools.StartProcess(_engine, task.FilePath, cmdLine);
+                started = true;
             }
             
-            // Always true here, since the empty case returned earlier; processes are started even
-            // when every command was skipped.
-            return tasks.Any();
+            // False when every command was skipped: no earlier bundle was started.
+            return started;
         }
 
         private sealed class RestoreTask
