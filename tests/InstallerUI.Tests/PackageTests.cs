@@ -14,6 +14,7 @@ using InstallerUI.InstallerTools;
 using InstallerUI.InstallPrepare;
 using InstallerUI.InstallPrepare.BootstrapperModel;
 using InstallerUI.InstallPrepare.Cache;
+using InstallerUI.InstallProcess.PackageActions;
 using InstallerUI.InstallProcess.PackageCommands;
 using InstallerUI.Various;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
@@ -123,7 +124,7 @@ namespace InstallerUI.Tests
         [Fact]
         public void ExternalPropertiesTakeEngineVariablesAndDropUnknownOnes()
         {
-            _burn.StringVariables["InstallFolder"] = @"C:\App";
+            _burn.StringVariables["InstallFolder"] = @"C:\My App";
             var package = Installed(("A", FeatureState.Local));
             package.ExternalMsiPropertyValue = new Dictionary<string, string>
             {
@@ -133,7 +134,7 @@ namespace InstallerUI.Tests
             var line = new ExternalPackagesInformation(_engine, new List<Package> { package }, ChosenPath.Install, new MsiPropertyInformation())
                 .Information["Ext"].GetCommandLine(BootstrapperMode.Install);
 
-            Assert.EndsWith(@"BootstrapperMode=Install BINDIR=C:\App\bin PLAIN=1 ", line);
+            Assert.EndsWith(@"BootstrapperMode=Install BINDIR=""C:\My App\bin"" PLAIN=""1"" ", line);
             Assert.DoesNotContain("LOST", line);
             Assert.DoesNotContain("Force", line);
             Assert.Equal(@"[InstallFolder]\bin", package.ExternalMsiPropertyValue["BINDIR"]);
@@ -173,6 +174,19 @@ namespace InstallerUI.Tests
             {
                 Directory.Delete(root, true);
             }
+        }
+
+        [Fact]
+        public void CacheCheckRolledBackBeforeItWasAppliedFailsNothing()
+        {
+            var package = Installed();
+            package.Id = "NotApplied";
+            new List<Package> { package }.AssignDefaultActions(package.Id);
+
+            package.RollBackAssignedActions();
+
+            Assert.Contains(_burn.LogLines, l => l.Value == "CheckPackageCache: RollBack for NotApplied.");
+            Assert.DoesNotContain(_burn.LogLines, l => l.Value.Contains("RollBack failed"));
         }
 
         [Fact]

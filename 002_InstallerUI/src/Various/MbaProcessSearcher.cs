@@ -56,18 +56,22 @@ namespace InstallerUI.Various
         {
             MainProcessCmdLine = null;
 
-            _parentProcessIds.Clear();
-            _newProcessIds.Clear();
-            // Cancel and dispose the previous token source before replacing it, so a timer tick
-            // still running against the old token stops instead of racing the new search.
-            SkipErrors<ObjectDisposedException>(() => _findProcessSynchronizer?.Cancel(), _engine);
-            SkipErrors<ObjectDisposedException>(() => _findProcessSynchronizer?.Dispose(), _engine);
-            _findProcessSynchronizer = new CancellationTokenSource();
-            _token = _findProcessSynchronizer.Token;
+            // A tick still running waits on the lock until the new snapshot is taken.
+            lock (_parentProcessIds)
+            {
+                _parentProcessIds.Clear();
+                _newProcessIds.Clear();
+                // Cancel and dispose the previous token source before replacing it, so a timer tick
+                // still running against the old token stops instead of racing the new search.
+                SkipErrors<ObjectDisposedException>(() => _findProcessSynchronizer?.Cancel(), _engine);
+                SkipErrors<ObjectDisposedException>(() => _findProcessSynchronizer?.Dispose(), _engine);
+                _findProcessSynchronizer = new CancellationTokenSource();
+                _token = _findProcessSynchronizer.Token;
 
-            // Snapshot the matching processes first; any PID collected here is treated as
-            // pre-existing and can never be reported as found.
-            CollectExistProcesses();
+                // Snapshot the matching processes first; any PID collected here is treated as
+                // pre-existing and can never be reported as found.
+                CollectExistProcesses();
+            }
 
             RunSearching();
         }
@@ -93,15 +97,11 @@ namespace InstallerUI.Various
             var procs = Process.GetProcesses();
             foreach (var p in procs)
             {
-                if (!p.ProcessName.Contains(ProcessName))
-                {
-                    continue;
-                }
-
-                // With an alternative name configured, a process must contain both names to be
-                // recorded.
-                if (_configuration.AlternativeProcessName.IsNotNullOrWhiteSpace()
-                        && !p.ProcessName.Contains(_configuration.AlternativeProcessName))
+                // With an alternative name configured, a process with either name is recorded,
+                // as the search takes either.
+                if (!p.ProcessName.Contains(ProcessName)
+                        && !(_configuration.AlternativeProcessName.IsNotNullOrWhiteSpace()
+                        && p.ProcessName.Contains(_configuration.AlternativeProcessName)))
                 {
                     continue;
                 }
@@ -126,8 +126,9 @@ namespace InstallerUI.Various
         }
 
         /// <summary>
-        /// Runs on a thread-pool thread for every timer tick, so ticks can overlap; the token check
-        /// is the only guard against work after a hit or reset.
+        /// Runs on a thread-pool thread for every timer tick, so ticks can overlap; the sets are
+        /// changed under a lock, and the token check is the only guard against work after a hit or
+        /// reset.
         /// </summary>
         private void FindMbaProcess(object source, ElapsedEventArgs e)
         {
@@ -159,8 +160,11 @@ namespace InstallerUI.Various
                 if (_token.IsCancellationRequested)
                     break;
 
-                if (!DetermineMbaProcess(p))
-                    continue;
+                lock (_parentProcessIds)
+                {
+                    if (!DetermineMbaProcess(p))
+                        continue;
+                }
 
                 // Pairs each candidate with its parent PID so the log can show the chain; break
                 // after the first hit because the search is over.
@@ -205,9 +209,13 @@ namespace InstallerUI.Various
                 {
                     _engine.LogVerbose($@"[{GetType().Name}.{nameof(DetermineMbaProcess)}]: {DateTime.Now:O} processID: {process.Id} parentID: {pid}. ({_code})");
 
-                    using (var parentProcess = Process.GetProcessById(pid))
+                    // A parent that has already exited cannot be looked up; the new process then
+                    // stands for itself, as when its parent has another name.
+                    Process parentProcess = null;
+                    SkipErrors<ArgumentException>(() => parentProcess = Process.GetProcessById(pid), _engine);
+                    using (parentProcess)
                     {
-                        if (!parentProcess.ProcessName.Equals(ProcessName, StringComparison.InvariantCultureIgnoreCase))
+                        if (parentProcess == null || !parentProcess.ProcessName.Equals(ProcessName, StringComparison.InvariantCultureIgnoreCase))
                         {
                             // If the parent is related to the watched name, its command line is
                             // recorded; otherwise the new process's own command line is used.

@@ -47,7 +47,7 @@ namespace InstallerUI.InstallProcess.PackageActions
             var assignedAction = getActionFunc();
             if (assignedAction == null)
             {
-                Engine.LogVerbose($"Error:{nameof(getActionFunc.Method.Name)} return null for action {action:G}");
+                Engine.LogVerbose($"Error:{getActionFunc.Method.Name} return null for action {action:G}");
                 return new KeyValuePair<bool, BasePackageAction>(false, null);
             }
 
@@ -84,13 +84,13 @@ namespace InstallerUI.InstallProcess.PackageActions
                 return false;
             }
 
-            // The first action for a package creates its entry. If a concurrent TryAdd wins, the
-            // local entry is dropped and the action goes nowhere.
+            // The first action for a package creates its entry. If a concurrent add wins, its
+            // entry is the one used.
             ActionFlowData assignActions = GetAssignActions(package);
             if (assignActions == null)
             {
                 assignActions = new ActionFlowData(package);
-                TryAdd(package.Id, assignActions);
+                assignActions = GetOrAdd(package.Id, assignActions);
             }
 
             // A second add of the same kind is refused, and the first action assigned stays in
