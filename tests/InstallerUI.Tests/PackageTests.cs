@@ -242,6 +242,30 @@ namespace InstallerUI.Tests
             }
         }
 
+        [Fact]
+        public void AProgramThatWritesMuchOutputRunsToItsEnd()
+        {
+            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+            var marker = Path.Combine(folder, "ran");
+            File.WriteAllText(Path.Combine(folder, "tool.sh"), "#!/bin/sh\nseq 100000\necho $1 > \"" + marker + "\"\n");
+            System.Diagnostics.Process.Start("chmod", "+x \"" + Path.Combine(folder, "tool.sh") + "\"").WaitForExit();
+            _burn.StringVariables["Core_exec"] = "[{\"On\":[\"install\"],\"mode\":[\"End\"],\"Path\":\"" + folder + "\",\"name\":\"tool.sh\",\"Args\":\"done\",\"permissions\":\"Admin\"}]";
+            ExecOnInstall.Storage.Clear();
+            try
+            {
+                ExecOnInstall.LoadDictionary(new[] { "Core" }, _engine);
+                var start = System.Threading.Tasks.Task.Run(() => ExecOnInstall.Storage["Core"].Single().Start(_engine, ChosenPath.Install, StartMode.End));
+
+                Assert.True(start.Wait(TimeSpan.FromSeconds(60)) && start.Result);
+                Assert.True(File.Exists(marker));
+            }
+            finally
+            {
+                ExecOnInstall.Storage.Clear();
+                Directory.Delete(folder, true);
+            }
+        }
+
         /// <summary>
         /// After install (job 18): the bundle's record under HKLM, Mono's registry store here, and the
         /// installed package hidden from Programs and Features; after remove the record goes and the

@@ -147,6 +147,8 @@ namespace InstallerUI.ConfigActions
             newProc.StartInfo.FileName = filePath;
             newProc.StartInfo.Arguments = Args;
             newProc.Start();
+            // The output is read off as it comes, so a full pipe never stops the program.
+            newProc.BeginOutputReadLine();
 
             if (wait)
             {
