@@ -156,6 +156,7 @@ namespace InstallerUI.ConfigActions
                 var resultCode = newProc.ExitCode;
                 engine.Log(LogLevel.Verbose, $"Return code - {resultCode}");
             }
+            newProc.Dispose();
         }
     }
 
