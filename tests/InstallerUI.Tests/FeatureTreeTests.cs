@@ -116,6 +116,18 @@ namespace InstallerUI.Tests
         }
 
         [Fact]
+        public void TheRuleOfAPackageHoldsForThePackageMovedUnderIt()
+        {
+            _burn.StringVariables[Group] = "{\"Id\":\"Core\",\"Include\":[\"Addon\"]}";
+            _burn.StringVariables["ENU_Core_DefaultSet"] = "{\"Type\":\"exclude\",\"F\":[\"Addon\"]}";
+            var graph = Build();
+
+            new LocDefaultSet(_engine, graph.Nodes).SetComponents(graph.Nodes, new string[0], ChosenPath.Install);
+
+            Assert.Equal((true, false), (graph["Core", "Docs"].IsChecked, graph["Addon", "Addon"].IsChecked));
+        }
+
+        [Fact]
         public void ChoosingAFeatureChecksTheFeatureItNeeds()
         {
             _burn.StringVariables["Core_Dependencies"] = "[{\"F\":\"Docs\",\"Dp\":[\"Client\"],\"Df\":[[\"Cli\"]],\"Type\":\"single\"}]";

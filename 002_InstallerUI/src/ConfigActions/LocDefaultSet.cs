@@ -43,8 +43,9 @@ namespace InstallerUI.ConfigActions
 
         /// <summary>
         /// With no loaded data, every node gets its DefaultChecked value. Otherwise nodes of
-        /// packages without a rule get DefaultChecked via SetNewMarkValue, and only main feature
-        /// nodes of packages with a rule apply that rule to themselves and their subtree.
+        /// packages without a rule, outside the subtree of a rule, get DefaultChecked via
+        /// SetNewMarkValue, and only main feature nodes of packages with a rule apply that rule to
+        /// themselves and their subtree.
         /// </summary>
         public void SetComponents(IEnumerable<Node> items, IEnumerable<string> preInstalledPackages, ChosenPath scenario)
         {
@@ -56,7 +57,12 @@ namespace InstallerUI.ConfigActions
                     var packageDefaultSetName = GetPackageDefaultSetMsiName(node.FeatureData.PackageId);
                     if (!Data.ContainsKey(packageDefaultSetName))
                     {
-                        node.SetNewMarkValue(node.DefaultChecked);
+                        // A node under the main feature of a package with a rule keeps the mark
+                        // that rule gave it.
+                        if (node.FindParentNode(p => IsMainFeatureNode(p) && Data.ContainsKey(GetPackageDefaultSetMsiName(p.FeatureData.PackageId))) == null)
+                        {
+                            node.SetNewMarkValue(node.DefaultChecked);
+                        }
                         return;
                     }
                     else
