@@ -269,12 +269,14 @@ namespace InstallerUI.Tests
         /// <summary>
         /// Silent install: -p/-f as MainWindow.Initialize reads them, the tree's marks saved at
         /// DetectComplete, then the window's PlanBegin (PlanBeginActions): only the packages named install, with the feature and package that a
-        /// chosen feature needs (single dependency).
+        /// chosen feature needs (single dependency); a needed feature that no package has is passed over.
         /// </summary>
-        [Fact]
-        public void TheSilentSelectionFollowsPAndFAndTheDependencies()
+        [Theory]
+        [InlineData("[\"Cli\"]")]
+        [InlineData("[\"Cli\",\"Nowhere\"]")]
+        public void TheSilentSelectionFollowsPAndFAndTheDependencies(string neededFeatures)
         {
-            _burn.StringVariables["Core_Dependencies"] = "[{\"F\":\"Docs\",\"Dp\":[\"Client\"],\"Df\":[[\"Cli\"]],\"Type\":\"single\"}]";
+            _burn.StringVariables["Core_Dependencies"] = "[{\"F\":\"Docs\",\"Dp\":[\"Client\"],\"Df\":[" + neededFeatures + "],\"Type\":\"single\"}]";
             var graph = Build();
             var cmdline = new CommandLine().Initialize(_engine, new[] { "-p=Core", "-f=Docs" }, Display.None, LaunchAction.Install, null);
             var features = new Dictionary<string, Dictionary<string, FeatureState>>();

@@ -99,9 +99,11 @@ namespace InstallerUI.ConfigActions {
                         });
                     });
                     foreach (var featureToInstall in allFeaturesThatMustBeInstalled) {
+                        // A derived package_feature key missing from featureStates is skipped.
+                        if (!featureStates.ContainsKey(featureToInstall)) {
+                            continue;
+                        }
                         _engine.LogVerbose($"{featureToInstall} will be installed because of single dependency: {featureId}");
-                        // Indexing throws KeyNotFoundException if a derived package_feature key is
-                        // missing from featureStates.
                         featureStates[featureToInstall].FeatureWillBeInstalled = true;
                     }
                 }

@@ -878,6 +878,11 @@ namespace InstallerUI.src.Graph
                             foreach (var df in d.Df[i])
                             {
                                 string dependentComponent = String.Format("{0}_{1}", p, df);
+                                // A component missing from the states is skipped.
+                                if (!states.ContainsKey(dependentComponent))
+                                {
+                                    continue;
+                                }
                                 _engine.Log(LogLevel.Verbose, string.Format("{0} will be installed because of single dependency: {1}", dependentComponent, currentFeature));
                                 states[dependentComponent].FeatureWillBeInstalled = true;
                             }
