@@ -127,6 +127,25 @@ namespace InstallerUI.Tests
             Assert.Equal((true, false), (graph["Core", "Docs"].IsChecked, graph["Addon", "Addon"].IsChecked));
         }
 
+        // G1 and G2 stand for the first two group variables; parent is the title of the node Addon ends under.
+        [Theory]
+        [InlineData("{'Id':'G1','Title':'Empty'}", "{'Id':'G2','Title':'Extras','Include':['Addon']}", "Extras")]
+        [InlineData("{'Id':'G1','Title':'Extras','Include':['Nowhere','Addon']}", null, "Extras")]
+        [InlineData("{'Id':'Core','Include':['Nowhere','Addon']}", null, "Main")]
+        public void GroupsLeaveOutWhatIsNotThere(string first, string second, string parent)
+        {
+            _burn.StringVariables[Group] = first.Replace("G1", Group);
+            if (second != null)
+            {
+                _burn.StringVariables[Group.Replace("_1", "_2")] = second.Replace("G2", Group.Replace("_1", "_2"));
+            }
+
+            var graph = Build();
+
+            Assert.Equal(parent, graph["Addon", "Addon"].Parent.Single().Text);
+            Assert.DoesNotContain(graph.Nodes, n => n.FeatureData.PackageId == "Addon");
+        }
+
         [Fact]
         public void ChoosingAFeatureChecksTheFeatureItNeeds()
         {

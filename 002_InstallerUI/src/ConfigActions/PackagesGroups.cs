@@ -120,7 +120,7 @@ namespace InstallerUI.ConfigActions
                     group = newGroups.FindNode(n => n.IsFeatureNameMatch(groupNode.Id));
                 }
 
-                foreach (string packageId in groupNode.Include)
+                foreach (string packageId in groupNode.Include ?? new List<string>())
                 {
                     Node childNode;
                     if (IsPackageGroupId(packageId))
@@ -150,7 +150,11 @@ namespace InstallerUI.ConfigActions
                         childNode = nodes.FindNode(n => n.IsPackageNameMatch(packageId));
                     }
 
-                    SetNewParentNode(childNode, group);
+                    // A package that is not in the tree is left out of the group.
+                    if (childNode != null)
+                    {
+                        SetNewParentNode(childNode, group);
+                    }
                 }
             }
 
@@ -196,10 +200,9 @@ namespace InstallerUI.ConfigActions
                     continue;
                 }
 
-                // FindNode may return null for an unknown package Id, and the next line then
-                // throws.
-                foreach (Node childNode in groupNode.Include
-                    .Select(packageId => nodes.FindNode(n => n.IsPackageNameMatch(packageId))))
+                // An unknown package Id, for which FindNode returns null, is skipped.
+                foreach (Node childNode in (groupNode.Include ?? new List<string>())
+                    .Select(packageId => nodes.FindNode(n => n.IsPackageNameMatch(packageId))).Where(node => node != null))
                 {
                     // Records the new owning package before the node leaves the root list.
                     childNode.FeatureData.ReorderedPackageId = parentNode.FeatureData.PackageId;

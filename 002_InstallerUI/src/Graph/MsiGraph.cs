@@ -487,7 +487,7 @@ namespace InstallerUI.src.Graph
         }
 
         /// <summary>
-        /// Included packages must still be top-level nodes; First throws otherwise, for instance
+        /// Included packages must still be top-level nodes; others are skipped, for instance
         /// when a group already took the package. When Feature is set, the package is placed under
         /// that descendant feature instead of the package node.
         /// </summary>
@@ -514,9 +514,14 @@ namespace InstallerUI.src.Graph
                         GetNodeByFeatureId(needSortNode, groupNode.Feature, ref linkedNode);
                     }
 
-                    foreach (var packageId in groupNode.Include)
+                    foreach (var packageId in groupNode.Include ?? new List<string>())
                     {
-                        var nodeForLink = Nodes.First(item => item.PackageId.Equals(packageId, StringComparison.InvariantCultureIgnoreCase));
+                        var nodeForLink = Nodes.FirstOrDefault(item => item.PackageId.Equals(packageId, StringComparison.InvariantCultureIgnoreCase));
+                        // A package that is not at the top level is skipped.
+                        if (nodeForLink == null)
+                        {
+                            continue;
+                        }
                         // ReorderedPackageId lets the dependency code treat the moved node as
                         // belonging to the anchor package as well as its own.
                         nodeForLink.ReorderedPackageId = linkedNode.PackageId;
@@ -557,7 +562,8 @@ namespace InstallerUI.src.Graph
         /// <summary>
         /// Include entries containing "PackagesGroup_" anywhere, ignoring case, are nested groups.
         /// They are looked up by exact, case-sensitive Id in the same list, and a missing one
-        /// throws. Other entries must be package ids of nodes still at the top level of Nodes.
+        /// throws. Other entries are package ids of nodes still at the top level of Nodes; others
+        /// are left out.
         /// </summary>
         public void AnalyzeAllGroupNodes(List<PackagesGroup> groups)
         {
@@ -589,7 +595,7 @@ namespace InstallerUI.src.Graph
                         mainNode = tmpTree.First(item => item.FeatureId.Equals(groupNode.Id, StringComparison.InvariantCultureIgnoreCase));
                     }
 
-                    foreach (var packageId in groupNode.Include)
+                    foreach (var packageId in groupNode.Include ?? new List<string>())
                     {
                         Node childNode;
                         if (packageId.IndexOf("PackagesGroup_", StringComparison.OrdinalIgnoreCase) != -1)
@@ -609,7 +615,12 @@ namespace InstallerUI.src.Graph
                         else
                         {
                             analyzedGroups[packageId] = true;
-                            childNode = Nodes.First(item => item.PackageId.Equals(packageId, StringComparison.InvariantCultureIgnoreCase));
+                            childNode = Nodes.FirstOrDefault(item => item.PackageId.Equals(packageId, StringComparison.InvariantCultureIgnoreCase));
+                            // A package that is not at the top level is left out of the group.
+                            if (childNode == null)
+                            {
+                                continue;
+                            }
                         }
 
                         mainNode.Children.Add(childNode);
