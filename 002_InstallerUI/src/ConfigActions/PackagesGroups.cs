@@ -126,10 +126,10 @@ namespace InstallerUI.ConfigActions
                     if (IsPackageGroupId(packageId))
                     {
                         // A nested group reference must match exactly one loaded group Id,
-                        // compared case-sensitively. Single throws when there is no match or more
-                        // than one. The exception is caught only if RecreateNodesInGroups treats
-                        // it as handled.
-                        PackagesGroupData groupData = _groups.Single(item => item.Id == packageId);
+                        // compared case-insensitively. Single throws when there is no match or
+                        // more than one. The exception is caught only if RecreateNodesInGroups
+                        // treats it as handled.
+                        PackagesGroupData groupData = _groups.Single(item => item.Id.Equals(packageId, StringComparison.InvariantCultureIgnoreCase));
                         if (!alreadyAddedGroupsNode.ContainsKey(groupData.Id))
                         {
                             childNode = NodeFactory.CreateGroupNode(groupData);

@@ -561,9 +561,9 @@ namespace InstallerUI.src.Graph
 
         /// <summary>
         /// Include entries containing "PackagesGroup_" anywhere, ignoring case, are nested groups.
-        /// They are looked up by exact, case-sensitive Id in the same list, and a missing one
-        /// throws. Other entries are package ids of nodes still at the top level of Nodes; others
-        /// are left out.
+        /// They are looked up by Id, ignoring case, in the same list, and a missing one throws.
+        /// Other entries are package ids of nodes still at the top level of Nodes; others are
+        /// left out.
         /// </summary>
         public void AnalyzeAllGroupNodes(List<PackagesGroup> groups)
         {
@@ -600,7 +600,7 @@ namespace InstallerUI.src.Graph
                         Node childNode;
                         if (packageId.IndexOf("PackagesGroup_", StringComparison.OrdinalIgnoreCase) != -1)
                         {
-                            var group = groups.First(item => item.Id == packageId);
+                            var group = groups.First(item => item.Id.Equals(packageId, StringComparison.InvariantCultureIgnoreCase));
                             if (!createdGroups.ContainsKey(group.Id))
                             {
                                 childNode = CreateGroupNode(group);
