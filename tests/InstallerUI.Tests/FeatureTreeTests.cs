@@ -116,6 +116,37 @@ namespace InstallerUI.Tests
         }
 
         [Fact]
+        public void TheRuleOfAPackageHoldsForThePackageMovedUnderIt()
+        {
+            _burn.StringVariables[Group] = "{\"Id\":\"Core\",\"Include\":[\"Addon\"]}";
+            _burn.StringVariables["ENU_Core_DefaultSet"] = "{\"Type\":\"exclude\",\"F\":[\"Addon\"]}";
+            var graph = Build();
+
+            new LocDefaultSet(_engine, graph.Nodes).SetComponents(graph.Nodes, new string[0], ChosenPath.Install);
+
+            Assert.Equal((true, false), (graph["Core", "Docs"].IsChecked, graph["Addon", "Addon"].IsChecked));
+        }
+
+        // G1 and G2 stand for the first two group variables; parent is the title of the node Addon ends under.
+        [Theory]
+        [InlineData("{'Id':'G1','Title':'Empty'}", "{'Id':'G2','Title':'Extras','Include':['Addon']}", "Extras")]
+        [InlineData("{'Id':'G1','Title':'Extras','Include':['Nowhere','Addon']}", null, "Extras")]
+        [InlineData("{'Id':'Core','Include':['Nowhere','Addon']}", null, "Main")]
+        public void GroupsLeaveOutWhatIsNotThere(string first, string second, string parent)
+        {
+            _burn.StringVariables[Group] = first.Replace("G1", Group);
+            if (second != null)
+            {
+                _burn.StringVariables[Group.Replace("_1", "_2")] = second.Replace("G2", Group.Replace("_1", "_2"));
+            }
+
+            var graph = Build();
+
+            Assert.Equal(parent, graph["Addon", "Addon"].Parent.Single().Text);
+            Assert.DoesNotContain(graph.Nodes, n => n.FeatureData.PackageId == "Addon");
+        }
+
+        [Fact]
         public void ChoosingAFeatureChecksTheFeatureItNeeds()
         {
             _burn.StringVariables["Core_Dependencies"] = "[{\"F\":\"Docs\",\"Dp\":[\"Client\"],\"Df\":[[\"Cli\"]],\"Type\":\"single\"}]";
@@ -276,12 +307,14 @@ namespace InstallerUI.Tests
         /// <summary>
         /// Silent install: -p/-f as MainWindow.Initialize reads them, the tree's marks saved at
         /// DetectComplete, then the window's PlanBegin (PlanBeginActions): only the packages named install, with the feature and package that a
-        /// chosen feature needs (single dependency).
+        /// chosen feature needs (single dependency); a needed feature that no package has is passed over.
         /// </summary>
-        [Fact]
-        public void TheSilentSelectionFollowsPAndFAndTheDependencies()
+        [Theory]
+        [InlineData("[\"Cli\"]")]
+        [InlineData("[\"Cli\",\"Nowhere\"]")]
+        public void TheSilentSelectionFollowsPAndFAndTheDependencies(string neededFeatures)
         {
-            _burn.StringVariables["Core_Dependencies"] = "[{\"F\":\"Docs\",\"Dp\":[\"Client\"],\"Df\":[[\"Cli\"]],\"Type\":\"single\"}]";
+            _burn.StringVariables["Core_Dependencies"] = "[{\"F\":\"Docs\",\"Dp\":[\"Client\"],\"Df\":[" + neededFeatures + "],\"Type\":\"single\"}]";
             var graph = Build();
             var cmdline = new CommandLine().Initialize(_engine, new[] { "-p=Core", "-f=Docs" }, Display.None, LaunchAction.Install, null);
             var features = new Dictionary<string, Dictionary<string, FeatureState>>();

@@ -147,6 +147,8 @@ namespace InstallerUI.ConfigActions
             newProc.StartInfo.FileName = filePath;
             newProc.StartInfo.Arguments = Args;
             newProc.Start();
+            // The output is read off as it comes, so a full pipe never stops the program.
+            newProc.BeginOutputReadLine();
 
             if (wait)
             {
@@ -154,6 +156,7 @@ namespace InstallerUI.ConfigActions
                 var resultCode = newProc.ExitCode;
                 engine.Log(LogLevel.Verbose, $"Return code - {resultCode}");
             }
+            newProc.Dispose();
         }
     }
 

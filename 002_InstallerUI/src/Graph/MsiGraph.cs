@@ -491,7 +491,7 @@ namespace InstallerUI.src.Graph
         }
 
         /// <summary>
-        /// Included packages must still be top-level nodes; First throws otherwise, for instance
+        /// Included packages must still be top-level nodes; others are skipped, for instance
         /// when a group already took the package. When Feature is set, the package is placed under
         /// that descendant feature instead of the package node.
         /// </summary>
@@ -518,9 +518,14 @@ namespace InstallerUI.src.Graph
                         GetNodeByFeatureId(needSortNode, groupNode.Feature, ref linkedNode);
                     }
 
-                    foreach (var packageId in groupNode.Include)
+                    foreach (var packageId in groupNode.Include ?? new List<string>())
                     {
-                        var nodeForLink = Nodes.First(item => item.PackageId.Equals(packageId, StringComparison.InvariantCultureIgnoreCase));
+                        var nodeForLink = Nodes.FirstOrDefault(item => item.PackageId.Equals(packageId, StringComparison.InvariantCultureIgnoreCase));
+                        // A package that is not at the top level is skipped.
+                        if (nodeForLink == null)
+                        {
+                            continue;
+                        }
                         // ReorderedPackageId lets the dependency code treat the moved node as
                         // belonging to the anchor package as well as its own.
                         nodeForLink.ReorderedPackageId = linkedNode.PackageId;
@@ -560,8 +565,9 @@ namespace InstallerUI.src.Graph
 
         /// <summary>
         /// Include entries containing "PackagesGroup_" anywhere, ignoring case, are nested groups.
-        /// They are looked up by exact, case-sensitive Id in the same list, and a missing one
-        /// throws. Other entries must be package ids of nodes still at the top level of Nodes.
+        /// They are looked up by Id, ignoring case, in the same list, and a missing one throws.
+        /// Other entries are package ids of nodes still at the top level of Nodes; others are
+        /// left out.
         /// </summary>
         public void AnalyzeAllGroupNodes(List<PackagesGroup> groups)
         {
@@ -593,12 +599,12 @@ namespace InstallerUI.src.Graph
                         mainNode = tmpTree.First(item => item.FeatureId.Equals(groupNode.Id, StringComparison.InvariantCultureIgnoreCase));
                     }
 
-                    foreach (var packageId in groupNode.Include)
+                    foreach (var packageId in groupNode.Include ?? new List<string>())
                     {
                         Node childNode;
                         if (packageId.IndexOf("PackagesGroup_", StringComparison.OrdinalIgnoreCase) != -1)
                         {
-                            var group = groups.First(item => item.Id == packageId);
+                            var group = groups.First(item => item.Id.Equals(packageId, StringComparison.InvariantCultureIgnoreCase));
                             if (!createdGroups.ContainsKey(group.Id))
                             {
                                 childNode = CreateGroupNode(group);
@@ -613,7 +619,12 @@ namespace InstallerUI.src.Graph
                         else
                         {
                             analyzedGroups[packageId] = true;
-                            childNode = Nodes.First(item => item.PackageId.Equals(packageId, StringComparison.InvariantCultureIgnoreCase));
+                            childNode = Nodes.FirstOrDefault(item => item.PackageId.Equals(packageId, StringComparison.InvariantCultureIgnoreCase));
+                            // A package that is not at the top level is left out of the group.
+                            if (childNode == null)
+                            {
+                                continue;
+                            }
                         }
 
                         mainNode.Children.Add(childNode);
@@ -882,6 +893,11 @@ namespace InstallerUI.src.Graph
                             foreach (var df in d.Df[i])
                             {
                                 string dependentComponent = String.Format("{0}_{1}", p, df);
+                                // A component missing from the states is skipped.
+                                if (!states.ContainsKey(dependentComponent))
+                                {
+                                    continue;
+                                }
                                 _engine.Log(LogLevel.Verbose, string.Format("{0} will be installed because of single dependency: {1}", dependentComponent, currentFeature));
                                 states[dependentComponent].FeatureWillBeInstalled = true;
                             }
