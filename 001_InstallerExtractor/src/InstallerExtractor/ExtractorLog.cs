@@ -15,9 +15,9 @@ namespace InstallerExtractor
             _file.Flush();
         }
 
-        public void WriteWithoutDataLine(string msg)
+        public void WriteWithoutDateLine(string msg)
         {
-            _file.WriteLine($"{msg}");
+            _file.WriteLine(msg);
             _file.Flush();
         }
 

@@ -42,14 +42,14 @@ namespace InstallerExtractor
             }
         }
 
-        internal void WriteDebugWithoutDataLine(string msg)
+        internal void WriteDebugWithoutDateLine(string msg)
         {
             lock (SyncObject)
             {
                 if (Options.LogPath.IsNotNullOrWhiteSpace())
                 {
                     var eventLog = new ExtractorLog(Path.Combine(Options.LogPath, LogFileName));
-                    try { eventLog.WriteWithoutDataLine(msg); }
+                    try { eventLog.WriteWithoutDateLine(msg); }
                     finally { eventLog.Close(); }
                 }
             }
@@ -66,7 +66,7 @@ namespace InstallerExtractor
         private void InitializationComplete(DateTime start)
         {
             CheckErrors(this);
-            WriteDebugWithoutDataLine("----------------------------------------------------------");
+            WriteDebugWithoutDateLine("----------------------------------------------------------");
             WriteDebugLine("Installation began");
             WriteDebugLine($"Product name - {Options.ProductName}. Product version - {Options.ProductVersion}");
             WriteDebugLine($"Bootstrapper version - {Options.BootsVersion}");
@@ -151,7 +151,7 @@ namespace InstallerExtractor
         {
             if (InitializationErrors.Any())
             {
-                log.WriteDebugWithoutDataLine("----------------------------------------------------------");
+                log.WriteDebugWithoutDateLine("----------------------------------------------------------");
             }
             foreach (var item in InitializationErrors)
             {
