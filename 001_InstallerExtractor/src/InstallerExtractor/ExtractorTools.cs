@@ -12,12 +12,7 @@ namespace InstallerExtractor {
         #region Fields
 
         public static bool QuietMode = false;
-        /// <summary>
-        /// Static initializers run in textual order, so this property must stay above the field
-        /// that reads its Value.
-        /// </summary>
-        private static Lazy<FileSystemAccessRuleComparer> FileSystemAccessRuleComparerFactory { get; } = new Lazy<FileSystemAccessRuleComparer>(() => new FileSystemAccessRuleComparer());
-        public static readonly FileSystemAccessRuleComparer FileSystemAccessRuleComparer = FileSystemAccessRuleComparerFactory.Value;
+        public static readonly FileSystemAccessRuleComparer FileSystemAccessRuleComparer = new FileSystemAccessRuleComparer();
 
         #endregion
 
