@@ -35,7 +35,7 @@ namespace InstallerExtractor
         }
 
         public static bool IsNotNullOrWhiteSpace(this string value) =>
-            !string.IsNullOrWhiteSpace(value) && !string.IsNullOrEmpty(value);
+            !string.IsNullOrWhiteSpace(value);
 
         public static string EncryptGuidName(this string name)
         {
