@@ -21,7 +21,7 @@ namespace InstallerExtractor
         private readonly string _folderPath;
         private readonly string _tempFolder;
         private SplashScreen _splash;
-        private string _logsDirectory;
+        private string _logFilePath;
 
         public Runner(RunnerOptions options, IReadOnlyCollection<string> args)
         {
@@ -156,7 +156,7 @@ namespace InstallerExtractor
             var isQuiet = args.Any(arg => arg.Equals("-quiet", StringComparison.InvariantCultureIgnoreCase));
             var isUninstall = args.Any(arg => arg.Equals("-uninstall", StringComparison.InvariantCultureIgnoreCase));
             var isSilentRepair = args.Any(arg => arg.Equals("-silentrepair", StringComparison.InvariantCultureIgnoreCase));
-            _logsDirectory = PrepareLogFilePath(isQ, isQuiet, isUninstall, isSilentRepair);
+            _logFilePath = PrepareLogFilePath(isQ, isQuiet, isUninstall, isSilentRepair);
             if (isQ && isUninstall)
             {
                 cmd.Append(CustomFlags.Silentuninstall);
@@ -165,7 +165,7 @@ namespace InstallerExtractor
             {
                 cmd.Append(CustomFlags.Burnsilentuninstall);
             }
-            cmd.Append($"/log \"{_logsDirectory}\" ");
+            cmd.Append($"/log \"{_logFilePath}\" ");
             cmd.Append($"-productPath=\"{Assembly.GetEntryAssembly()?.Location}\" ");
             foreach (var arg in args)
             {
@@ -176,7 +176,7 @@ namespace InstallerExtractor
 
         private string PrepareLogFilePath(bool silentQ, bool silentQuiet, bool silentUninstall, bool silentRepair)
         {
-            var logsDirectory = new StringBuilder(_folderPath + "Setup.msi_" + DateTime.Now.ToString("yyyy.MM.dd_HH.mm.ss"));
+            var logFilePath = new StringBuilder(_folderPath + "Setup.msi_" + DateTime.Now.ToString("yyyy.MM.dd_HH.mm.ss"));
             if (silentQ || silentQuiet)
             {
                 LogWrapper.WriteLine("Custom silent flag detected");
@@ -192,15 +192,15 @@ namespace InstallerExtractor
             }
             if (isSilent)
             {
-                logsDirectory.Append("_SilentUninstall");
+                logFilePath.Append("_SilentUninstall");
             }
             if (silentRepair)
             {
                 LogWrapper.WriteLine("Silent bundle repair flag detected");
-                logsDirectory.Append("_SilentRepair");
+                logFilePath.Append("_SilentRepair");
             }
-            logsDirectory.Append(".log");
-            return logsDirectory.ToString();
+            logFilePath.Append(".log");
+            return logFilePath.ToString();
         }
 
         private static string PrepareKeyValuePairArgumentToSending(string argument)
