@@ -50,7 +50,7 @@ namespace InstallerExtractor {
             return string.Format("{0:n1} {1}", adjustedSize, Resources.SizeSuffixes.Split(';')[mag]);
         }
 
-        public static long GetFreeMemory(string driveName) {
+        public static long GetFreeSpace(string driveName) {
             DriveInfo[] drives = DriveInfo.GetDrives();
             foreach(DriveInfo drive in drives) {
                 // Drive names include the trailing separator, so a caller must pass a form like

@@ -36,7 +36,7 @@ namespace InstallerExtractor
                 return;
             }
             _tempFolder = ExtractorTools.GetTemporaryDirectory();
-            if (CheckMemory())
+            if (CheckFreeSpace())
                 StartInstall(args);
             FinalActions();
         }
@@ -71,14 +71,14 @@ namespace InstallerExtractor
             System.Windows.Threading.Dispatcher.Run();
         }
 
-        private bool CheckMemory()
+        private bool CheckFreeSpace()
         {
-            LogWrapper.WriteLine($"Run check: {nameof(CheckMemory)}");
-            var freeMemory = ExtractorTools.GetFreeMemory(Path.GetPathRoot(_tempFolder));
-            var needMemory = (long) (Resource1.boot.Length * 1.5) - freeMemory;
-            if (needMemory <= 0) return true;
+            LogWrapper.WriteLine($"Run check: {nameof(CheckFreeSpace)}");
+            var freeSpace = ExtractorTools.GetFreeSpace(Path.GetPathRoot(_tempFolder));
+            var missingSpace = (long) (Resource1.boot.Length * 1.5) - freeSpace;
+            if (missingSpace <= 0) return true;
             LogWrapper.WriteLine("ERROR - no memory");
-            MessageBox.Show(string.Format(Resources.NoSystemSpace, _productName, needMemory.SizeSuffix()), _productName, 
+            MessageBox.Show(string.Format(Resources.NoSystemSpace, _productName, missingSpace.SizeSuffix()), _productName, 
                 MessageBoxButtons.OK, MessageBoxIcon.Error);
             return false;
         }
