@@ -60,7 +60,7 @@ namespace InstallerExtractor
                 uiThread.Start();
                 while (!Thread.Yield()) ;
             }
-            Init(args);
+            LaunchBoot(args);
         }
 
         private void ShowWindow()
@@ -124,7 +124,7 @@ namespace InstallerExtractor
             }
         }
 
-        private void Init(IReadOnlyCollection<string> args)
+        private void LaunchBoot(IReadOnlyCollection<string> args)
         {
             var cmd = CreateCmd(args);
             LogWrapper.WriteLine($"Launching boot.exe with command line - {cmd}");
