@@ -196,7 +196,7 @@ namespace InstallerUI
                 // When the options are still NotSet, UserCancel is assigned directly; otherwise it
                 // is OR-ed in so a Reboot flag set just above is kept. With both flags true, the
                 // result is Reboot | UserCancel, which is 0x0C.
-                options = (int)options == 0 ? Options.UserCancel : options | Options.UserCancel;
+                options = options == Options.NotSet ? Options.UserCancel : options | Options.UserCancel;
             }
 
             return options;

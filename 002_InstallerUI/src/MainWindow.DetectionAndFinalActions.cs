@@ -37,7 +37,7 @@ namespace InstallerUI
 			{
 				_engine.Log(LogLevel.Verbose, "Rollback changes");
 				RemoveMsiPackagesRollback();
-				ea.Result = (Result)(-1);
+				ea.Result = Result.Error;
 			}
 		}
 
@@ -47,7 +47,7 @@ namespace InstallerUI
 			{
 				_engine.Log(LogLevel.Verbose, "Rollback changes");
 				RemoveMsiPackagesForActionsRollback();
-				ea.Result = (Result)(-1);
+				ea.Result = Result.Error;
 			}
 		}
 

@@ -8,6 +8,7 @@ using System.Windows;
 using InstallerUI.InstallerTools;
 using InstallerUI.Extensions;
 using System.Linq;
+using System.Threading;
 using System.Security.Principal;
 using InstallerUI.ConfigActions;
 using InstallerUI.InstallPrepare;
@@ -330,9 +331,9 @@ namespace InstallerUI
             {
                 _engine.Log(LogLevel.Verbose, "Pause in install process");
                 _pauseEvent.Reset();
-                // Blocks the engine's progress callback thread until the pause event is set again;
-                // -1 means it waits without a time limit.
-                _pauseEvent.WaitOne(-1);
+                // Blocks the engine's progress callback thread until the pause event is set again,
+                // with no time limit.
+                _pauseEvent.WaitOne(Timeout.Infinite);
             }
         }
         private void ExecuteProgressCancel(ExecuteProgressEventArgs ea)
