@@ -119,14 +119,14 @@ namespace InstallerUI
 						// Stays empty unless a previous bundle is repaired first;
 						// RepairPreviousBundle may fill it through the ref, and it is then passed
 						// to InstallMsiPackages.
-						string productCode = string.Empty;
+						string repairedPackages = string.Empty;
 						if (!string.IsNullOrEmpty(_relatedBundlePresentProductCode))
 						{
-							RepairPreviousBundle(ref productCode);
+							RepairPreviousBundle(ref repairedPackages);
 						}
 						// On a failed install or update, MSI packages are reinstalled and then the
 						// removals done for actions are rolled back, in that order.
-						InstallMsiPackages(productCode);
+						InstallMsiPackages(repairedPackages);
 						RemoveMsiPackagesForActionsRollback();
 						break;
 					}
@@ -615,34 +615,34 @@ namespace InstallerUI
 			// A JSON round trip creates independent copies, so later edits to the live
 			// dictionaries leave the snapshot unchanged; RestoreFirstlyDetectedComponents copies
 			// it back the same way.
-			string str = JsonConvert.SerializeObject(_usedComponents);
-			_firstlyUsedComponents = JsonConvert.DeserializeObject<Dictionary<string, Dictionary<string, bool>>>(str);
+			string json = JsonConvert.SerializeObject(_usedComponents);
+			_firstlyUsedComponents = JsonConvert.DeserializeObject<Dictionary<string, Dictionary<string, bool>>>(json);
 
-			str = JsonConvert.SerializeObject(_somethingInstallInPackage);
-			_firstlySomethingInstallInPackage = JsonConvert.DeserializeObject<Dictionary<string, bool>>(str);
+			json = JsonConvert.SerializeObject(_somethingInstallInPackage);
+			_firstlySomethingInstallInPackage = JsonConvert.DeserializeObject<Dictionary<string, bool>>(json);
 		}
 
 		private void RestoreFirstlyDetectedComponents()
 		{
 			_engine.Log(LogLevel.Verbose, "Restoring used components");
 
-			string str = JsonConvert.SerializeObject(_firstlyUsedComponents);
-			_engine.Log(LogLevel.Verbose, "Used components after DetectComplete: " + str);
-			_usedComponents = JsonConvert.DeserializeObject<Dictionary<string, Dictionary<string, bool>>>(str);
+			string json = JsonConvert.SerializeObject(_firstlyUsedComponents);
+			_engine.Log(LogLevel.Verbose, "Used components after DetectComplete: " + json);
+			_usedComponents = JsonConvert.DeserializeObject<Dictionary<string, Dictionary<string, bool>>>(json);
 
-			str = JsonConvert.SerializeObject(_firstlySomethingInstallInPackage);
-			_engine.Log(LogLevel.Verbose, "Something installed in packages after DetectComplete: " + str);
-			_somethingInstallInPackage = JsonConvert.DeserializeObject<Dictionary<string, bool>>(str);
+			json = JsonConvert.SerializeObject(_firstlySomethingInstallInPackage);
+			_engine.Log(LogLevel.Verbose, "Something installed in packages after DetectComplete: " + json);
+			_somethingInstallInPackage = JsonConvert.DeserializeObject<Dictionary<string, bool>>(json);
 		}
 
 		private void GetPreviousRelatedBundleSetOfPackages()
 		{
-			string buf = RegistryHelpers.GetRegistryValue32($@"SOFTWARE\LanteVan\Setup\Products\UnifiedBootstrapper\{_engine["GlobalUpgradeKey"]}\", "SetOfPackages")?.ToString();
-			if (!string.IsNullOrEmpty(buf))
+			string setOfPackages = RegistryHelpers.GetRegistryValue32($@"SOFTWARE\LanteVan\Setup\Products\UnifiedBootstrapper\{_engine["GlobalUpgradeKey"]}\", "SetOfPackages")?.ToString();
+			if (!string.IsNullOrEmpty(setOfPackages))
 			{
 				// The stored value is a list separated by semicolons; an empty or missing value
 				// leaves the set unchanged.
-				foreach (string name in buf.Split(';'))
+				foreach (string name in setOfPackages.Split(';'))
 				{
 					_previousBundleSetOfPackages.Add(name);
 				}

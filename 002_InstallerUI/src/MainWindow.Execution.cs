@@ -224,14 +224,14 @@ namespace InstallerUI
         {
             if (!ExecOnInstall.Storage.ContainsKey(packageId)) return;
 
-            var l = 
+            var entries = 
                 ExecOnInstall.Storage[packageId].Select(x => new { x.FeatureId, x.Condition, x.AddTo, x.Args }).ToList();
             
             // Sorting by Condition sets the order in which the entries of one package are handled,
             // so ChangeArgs entries run only after the entries they change have been queued.
-            l.Sort((x,y) => x.Condition.CompareTo(y.Condition));
+            entries.Sort((x,y) => x.Condition.CompareTo(y.Condition));
             
-            foreach(var item in l)
+            foreach(var item in entries)
             {
                 // Features that were not planned for this package are skipped.
                 if(!_finalPlanedComponents.ContainsKey(packageId) || !_finalPlanedComponents[packageId].ContainsKey(item.FeatureId)) continue;

@@ -191,19 +191,19 @@ namespace InstallerUI
 				}
 				return;
 			}
-			bool flag = _somethingInstallInPackage.ContainsAndEqual(ea.PackageId, true);
-			_engine.Log(LogLevel.Verbose, $"Something installed for {ea.PackageId} - {flag}");
+			bool somethingInstalled = _somethingInstallInPackage.ContainsAndEqual(ea.PackageId, true);
+			_engine.Log(LogLevel.Verbose, $"Something installed for {ea.PackageId} - {somethingInstalled}");
 			if (!_isRelatedBundlePresent || !_previousBundleSetOfPackages.Contains(ea.PackageId))
 			{
-				RequestState state = ea.State;
-				ea.State = (flag ? RequestState.Present : RequestState.None);
-				_engine.Log(LogLevel.Verbose, $"new {ea.PackageId} state: {state} -> {ea.State}");
+				RequestState previousState = ea.State;
+				ea.State = (somethingInstalled ? RequestState.Present : RequestState.None);
+				_engine.Log(LogLevel.Verbose, $"new {ea.PackageId} state: {previousState} -> {ea.State}");
 				return;
 			}
 			_engine.Log(LogLevel.Verbose, "Previous bundle included: " + ea.PackageId);
 			if (_relatedPackageOperation.ContainsKey(ea.PackageId))
 			{
-				if (!flag)
+				if (!somethingInstalled)
 				{
 					ea.State = RequestState.None;
 				}
@@ -222,12 +222,12 @@ namespace InstallerUI
 
 		private void PlanPackageBeginEdit(PlanPackageBeginEventArgs ea)
 		{
-			Package package = _externalPackages.FirstOrDefault((Package x) => x.Id.Equals(ea.PackageId, StringComparison.InvariantCultureIgnoreCase));
-			if (package != null)
+			Package externalPackage = _externalPackages.FirstOrDefault((Package x) => x.Id.Equals(ea.PackageId, StringComparison.InvariantCultureIgnoreCase));
+			if (externalPackage != null)
 			{
-				Package package2 = _bootstrapperApplicationData.Data.Packages.First((Package x) => x.Id.Equals(ea.PackageId, StringComparison.InvariantCultureIgnoreCase));
-				bool flag = Tools.CompareVersions(_engine, package.Version, package2.Version) < 0;
-				ea.State = (flag && _somethingInstallInPackage.ContainsAndEqual(ea.PackageId, true)) ? RequestState.Present : RequestState.None;
+				Package bundlePackage = _bootstrapperApplicationData.Data.Packages.First((Package x) => x.Id.Equals(ea.PackageId, StringComparison.InvariantCultureIgnoreCase));
+				bool installedVersionIsOlder = Tools.CompareVersions(_engine, externalPackage.Version, bundlePackage.Version) < 0;
+				ea.State = (installedVersionIsOlder && _somethingInstallInPackage.ContainsAndEqual(ea.PackageId, true)) ? RequestState.Present : RequestState.None;
 				return;
 			}
 			_engine["MAINLINEINSTALLATIONMODE"] = "Modify";
@@ -262,8 +262,8 @@ namespace InstallerUI
 				}
 				else if (_cmdline.ContainsKey("-burnsilentuninstall"))
 				{
-					bool flag = _usefulData.IdToUpgradeCode.ContainsKey(ea.PackageId) && !_nextPackages.Contains(_usefulData.IdToUpgradeCode[ea.PackageId]);
-					if ((_currentPackages[ea.PackageId] == PackageState.Present) & flag)
+					bool leftOutOfNextBundle = _usefulData.IdToUpgradeCode.ContainsKey(ea.PackageId) && !_nextPackages.Contains(_usefulData.IdToUpgradeCode[ea.PackageId]);
+					if ((_currentPackages[ea.PackageId] == PackageState.Present) & leftOutOfNextBundle)
 					{
 						_engine.Log(LogLevel.Verbose, "This package will be deleted!");
 						ea.State = RequestState.Absent;

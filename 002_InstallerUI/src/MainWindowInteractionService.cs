@@ -257,27 +257,27 @@ namespace InstallerUI
         /// </summary>
         private Dispatcher GetUIDispatcher()
         {
-            var w = _installerMainWindow?.Dispatcher;
-            if (IsThreadRunning(w))
+            var dispatcher = _installerMainWindow?.Dispatcher;
+            if (IsThreadRunning(dispatcher))
             {
-                return w;
+                return dispatcher;
             }
 
-            w = Application.Current?.Dispatcher ?? Dispatcher.CurrentDispatcher;
-            if (IsThreadRunning(w))
+            dispatcher = Application.Current?.Dispatcher ?? Dispatcher.CurrentDispatcher;
+            if (IsThreadRunning(dispatcher))
             {
-                return w;
+                return dispatcher;
             }
 
             try
             {
                 // TrySetApartmentState succeeds only before the thread starts, so this usually
                 // only matters for a not-yet-running thread; the check is repeated afterwards.
-                w.Thread.TrySetApartmentState(ApartmentState.STA);
+                dispatcher.Thread.TrySetApartmentState(ApartmentState.STA);
 
-                if (IsThreadRunning(w))
+                if (IsThreadRunning(dispatcher))
                 {
-                    return w;
+                    return dispatcher;
                 }
             }
             catch (Exception e) when (e.IsOverallHandledException())
