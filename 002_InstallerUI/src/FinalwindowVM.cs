@@ -278,7 +278,7 @@ namespace InstallerUI
             // The "another installation" message is chosen for two codes unconditionally, and for
             // a third only when the user did not cancel, so a user cancel with that code falls
             // back to the generic error text.
-            if (error == -2147023278 || error == 1618 || (error == -2147023294 && !userCancel))
+            if (error == MsiReturnCodes.ERROR_INSTALL_ALREADY_RUNNING || error == MsiReturnCodes.ERROR_INSTALL_ALREADY_RUNNING2 || (error == MsiReturnCodes.ERROR_INSTALL_USEREXIT2 && !userCancel))
             {
                 descBase = string.Format(
                     Defines.GetLocalizedString(@"FinalTab_finalTextErrorAnotherInstall"),

@@ -139,7 +139,7 @@ namespace InstallerUI
 			    {
 				    return interactionService.ShowDialog(messageToUser, ExceptionExtensions.DisplayProductName(), MessageBoxImage.Hand, MessageBoxButton.OK, null);
 			    }, nameof(CheckBurnPath));
-			    interactionService.CloseUIAndExit(2);
+			    interactionService.CloseUIAndExit(MsiReturnCodes.ERROR_FILE_NOT_FOUND);
 			    // CloseUIAndExit ends the session, and the null return keeps callers from using a
 			    // burn path.
 			    return null;
@@ -170,7 +170,7 @@ namespace InstallerUI
 			    {
 				    return interactionService.ShowDialog(Defines.GetLocalizedString(errorMessageKey), ExceptionExtensions.DisplayProductName(), MessageBoxImage.Hand, MessageBoxButton.OK, null);
 			    }, nameof(CheckBurnPath));
-			    interactionService.CloseUIAndExit(2);
+			    interactionService.CloseUIAndExit(MsiReturnCodes.ERROR_FILE_NOT_FOUND);
 			    return null;
 		    }
 
@@ -226,7 +226,7 @@ namespace InstallerUI
             {
 	             if (RestoreCacheTaskManager.Instance.RunAll(_allPreinstalledPackages))
 	            {
-		            _exitCode = 3010;
+		            _exitCode = MsiReturnCodes.ERROR_SUCCESS_REBOOT_REQUIRED;
 		            _engine.LogVerbose($"WARNING!!! Exit code - {_exitCode}. Need REBOOT NOW from restoring!");
 	            }
             }

@@ -168,16 +168,16 @@ namespace InstallerUI
 						interactionService.CloseUIAndExit(0);
 						break;	
 					case ApplyRestart.RestartInitiated:
-						interactionService.CloseUIAndExit(1604);
+						interactionService.CloseUIAndExit(MsiReturnCodes.ERROR_INSTALL_SUSPEND);
 						break;
 					case ApplyRestart.RestartRequired:
-						interactionService.CloseUIAndExit(3010);
+						interactionService.CloseUIAndExit(MsiReturnCodes.ERROR_SUCCESS_REBOOT_REQUIRED);
 						break;
 					default:
 						_engine.LogError($"[{nameof(OnApplyComplete_Silent_FinalActions)}]: unsupported restart flag {restart:G}.");
 						// An unknown restart flag still exits as a reboot case, 3010, unless an
 						// earlier step already set a non-zero exit code.
-						interactionService.CloseUIAndExit(_exitCode == 0 ? 3010 : _exitCode);
+						interactionService.CloseUIAndExit(_exitCode == 0 ? MsiReturnCodes.ERROR_SUCCESS_REBOOT_REQUIRED : _exitCode);
 						break;
 				}
 				// Reached only after CloseUIAndExit returns, so whether silent-mode processes
@@ -207,7 +207,7 @@ namespace InstallerUI
 
 			// Same mapping as the silent path: RestartInitiated gives 1604, any other reboot case
 			// gives 3010.
-			_exitCode = restart == ApplyRestart.RestartInitiated ? 1604 : 3010;
+			_exitCode = restart == ApplyRestart.RestartInitiated ? MsiReturnCodes.ERROR_INSTALL_SUSPEND : MsiReturnCodes.ERROR_SUCCESS_REBOOT_REQUIRED;
 
 			if (_cmdline.Autoreboot)
 			{

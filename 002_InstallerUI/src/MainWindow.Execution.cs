@@ -477,7 +477,7 @@ namespace InstallerUI
             {
                 // This fixed code is returned only when nothing else reported an error but a
                 // redist failed.
-                errorFrom = 536870914;
+                errorFrom = MsiReturnCodes.CUSTOM_ERROR_REDIST_INSTALL_FAIL;
                 from = nameof(PackageExtensions.IsRedistPackage);
             }
 

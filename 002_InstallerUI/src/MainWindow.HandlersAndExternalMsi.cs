@@ -137,7 +137,7 @@ namespace InstallerUI
                     {
                         // The user confirmed the exit, so the process quits with 1602 and the
                         // window is allowed to close.
-                        interactionService.Quit(1602);
+                        interactionService.Quit(MsiReturnCodes.ERROR_INSTALL_USEREXIT);
                         return;
                     }
 
@@ -236,10 +236,10 @@ namespace InstallerUI
                 {
                     case Tab.UpgradeFinalActions:
                     case Tab.InstallFinalActions:
-                        _exitCode = 1604;
+                        _exitCode = MsiReturnCodes.ERROR_INSTALL_SUSPEND;
                         break;
                     default:
-                        _exitCode = 3010;
+                        _exitCode = MsiReturnCodes.ERROR_SUCCESS_REBOOT_REQUIRED;
                         break;
                 }
                 _engine.LogVerbose($@"Exit Code switched: {oldExitCode} -> {_exitCode}. Need restart Windows.");
@@ -553,7 +553,7 @@ namespace InstallerUI
                 var exitCode = Tools.StartProcess(_engine, "cmd.exe", "/C " + cmd);
                 switch (exitCode)
                 {
-                    case 3010:
+                    case MsiReturnCodes.ERROR_SUCCESS_REBOOT_REQUIRED:
                     {
                         _needRebootAfterExternalPackage = true;
                         break;
@@ -654,12 +654,12 @@ namespace InstallerUI
                     switch (exitCode)
                     {
                         case 0:
-                        case 3010:
+                        case MsiReturnCodes.ERROR_SUCCESS_REBOOT_REQUIRED:
                         {
                             // 3010 counts as success but raises the reboot flag. Any other
                             // non-zero code stops the loop at once, so later packages are left
                             // untouched.
-                            if (exitCode == 3010)
+                            if (exitCode == MsiReturnCodes.ERROR_SUCCESS_REBOOT_REQUIRED)
                             {
                                     _needRebootAfterExternalPackage = true;
                             }
@@ -707,7 +707,7 @@ namespace InstallerUI
 
                 package.Value.RestoreCache();
                 var cmd = package.Value.GetCommandLineRollback(BootstrapperMode.InstallInRemoveRollback);
-                if (Tools.StartProcess(_engine, "cmd.exe", "/C " + cmd) == 3010)
+                if (Tools.StartProcess(_engine, "cmd.exe", "/C " + cmd) == MsiReturnCodes.ERROR_SUCCESS_REBOOT_REQUIRED)
                 {
                       _needRebootAfterExternalPackage = true;
                 }
@@ -738,7 +738,7 @@ namespace InstallerUI
 
                 package.Value.RestoreCache();
                 var cmd = package.Value.GetCommandLineRollback(BootstrapperMode.InstallInRemoveRollback);
-                if (Tools.StartProcess(_engine, "cmd.exe", "/C " + cmd) == 3010)
+                if (Tools.StartProcess(_engine, "cmd.exe", "/C " + cmd) == MsiReturnCodes.ERROR_SUCCESS_REBOOT_REQUIRED)
                 {
                     _needRebootAfterExternalPackage = true;
                 }
@@ -762,9 +762,9 @@ namespace InstallerUI
                 switch (exitCode)
                 {
                     case 0:
-                    case 3010:
+                    case MsiReturnCodes.ERROR_SUCCESS_REBOOT_REQUIRED:
                     {
-                        if (exitCode == 3010)
+                        if (exitCode == MsiReturnCodes.ERROR_SUCCESS_REBOOT_REQUIRED)
                         {
                             _needRebootAfterExternalPackage = true;
                         }
@@ -802,7 +802,7 @@ namespace InstallerUI
 
                 package.Value.RestoreCache();
                 var cmd = package.Value.GetCommandLineRollback(BootstrapperMode.ModifyRollback);
-                if (Tools.StartProcess(_engine, "cmd.exe", "/C " + cmd) == 3010)
+                if (Tools.StartProcess(_engine, "cmd.exe", "/C " + cmd) == MsiReturnCodes.ERROR_SUCCESS_REBOOT_REQUIRED)
                 {
                     _needRebootAfterExternalPackage = true;
                 }

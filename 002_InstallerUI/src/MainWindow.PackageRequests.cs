@@ -46,7 +46,7 @@ namespace InstallerUI
 				if ((_xmlData.WarningCompatibilityDetected && _compatNodes.Count != 0) || _xmlData.CriticalCompatibilityDetectedOnInstall)
 				{
 					_engine.Log(LogLevel.Verbose, "Incompatibility detected in onInstall time! Installation will be canceled.");
-					interactionService.CloseUIAndExit(536870916);
+					interactionService.CloseUIAndExit(MsiReturnCodes.CUSTOM_ERROR_INCOMPATIBILITY_FOUND);
 					return;
 				}
 			}

@@ -265,7 +265,7 @@ namespace InstallerUI
             if (e.Cancel)
             {
                 _engine.Log(LogLevel.Verbose, "Canceling by user with external options");
-                interactionService.CloseUIAndExit(1602);
+                interactionService.CloseUIAndExit(InstallerTools.MsiReturnCodes.ERROR_INSTALL_USEREXIT);
                 return true;
             }
 

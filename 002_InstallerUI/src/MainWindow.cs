@@ -202,12 +202,12 @@ namespace InstallerUI
                 // When the first start-up problem mentions sha256 the exit code is 536870912, for
                 // any other problem it is 536870916; with no problems recorded it is 1613.
                 _exitCode = _xmlData.Xmldata.ProblemsOnStart[0].Description.IndexOf("sha256", StringComparison.OrdinalIgnoreCase) != -1
-                    ? 536870912
-                    : 536870916;
+                    ? MsiReturnCodes.CUSTOM_ERROR_SHA256
+                    : MsiReturnCodes.CUSTOM_ERROR_INCOMPATIBILITY_FOUND;
             }
             else
             {
-                _exitCode = 1613;
+                _exitCode = MsiReturnCodes.ERROR_INSTALL_PACKAGE_VERSION;
             }
         }
 
@@ -227,7 +227,7 @@ namespace InstallerUI
                     var win = new IncompatibleWindow(_engine, _currentTab.Tab, "", "");
                     win.ShowDialog();
                 }
-                _exitCode = 1638;
+                _exitCode = MsiReturnCodes.ERROR_PRODUCT_VERSION;
                 interactionService.CloseUIAndExit(_exitCode);
             }
         }
@@ -320,7 +320,7 @@ namespace InstallerUI
 
             // Setup always exits with 536870913 after this window, whether the restart was
             // approved or delayed.
-            _exitCode = 536870913;
+            _exitCode = MsiReturnCodes.CUSTOM_ERROR_NEED_REBOOT_AFRER_PREVIOUS_INSTALL;
             interactionService.CloseUIAndExit(_exitCode);
         }
 
