@@ -246,7 +246,7 @@ namespace InstallerUI
         /// Returns false only for an Error status. Warnings count as enough space, and data is null
         /// when the result carries no free-space data.
         /// </summary>
-        private bool NotEnoughMemoryText(out IFreeSpaceValidationData data, bool updateControls = true)
+        private bool HasEnoughFreeSpace(out IFreeSpaceValidationData data, bool updateControls = true)
         {
             var freeSpaceValidator = new FreeSpaceValidator(_engine);
             var container = ValidationDataFactory.CreateContainer(_graph);

@@ -62,7 +62,7 @@ namespace InstallerUI
             OpenEditComponents();
             // Recomputes the free-space message for the components being edited. The result itself
             // is ignored.
-            NotEnoughMemoryText(out _, true);
+            HasEnoughFreeSpace(out _, true);
         }
 
         private void Repeat_Compat_Click(object sender, RoutedEventArgs e)
@@ -388,7 +388,7 @@ namespace InstallerUI
 
                 // The new folder is accepted only if there is enough space and the folder form is
                 // valid. Otherwise the text box keeps the new path and a message is shown.
-                if (NotEnoughMemoryText(out _, true) && CheckInstallFolderForm(true))
+                if (HasEnoughFreeSpace(out _, true) && CheckInstallFolderForm(true))
                 {
                     _engine.SetInstallFolder(newPath);
                     if (!StringComparer.OrdinalIgnoreCase.Equals(currentPath, newPath))

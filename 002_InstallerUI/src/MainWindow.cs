@@ -363,7 +363,7 @@ namespace InstallerUI
             // GetIncompatibilities reads _usedPackages and _usedComponents.
             _graph.CheckUsedComponents(_usedComponents, _somethingInstallInPackage, _usedPackages);
             _xmlData.GetIncompatibilities(_engine, _usedPackages, _usedComponents, _usefulData, ref _compatNodes);
-            CompatibilityCheckMemory();
+            CompatibilityCheckFreeSpace();
 
             if (ChosenPath.Edit == _chosenPath)
             {
@@ -466,7 +466,7 @@ namespace InstallerUI
             _engine.Log(Microsoft.Tools.WindowsInstallerXml.Bootstrapper.LogLevel.Verbose, "Pushed back button, route to edit components");
             _currentTab.PreviousTab = Tabs.Checkboxes;
             OpenEditComponents();
-            var enoughFreeSpace = NotEnoughMemoryText(out var freeSpaceValidation, true);
+            var enoughFreeSpace = HasEnoughFreeSpace(out var freeSpaceValidation, true);
         }
 
         private void Install_Checkboxes_Click(object sender, RoutedEventArgs e)
@@ -484,7 +484,7 @@ namespace InstallerUI
         /// Adds at most one critical node. An invalid folder returns early, because the free-space
         /// figures for that path would not mean anything.
         /// </summary>
-        private void CompatibilityCheckMemory()
+        private void CompatibilityCheckFreeSpace()
         {
             _engine.LogVerbose($"Compatibility checking for free space in {tb_DefaultPathText.Text}");
 
@@ -497,7 +497,7 @@ namespace InstallerUI
             }
 
 
-            var enoughFreeSpace = NotEnoughMemoryText(out var freeSpaceValidation, false);
+            var enoughFreeSpace = HasEnoughFreeSpace(out var freeSpaceValidation, false);
             correctFolder &= enoughFreeSpace;
             if (correctFolder && freeSpaceValidation.IsEnoughFreeSpace)
                 return;
@@ -597,7 +597,7 @@ namespace InstallerUI
         {
             _engine.Log(Microsoft.Tools.WindowsInstallerXml.Bootstrapper.LogLevel.Verbose, "Pushed Advanced parameters button");
             OpenEditComponents();
-            var enoughFreeSpace = NotEnoughMemoryText(out var freeSpaceValidation, true);
+            var enoughFreeSpace = HasEnoughFreeSpace(out var freeSpaceValidation, true);
         }
 
         private void Next_MainMenu_Click(object sender, RoutedEventArgs e)
@@ -650,7 +650,7 @@ namespace InstallerUI
             var correctFolder = CheckInstallFolderForm(false);
             // Free space is checked only when the folder is valid, because of short-circuit
             // evaluation; both failures show the same invalid-location message.
-            var enoughFreeSpace = correctFolder && NotEnoughMemoryText(out var freeSpaceValidation, true);
+            var enoughFreeSpace = correctFolder && HasEnoughFreeSpace(out var freeSpaceValidation, true);
             if (!(correctFolder && enoughFreeSpace))
             {
                 ShowInvalidInstallLocationMessage();
