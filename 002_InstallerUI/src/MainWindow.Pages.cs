@@ -576,7 +576,7 @@ namespace InstallerUI
             // bundle's UI.
             if (Bootstrapper.Display.Embedded != _bootstrapper.Command.Display)
             {
-                ((ConfigActions.Interfaces.IExternalServiceActions)new ConfigActions.ExternalServiceActions(_engine))
+                new ConfigActions.ExternalServiceActions(_engine)
                     .Do(_chosenPath);
             }
 

@@ -144,7 +144,7 @@ namespace InstallerUI
                 }
             }
 
-            return (T)uiDispatcher.Invoke(body);
+            return uiDispatcher.Invoke(body);
         }
 
         public IntPtr GetMainWindowHandle()
