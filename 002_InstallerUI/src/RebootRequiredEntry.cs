@@ -25,20 +25,20 @@ namespace InstallerUI
 
         internal void CreateRunOnceTask()
         {
-            RegistryKey rebootPath = CreateRebootRequiredEntry();
+            RegistryKey rebootKey = CreateRebootRequiredEntry();
             // A RunOnce entry is never registered without a key for it to delete.
-            if (rebootPath == null)
+            if (rebootKey == null)
             {
                 throw new InvalidOperationException("Failed to open or create a registry key for RebootRequired.");
             }
             _engine.Log(LogLevel.Verbose, "No .RebootRequired value but run once is required. Creating it.");
-            using (rebootPath)
+            using (rebootKey)
             {
                 string rebootValueName = GetRebootRequiredEntryName();
                 // The /reg: switch makes reg.exe delete the key in the same registry view it was
                 // found or created in. Otherwise a key in the 32-bit view could be missed.
-                string bit = rebootPath.View == RegistryView.Registry32 ? "32" : "64";
-                string command = string.Concat("reg delete ", rebootPath.Name, " /f /reg:", bit);
+                string bit = rebootKey.View == RegistryView.Registry32 ? "32" : "64";
+                string command = string.Concat("reg delete ", rebootKey.Name, " /f /reg:", bit);
                 CreateRunOnceTask(rebootValueName, command);
             }
         }
@@ -58,12 +58,12 @@ namespace InstallerUI
             string rebootEntryPath = GetRebootRequiredEntryPath();
             // The default view is tried first, then the 32-bit view. A new key is created only if
             // neither has it, so an existing marker is reused.
-            RegistryKey rebootPath = 
+            RegistryKey rebootKey = 
                 RegistryHelpers.GetRegistryKey(rebootEntryPath, true)
                 ?? RegistryHelpers.GetRegistryKey32(rebootEntryPath, true);
-            if (rebootPath != null)
+            if (rebootKey != null)
             {
-                return rebootPath;
+                return rebootKey;
             }
             _engine.Log(LogLevel.Verbose, "No .RebootRequired path but reboot is required. Creating it.");
             return RegistryHelpers.CreateRegistryKey(rebootEntryPath);
