@@ -69,7 +69,7 @@ namespace InstallerUI
 
 		private void SetAdditionalEngineVariables()
 		{
-			string value = (((_cmdline == null) ? false : _cmdline.SkipCheckingInCompability) ? string.Format("{0:G}", Microsoft.Tools.WindowsInstallerXml.YesNoType.Yes) : string.Format("{0:G}", Microsoft.Tools.WindowsInstallerXml.YesNoType.No));
+			string value = ((_cmdline != null && _cmdline.SkipCheckingInCompability) ? string.Format("{0:G}", Microsoft.Tools.WindowsInstallerXml.YesNoType.Yes) : string.Format("{0:G}", Microsoft.Tools.WindowsInstallerXml.YesNoType.No));
 			_engine["SkipCheckingIncompatibility"] = value.ToLowerInvariant();
 		}
 
