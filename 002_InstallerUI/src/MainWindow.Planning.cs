@@ -159,11 +159,11 @@ namespace InstallerUI
                 return;
             }
 
-            foreach (BootstrapperModel.Package temp in _allPreinstalledPackagesTemp)
+            foreach (BootstrapperModel.Package presentPackage in _allPreinstalledPackagesTemp)
             {
                 BootstrapperModel.Package package = new BootstrapperModel.Package
                 {
-                    Id = temp.Id
+                    Id = presentPackage.Id
                 };
                 // Only packages with a known product code, and not already collected into
                 // _previousInstalledComponents, are queried and added. This prevents duplicate
