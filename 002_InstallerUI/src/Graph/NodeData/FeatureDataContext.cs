@@ -122,14 +122,14 @@ namespace InstallerUI.Graph.NodeData
             return (long)((oldValue + payload) * 1.5);
         }
 
-        public static long GetFreeMemory(this IEnumerable<Node> items, string path, ChosenPath chosenPath)
+        public static long GetFreeSpaceDifference(this IEnumerable<Node> items, string path, ChosenPath chosenPath)
         {
-            var freeMemory = Tools.GetFreeMemory(Path.GetPathRoot(path)?.ToUpper(System.Globalization.CultureInfo.InvariantCulture));
+            var freeSpace = Tools.GetFreeMemory(Path.GetPathRoot(path)?.ToUpper(System.Globalization.CultureInfo.InvariantCulture));
             var neededSize = GetTotalNeededSize(items, chosenPath);
             // A negative free-space reading is passed on as long.MinValue so it can be told apart
             // from a real shortfall.
-            if (freeMemory < 0) return long.MinValue;
-            return freeMemory - neededSize;
+            if (freeSpace < 0) return long.MinValue;
+            return freeSpace - neededSize;
         }
 
         public static long CountNodesSize(this ICollection<Node> nodes, ChosenPath chosenPath)

@@ -64,14 +64,14 @@ namespace InstallerUI.Graph.Validation.Implementation
             }
             // Features marked always-install are left out of every size figure computed below.
             var features = Graph.Where(node => !node.FeatureData.IsAlwaysInstall).ToList();
-            FreeSpace = GetFreeSpace(out bool errorMemory);
+            FreeSpace = GetFreeSpace(out bool errorFreeSpace);
             FreeSpaceDifference = GetSizeDifference(features, out bool errorDifference);
 
             FeaturesSetupSize = features.CountNodesSize(InstallChosenPath);
             TotalSetupSize = features.GetTotalNeededSize(InstallChosenPath);
             // On error the install path falls back to the default path text so the reported data
             // still holds a usable location.
-            if (errorMemory || errorDifference)
+            if (errorFreeSpace || errorDifference)
             {
                 _engine.LogVerbose("IFreeSpaceValidationData: Check Error - validation is skipped...");
                 InstallPath = InstallerTools.DefaultInstallPath.Text;
@@ -116,15 +116,15 @@ namespace InstallerUI.Graph.Validation.Implementation
         {
             // Free space is read for the drive root of the install path, upper-cased, e.g.
             // "c:\Program Files\X" becomes "C:\".
-            var freeMemory =
+            var freeSpace =
                 Tools.GetFreeMemory(Path.GetPathRoot(InstallPath)?.ToUpper(CultureInfo.InvariantCulture));
-            error = NoMemory(freeMemory);
-            return error ? -1 : freeMemory;
+            error = NoFreeSpace(freeSpace);
+            return error ? -1 : freeSpace;
         }
 
         private long GetSizeDifference(IEnumerable<Node> items, out bool error)
         {
-            var difference = items.GetFreeMemory(InstallPath, InstallChosenPath);
+            var difference = items.GetFreeSpaceDifference(InstallPath, InstallChosenPath);
             // long.MinValue is the value the size helper uses to signal that the difference could
             // not be computed.
             error = difference == long.MinValue;
@@ -136,9 +136,9 @@ namespace InstallerUI.Graph.Validation.Implementation
         /// <summary>
         /// Zero counts as no space, so a difference of exactly 0 bytes is reported as not enough.
         /// </summary>
-        private static bool NoMemory(long freeMemory)
+        private static bool NoFreeSpace(long freeSpace)
         {
-            return (freeMemory <= 0);
+            return (freeSpace <= 0);
         }
 
         public string InstallPath { get; private set; }
@@ -153,7 +153,7 @@ namespace InstallerUI.Graph.Validation.Implementation
 
         public long FreeSpaceDifference { get; private set; }
 
-        public bool IsEnoughFreeSpace => !NoMemory(FreeSpaceDifference);
+        public bool IsEnoughFreeSpace => !NoFreeSpace(FreeSpaceDifference);
 
         IEnumerable IValidationData.Nodes => Graph;
         public bool RepeatableValidation => true;
