@@ -20,7 +20,7 @@ namespace InstallerUI.Graph.Validation.Implementation
     /// Exported once per container (Shared), so every validation run reuses this instance and its
     /// properties hold the last run's figures; OrderPriority places it among the other validators.
     /// </summary>
-    [Export(typeof(IValidator)), PartCreationPolicy(CreationPolicy.Shared), ExportMetadata("OrderPriority", (byte)20)]
+    [Export(typeof(IValidator)), PartCreationPolicy(CreationPolicy.Shared), ExportMetadata("OrderPriority", (byte)ValidationOrderPriority.FreeSpaceAvailable)]
     public class FreeSpaceValidator:IValidator,IFreeSpaceValidationData
     {
         private readonly IEngineWrapper _engine;
