@@ -36,7 +36,7 @@ namespace InstallerUI.Graph.Validation.Implementation
             const string strFormat = "{0}   = {1:G}";
             var str = new StringBuilder();
             str.AppendLine("FreeSpaceValidator");
-            str.AppendLine(string.Format(strFormat, nameof(InstallChosenPath), (object)InstallChosenPath));
+            str.AppendLine(string.Format(strFormat, nameof(InstallChosenPath), InstallChosenPath));
             str.AppendLine("InstallPath         = " + InstallPath);
             str.AppendLine("FeaturesSetupSize   = " + Tools.SizeSuffix(FeaturesSetupSize));
             str.AppendLine("TotalSetupSize      = " + Tools.SizeSuffix(TotalSetupSize));
