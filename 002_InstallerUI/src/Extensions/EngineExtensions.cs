@@ -36,8 +36,7 @@ namespace InstallerUI.Extensions
 
         public static string GetInstallFolder(this IEngineWrapper engine, string packageId, string defaultPath = null)
         {
-            var installFolderManager = Mef.GetService<EngineVariablesExtensions.InstallFolderManager>();
-            return installFolderManager?.GetActualValue(engine, packageId, defaultPath);
+            return Mef.GetService<EngineVariablesExtensions.InstallFolderManager>()?.GetActualValue(engine, packageId, defaultPath);
         }
 
         public static void SetInstallFolder(this IEngineWrapper engine, string path)

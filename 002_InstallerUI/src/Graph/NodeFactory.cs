@@ -126,13 +126,12 @@ namespace InstallerUI.Graph
                     // always-install nodes of 10 and 25 give 35.
                     parentNode.FeatureData.SizeModel.AlwaysInstallSize = 0;
                 }
-                alwaysInstalled.TunnelRecursiveExecute(n =>
+                alwaysInstalled.TunnelRecursiveExecute(node =>
                 {
-                    var fNode = n;
-                    fNode.FeatureData.IsAlwaysInstall = true;
+                    node.FeatureData.IsAlwaysInstall = true;
                     if (parentNode != null)
                     {
-                        parentNode.FeatureData.SizeModel.AlwaysInstallSize += fNode.FeatureData.SizeModel.Size;
+                        parentNode.FeatureData.SizeModel.AlwaysInstallSize += node.FeatureData.SizeModel.Size;
                     }
                 });
             }
@@ -312,7 +311,7 @@ namespace InstallerUI.Graph
         {
             Logger.LogVerbose("Creating group - " + packageGroup.Id);
 
-            var parent = new Node(true)
+            return new Node(true)
             {
                 Text = packageGroup.Title,
                 Description = packageGroup.Description,
@@ -332,16 +331,13 @@ namespace InstallerUI.Graph
                     PackageGroup = true,
                 }
             };
-            return parent;
         }
 
         private static bool IsAlwaysInstall(PackageFeature feature)
         {
             // Display "0" marks an always-installed feature. Any other value, including null,
             // makes it selectable.
-            var res = StringComparer.InvariantCultureIgnoreCase.Equals(feature.Display, "0");
-            
-            return res;
+            return StringComparer.InvariantCultureIgnoreCase.Equals(feature.Display, "0");
         }
 
         private static void ClearNodes(ICollection<Node> nodes)

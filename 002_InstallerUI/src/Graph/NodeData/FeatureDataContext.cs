@@ -306,8 +306,7 @@ namespace InstallerUI.Graph.NodeData
                     SizeIsVisible = StateModel.AlreadyInstalled && !checkedValue || !StateModel.AlreadyInstalled && checkedValue;
                     break;
                 default:
-                    var engineWrapper = Mef.GetService<IEngineWrapper>();
-                    engineWrapper?.LogSeverity(
+                    Mef.GetService<IEngineWrapper>()?.LogSeverity(
                         $"[{nameof(FeatureSizeViewModel)}.{nameof(UpdateTips)}]: unsupported {nameof(StateModel.Scenario)} {StateModel.Scenario}.");
                     break;
             }
