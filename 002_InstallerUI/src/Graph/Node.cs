@@ -26,13 +26,13 @@ namespace InstallerUI.Graph
         /// Both overloads turn the level into a default checked value through GetDefaultChecked
         /// before delegating.
         /// </summary>
-        internal Node(int iLevel)
-            : this(iLevel.GetDefaultChecked())
+        internal Node(int level)
+            : this(level.GetDefaultChecked())
         {
         }
 
-        internal Node(string iLevel)
-            : this(iLevel.GetDefaultChecked())
+        internal Node(string level)
+            : this(level.GetDefaultChecked())
         {
         }
 
@@ -178,23 +178,23 @@ namespace InstallerUI.Graph
             IReadOnlyDictionary<string, bool> defaultPackagesPlan,
             IReadOnlyDictionary<string, Dictionary<string, bool>> defaultFeaturesPlan)
         {
-            var featurePackageIds = new Dictionary<string, string>();
-            foreach (var packageId in currentPackagePlan)
+            var packagesDiff = new Dictionary<string, string>();
+            foreach (var package in currentPackagePlan)
             {
                 // Every current package must exist in the default plan, otherwise this lookup
                 // throws.
-                if (currentPackagePlan[packageId.Key] != defaultPackagesPlan[packageId.Key])
+                if (currentPackagePlan[package.Key] != defaultPackagesPlan[package.Key])
                 {
-                    featurePackageIds[packageId.Key] = string.Empty;
+                    packagesDiff[package.Key] = string.Empty;
                 }
                 else
                 {
                     var featureIdStringBuilder = new StringBuilder();
-                    var differFeatures = currentFeaturesPlan[packageId.Key]
+                    var differFeatures = currentFeaturesPlan[package.Key]
                         .Where(
-                        featureId =>
-                            currentFeaturesPlan[packageId.Key][featureId.Key] !=
-                                defaultFeaturesPlan[packageId.Key][featureId.Key]).ToList();
+                        feature =>
+                            currentFeaturesPlan[package.Key][feature.Key] !=
+                                defaultFeaturesPlan[package.Key][feature.Key]).ToList();
                     foreach (var differFeature in differFeatures)
                     {
                         if (featureIdStringBuilder.Length > 0)
@@ -202,14 +202,14 @@ namespace InstallerUI.Graph
                             featureIdStringBuilder.Append(",");
                         }
 
-                        featureIdStringBuilder.Append(currentFeaturesPlan[packageId.Key][differFeature.Key]
+                        featureIdStringBuilder.Append(currentFeaturesPlan[package.Key][differFeature.Key]
                             ? "+" + differFeature.Key
                             : differFeature.Key);
                     }
 
                     if (differFeatures.Any())
                     {
-                        featurePackageIds[packageId.Key] = featureIdStringBuilder.ToString();
+                        packagesDiff[package.Key] = featureIdStringBuilder.ToString();
                     }
                 }
             }
@@ -217,16 +217,16 @@ namespace InstallerUI.Graph
             var packagesFlag = new StringBuilder("-pc=");
             var features = new StringBuilder("-f=");
 
-            foreach (var f in featurePackageIds)
+            foreach (var packageDiff in packagesDiff)
             {
-                packagesFlag.Append(f.Key + ",");
-                features.Append(f.Value + ";");
+                packagesFlag.Append(packageDiff.Key + ",");
+                features.Append(packageDiff.Value + ";");
             }
 
             // Drops the trailing comma, or, when nothing differs, the "=" of "-pc=". That string
             // is then unused, because the result is just "-q".
             packagesFlag = packagesFlag.Remove(packagesFlag.Length - 1, 1);
-            return featurePackageIds.Count > 0
+            return packagesDiff.Count > 0
                 ? string.Format("-q {0} {1}", packagesFlag,
                     features)
                 : "-q";
