@@ -32,8 +32,8 @@ namespace InstallerUI.Extensions
                 return new Dictionary<string, Dictionary<string, TValue>>();
             }
 
-            var array = new Dictionary<string, Dictionary<string, TValue>>(featureList);
-            foreach (var package in array)
+            var copy = new Dictionary<string, Dictionary<string, TValue>>(featureList);
+            foreach (var package in copy)
             {
                 // Matching is by substring on the trimmed package id, so the first node whose id
                 // contains it wins.

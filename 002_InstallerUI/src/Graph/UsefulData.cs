@@ -130,10 +130,10 @@ namespace InstallerUI.Graph
             }
 
             // A stored entry that is null or whitespace counts as not found.
-            var r = !dictionary[key].ContainsKey(langCode) ? string.Empty : dictionary[key][langCode] ?? string.Empty;
-            if (r.IsNotNullOrWhiteSpace())
+            var value = !dictionary[key].ContainsKey(langCode) ? string.Empty : dictionary[key][langCode] ?? string.Empty;
+            if (value.IsNotNullOrWhiteSpace())
             {
-                return r;
+                return value;
             }
 
             _engine.LogError("[GetLocalValue]: value not found for " + key + " and " + langCode + ".");
@@ -179,16 +179,16 @@ namespace InstallerUI.Graph
                 bool hasProductTitles = false;
                 if (_engine.IsMainPackage(package.Id) && storage != null)
                 {
-                    var vals = storage.ProductTitles().ToList();
-                    hasProductTitles = vals.Any();
-                    foreach (var keyValuePair in vals)
+                    var productTitles = storage.ProductTitles().ToList();
+                    hasProductTitles = productTitles.Any();
+                    foreach (var keyValuePair in productTitles)
                     {
                         AddLocalizableValue(IdToTitle, package.Id, keyValuePair.Value, keyValuePair.Key);
                         productTitleContainsGlobalProductName |= package.DefGlobalProductName.IsNotNullOrWhiteSpace() && StringComparer.InvariantCulture.Equals(package.DefGlobalProductName, keyValuePair.Value);
                         productTitleContainsDisplayName |= StringComparer.InvariantCulture.Equals(package.DisplayName, keyValuePair.Value);
                     }
 
-                    foreach (var keyValuePair in vals)
+                    foreach (var keyValuePair in productTitles)
                     {
                         TitleToId[keyValuePair.Value] = package.Id;
                     }

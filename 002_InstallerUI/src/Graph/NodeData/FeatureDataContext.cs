@@ -112,14 +112,14 @@ namespace InstallerUI.Graph.NodeData
         {
             var nodes = items?.ToList();
             if (nodes == null) return 0;
-            var oldValue = CountNodesSize(nodes, chosenPath);
+            var nodesSize = CountNodesSize(nodes, chosenPath);
             var payload = nodes.Sum(item => item.FeatureData.SizeModel.PayloadSize);
             if (chosenPath == ChosenPath.RecoverPackagesFromReinstall)
             {
-                oldValue += 150000000;
+                nodesSize += 150000000;
             }
 
-            return (long)((oldValue + payload) * 1.5);
+            return (long)((nodesSize + payload) * 1.5);
         }
 
         public static long GetFreeSpaceDifference(this IEnumerable<Node> items, string path, ChosenPath chosenPath)
@@ -314,7 +314,7 @@ namespace InstallerUI.Graph.NodeData
 
         private string GetSizeText(bool checkedValue)
         {
-            var fullSizeText = checkedValue ? "TreeNode_treeViewWillInstall" : "TreeNode_treeViewWillRemove";
+            var textKey = checkedValue ? "TreeNode_treeViewWillInstall" : "TreeNode_treeViewWillRemove";
             // Sub-features use their own size; main features and zero sizes use the subtree full
             // size. On removal with nothing left, the remembered previous size is used instead.
             var size = Size > 0 && !_dataContext.MainFeature ? Size : FullSize;
@@ -323,8 +323,8 @@ namespace InstallerUI.Graph.NodeData
                 size = PreviousSize > 0 && !_dataContext.MainFeature ? PreviousSize : PreviousFullSize;
             }
 
-            if (size <= 0) return Defines.GetLocalizedString(fullSizeText);
-            return $"{Defines.GetLocalizedString(fullSizeText)}, {Tools.SizeSuffix(size)}";
+            if (size <= 0) return Defines.GetLocalizedString(textKey);
+            return $"{Defines.GetLocalizedString(textKey)}, {Tools.SizeSuffix(size)}";
         }
     }
 
@@ -409,8 +409,8 @@ namespace InstallerUI.Graph.NodeData
         {
             // Each required pair is resolved to display text and cached per pair; unresolved or
             // blank names are dropped. With no names left, the hint is empty.
-            var list = RequiredList.Select(feature => Cache<string>.GetOrCreate("[feature:text] " + feature.Key + ":" + feature.Value, () => Mef.GetService<Interfaces.IUsefulData>()?.GetFeatureTextByIdAndPackage(feature.Value, feature.Key))).Where(v => v.IsNotNullOrWhiteSpace()).ToList();
-            var requiredFor = string.Join(", ", list);
+            var featureTexts = RequiredList.Select(feature => Cache<string>.GetOrCreate("[feature:text] " + feature.Key + ":" + feature.Value, () => Mef.GetService<Interfaces.IUsefulData>()?.GetFeatureTextByIdAndPackage(feature.Value, feature.Key))).Where(v => v.IsNotNullOrWhiteSpace()).ToList();
+            var requiredFor = string.Join(", ", featureTexts);
             IsRequiredFor = requiredFor.IsNotNullOrWhiteSpace() ? string.Format(Defines.GetLocalizedString("IsRequiredFor"), requiredFor) : string.Empty;
         }
     }

@@ -96,7 +96,7 @@ namespace InstallerUI.Graph.Validation.Implementation
         private IValidationResult ExtractData(IValidationDataContainer data)
         {
             InstallPath = data.GetData<string>(nameof(IFreeSpaceValidationData), nameof(InstallPath));
-            var childPath = data.GetData<ChosenPath?>(nameof(IFreeSpaceValidationData), nameof(InstallChosenPath));
+            var chosenPath = data.GetData<ChosenPath?>(nameof(IFreeSpaceValidationData), nameof(InstallChosenPath));
             Graph = data.Graph?.NodeCollection?.ToList();
             if (string.IsNullOrEmpty(InstallPath))
             {
@@ -104,11 +104,11 @@ namespace InstallerUI.Graph.Validation.Implementation
                 // folder.
                 InstallPath = _engine?.GetInstallFolder();
             }
-            if ((InstallPath == null) || (childPath == null) || (Graph == null) || !Graph.Any())
+            if ((InstallPath == null) || (chosenPath == null) || (Graph == null) || !Graph.Any())
             {
                 return ValidationResultFactory.CreateEmpty(this);
             }
-            InstallChosenPath = (ChosenPath)childPath;
+            InstallChosenPath = (ChosenPath)chosenPath;
             return null;
         }
 
