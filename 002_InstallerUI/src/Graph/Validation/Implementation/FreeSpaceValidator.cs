@@ -20,7 +20,7 @@ namespace InstallerUI.Graph.Validation.Implementation
     /// Exported once per container (Shared), so every validation run reuses this instance and its
     /// properties hold the last run's figures; OrderPriority places it among the other validators.
     /// </summary>
-    [Export(typeof(IValidator)), PartCreationPolicy(CreationPolicy.Shared), ExportMetadata("OrderPriority", (byte)20)]
+    [Export(typeof(IValidator)), PartCreationPolicy(CreationPolicy.Shared), ExportMetadata("OrderPriority", (byte)ValidationOrderPriority.FreeSpaceAvailable)]
     public class FreeSpaceValidator:IValidator,IFreeSpaceValidationData
     {
         private readonly IEngineWrapper _engine;
@@ -36,7 +36,7 @@ namespace InstallerUI.Graph.Validation.Implementation
             const string strFormat = "{0}   = {1:G}";
             var str = new StringBuilder();
             str.AppendLine("FreeSpaceValidator");
-            str.AppendLine(string.Format(strFormat, nameof(InstallChosenPath), (object)InstallChosenPath));
+            str.AppendLine(string.Format(strFormat, nameof(InstallChosenPath), InstallChosenPath));
             str.AppendLine("InstallPath         = " + InstallPath);
             str.AppendLine("FeaturesSetupSize   = " + Tools.SizeSuffix(FeaturesSetupSize));
             str.AppendLine("TotalSetupSize      = " + Tools.SizeSuffix(TotalSetupSize));
@@ -64,14 +64,14 @@ namespace InstallerUI.Graph.Validation.Implementation
             }
             // Features marked always-install are left out of every size figure computed below.
             var features = Graph.Where(node => !node.FeatureData.IsAlwaysInstall).ToList();
-            FreeSpace = GetFreeSpace(out bool errorMemory);
+            FreeSpace = GetFreeSpace(out bool errorFreeSpace);
             FreeSpaceDifference = GetSizeDifference(features, out bool errorDifference);
 
             FeaturesSetupSize = features.CountNodesSize(InstallChosenPath);
             TotalSetupSize = features.GetTotalNeededSize(InstallChosenPath);
             // On error the install path falls back to the default path text so the reported data
             // still holds a usable location.
-            if (errorMemory || errorDifference)
+            if (errorFreeSpace || errorDifference)
             {
                 _engine.LogVerbose("IFreeSpaceValidationData: Check Error - validation is skipped...");
                 InstallPath = InstallerTools.DefaultInstallPath.Text;
@@ -96,7 +96,7 @@ namespace InstallerUI.Graph.Validation.Implementation
         private IValidationResult ExtractData(IValidationDataContainer data)
         {
             InstallPath = data.GetData<string>(nameof(IFreeSpaceValidationData), nameof(InstallPath));
-            var childPath = data.GetData<ChosenPath?>(nameof(IFreeSpaceValidationData), nameof(InstallChosenPath));
+            var chosenPath = data.GetData<ChosenPath?>(nameof(IFreeSpaceValidationData), nameof(InstallChosenPath));
             Graph = data.Graph?.NodeCollection?.ToList();
             if (string.IsNullOrEmpty(InstallPath))
             {
@@ -104,11 +104,11 @@ namespace InstallerUI.Graph.Validation.Implementation
                 // folder.
                 InstallPath = _engine?.GetInstallFolder();
             }
-            if ((InstallPath == null) || (childPath == null) || (Graph == null) || !Graph.Any())
+            if ((InstallPath == null) || (chosenPath == null) || (Graph == null) || !Graph.Any())
             {
                 return ValidationResultFactory.CreateEmpty(this);
             }
-            InstallChosenPath = (ChosenPath)childPath;
+            InstallChosenPath = (ChosenPath)chosenPath;
             return null;
         }
 
@@ -116,15 +116,15 @@ namespace InstallerUI.Graph.Validation.Implementation
         {
             // Free space is read for the drive root of the install path, upper-cased, e.g.
             // "c:\Program Files\X" becomes "C:\".
-            var freeMemory =
+            var freeSpace =
                 Tools.GetFreeMemory(Path.GetPathRoot(InstallPath)?.ToUpper(CultureInfo.InvariantCulture));
-            error = NoMemory(freeMemory);
-            return error ? -1 : freeMemory;
+            error = NoFreeSpace(freeSpace);
+            return error ? -1 : freeSpace;
         }
 
         private long GetSizeDifference(IEnumerable<Node> items, out bool error)
         {
-            var difference = items.GetFreeMemory(InstallPath, InstallChosenPath);
+            var difference = items.GetFreeSpaceDifference(InstallPath, InstallChosenPath);
             // long.MinValue is the value the size helper uses to signal that the difference could
             // not be computed.
             error = difference == long.MinValue;
@@ -136,9 +136,9 @@ namespace InstallerUI.Graph.Validation.Implementation
         /// <summary>
         /// Zero counts as no space, so a difference of exactly 0 bytes is reported as not enough.
         /// </summary>
-        private static bool NoMemory(long freeMemory)
+        private static bool NoFreeSpace(long freeSpace)
         {
-            return (freeMemory <= 0);
+            return (freeSpace <= 0);
         }
 
         public string InstallPath { get; private set; }
@@ -153,7 +153,7 @@ namespace InstallerUI.Graph.Validation.Implementation
 
         public long FreeSpaceDifference { get; private set; }
 
-        public bool IsEnoughFreeSpace => !NoMemory(FreeSpaceDifference);
+        public bool IsEnoughFreeSpace => !NoFreeSpace(FreeSpaceDifference);
 
         IEnumerable IValidationData.Nodes => Graph;
         public bool RepeatableValidation => true;
