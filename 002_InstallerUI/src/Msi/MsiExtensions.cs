@@ -348,10 +348,10 @@ namespace InstallerUI.Msi
             engine.Log(LogLevel.Verbose, "Trying to get " + property + " for " + productCode);
             int returnLenght = 512;
             StringBuilder returnValue = new StringBuilder(returnLenght);
-            // Context 4 selects the per-machine installation and a null SID is required with it.
-            // The buffer holds 512 characters and is never retried, so a longer value or a failed
-            // call comes back as whatever the buffer holds, often an empty string.
-            uint result = MsiSourceListGetInfo(productCode, null, 4, 0, property, returnValue, ref returnLenght);
+            // The machine context selects the per-machine installation and a null SID is required
+            // with it. The buffer holds 512 characters and is never retried, so a longer value or a
+            // failed call comes back as whatever the buffer holds, often an empty string.
+            uint result = MsiSourceListGetInfo(productCode, null, (int)TagMsiInstallContext.Machine, 0, property, returnValue, ref returnLenght);
             if (result != 0)
             {
                 engine.Log(LogLevel.Verbose, $"Error code - {result}");
@@ -368,7 +368,7 @@ namespace InstallerUI.Msi
             // Uses the same per-machine context as SourceListGetInfo, so only machine-wide source
             // lists are changed. The raw MSI result is returned so the caller can decide what to
             // do on failure.
-            uint result = MsiSourceListSetInfo(productCode, null, 4, 0, property, value);
+            uint result = MsiSourceListSetInfo(productCode, null, (int)TagMsiInstallContext.Machine, 0, property, value);
 
             if (result != 0)
             {
