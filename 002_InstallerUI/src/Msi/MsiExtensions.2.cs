@@ -469,7 +469,7 @@ namespace InstallerUI.src.Msi
 
                 // Must run before GetPackageShortcutsState, which reads the ProductRegistryEntry
                 // set here.
-                TryGetDesktopShortcutState(engine, hBase, ref package, ref allFields);
+                TryGetProductRegistryEntry(engine, hBase, ref package, ref allFields);
 
                 package.ShortcutValue = Tools.GetPackageShortcutsState(engine, package.ProductRegistryEntry);
             }
@@ -477,7 +477,7 @@ namespace InstallerUI.src.Msi
             MsiInterop.MsiCloseHandle(hBase);
         }
 
-        private static void TryGetDesktopShortcutState(
+        private static void TryGetProductRegistryEntry(
             Engine engine, int hBase, ref Package package, ref Dictionary<uint, string[]> allFields)
         {
             engine.Log(LogLevel.Verbose, string.Format("Trying to get Properties for {0}", package.Id));

@@ -288,7 +288,7 @@ namespace InstallerUI.Msi
                 fields.Clear();
                 // ProductRegistryEntry is set by this call before it is used to read the shortcut
                 // state.
-                TryGetDesktopShortcutState(engine, hBase, ref package, ref fields);
+                TryGetProductRegistryEntry(engine, hBase, ref package, ref fields);
                 package.ShortcutValue = Tools.GetPackageShortcutsState(engine, package.ProductRegistryEntry);
             }
             // Runs even when the open failed, in which case hBase holds whatever the failed call
@@ -324,7 +324,7 @@ namespace InstallerUI.Msi
             package.PackageName = SourceListGetInfo(engine, package.ProductCode, "PackageName");
             package.PayloadSize = package.PayloadSize > 0 ? package.PayloadSize : GetDwordValueFromArp(engine, package.ProductCode, "EstimatedSize");
         }
-        private static void TryGetDesktopShortcutState(IEngineWrapper engine, int hBase, ref Package package, ref Dictionary<uint, string[]> allFields)
+        private static void TryGetProductRegistryEntry(IEngineWrapper engine, int hBase, ref Package package, ref Dictionary<uint, string[]> allFields)
         {
             engine.Log(LogLevel.Verbose, "Trying to get Properties for " + package.Id);
             MsiError getViewResult = GetView(hBase, "SELECT * FROM Property", ref allFields);
