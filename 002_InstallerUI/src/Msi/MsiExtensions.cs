@@ -94,37 +94,37 @@ namespace InstallerUI.Msi
         }
         public static MsiError GetView(int hBase, string sql, ref Dictionary<uint, string[]> allFields)
         {
-            int viewRecord;
-            MsiError result = MsiInterop.MsiDatabaseOpenView(hBase, sql, out viewRecord);
+            int viewHandle;
+            MsiError result = MsiInterop.MsiDatabaseOpenView(hBase, sql, out viewHandle);
             if (result != MsiError.NoError)
             {
                 return result;
             }
             int record = MsiInterop.MsiCreateRecord(0);
-            result = MsiInterop.MsiViewExecute(viewRecord, record);
+            result = MsiInterop.MsiViewExecute(viewHandle, record);
             MsiInterop.MsiCloseHandle(record);
             if (result != MsiError.NoError)
             {
-                MsiInterop.MsiCloseHandle(viewRecord);
+                MsiInterop.MsiCloseHandle(viewHandle);
                 return result;
             }
             // Column names are read into a fixed array of 30 slots. A table with more columns
             // would overflow it in GetStringBeforeEmpty.
             uint maxFieldsCount = 30;
             // Get the column names
-            MsiInterop.MsiViewGetColumnInfo(viewRecord, MsiColInfoType.Names, out record);
+            MsiInterop.MsiViewGetColumnInfo(viewHandle, MsiColInfoType.Names, out record);
             string[] headerNames = new String[maxFieldsCount];
             GetStringBeforeEmpty(record, maxFieldsCount, ref headerNames);
             uint columnCount = MsiInterop.MsiRecordGetFieldCount(record);
             MsiInterop.MsiCloseHandle(record);
             uint rowCount = 0;
-            while ((result = MsiInterop.MsiViewFetch(viewRecord, ref record)) == MsiError.NoError)
+            while ((result = MsiInterop.MsiViewFetch(viewHandle, ref record)) == MsiError.NoError)
             {
-                string[] packageDetailValue = new string[columnCount];
-                GetString(record, columnCount, ref packageDetailValue);
+                string[] rowValues = new string[columnCount];
+                GetString(record, columnCount, ref rowValues);
                 // Rows are stored under sequential keys 0, 1, 2, and so on, in fetch order. An
                 // existing entry with the same key is overwritten.
-                allFields[rowCount] = packageDetailValue;
+                allFields[rowCount] = rowValues;
                 rowCount++;
                 MsiInterop.MsiCloseHandle(record);
             }
@@ -132,11 +132,11 @@ namespace InstallerUI.Msi
             // error and is returned after the view handle is closed.
             if(result != MsiError.NoMoreItems)
             {
-                MsiInterop.MsiCloseHandle(viewRecord);
+                MsiInterop.MsiCloseHandle(viewHandle);
                 return result;
             }
-            result = MsiInterop.MsiViewClose(viewRecord);
-            MsiInterop.MsiCloseHandle(viewRecord);
+            result = MsiInterop.MsiViewClose(viewHandle);
+            MsiInterop.MsiCloseHandle(viewHandle);
             return result;
         }
         public static MsiError GetInfoAboutFeatures(IEngineWrapper engine, int hBase, ref Package package, ref Dictionary<uint, string[]> allFields)
@@ -183,14 +183,14 @@ namespace InstallerUI.Msi
             // Only custom actions named RemoveDriver...Rollback_prepare describe services. Their
             // Target is parsed later to link each service to a feature.
             Regex actionNamePattern = new Regex("^RemoveDriver\\w*Rollback_prepare$", RegexOptions.IgnoreCase);
-            List<string> customActions = new List<string>();
+            List<string> customActionTargets = new List<string>();
             foreach (KeyValuePair<uint, string[]> pair in allFields)
             {
                 if (!actionNamePattern.IsMatch(pair.Value[0]))
                 {
                     continue;
                 }
-                customActions.Add(pair.Value[1]);
+                customActionTargets.Add(pair.Value[1]);
             }
             // The dictionary is reused for the join query, so the CustomAction rows are cleared
             // first.
@@ -205,16 +205,16 @@ namespace InstallerUI.Msi
 
             try
             {
-                foreach (string customActionName in customActions)
+                foreach (string customActionTarget in customActionTargets)
                 {
                     // A target without "Feature" is resolved through its file name, which is
                     // matched against File rows to find the owning features. A target with
                     // "Feature" names the feature directly.
-                    if (customActionName.IndexOf("Feature" ,StringComparison.InvariantCultureIgnoreCase)  == -1)
+                    if (customActionTarget.IndexOf("Feature" ,StringComparison.InvariantCultureIgnoreCase)  == -1)
                     {
                         string fileName = string.Empty;
                         string serviceName = string.Empty;
-                        Tools.GetFileServiceInfo(engine, customActionName, ref fileName, ref serviceName);
+                        Tools.GetFileServiceInfo(engine, customActionTarget, ref fileName, ref serviceName);
                         foreach (KeyValuePair<uint, string[]> pair in allFields)
                         {
                             // The File.FileName column may hold "short|long" names. Only the long
@@ -233,7 +233,7 @@ namespace InstallerUI.Msi
                     {
                         string featureId = string.Empty;
                         string serviceName = string.Empty;
-                        Tools.GetServiceFeatureInfo(engine, customActionName, ref featureId, ref serviceName);
+                        Tools.GetServiceFeatureInfo(engine, customActionTarget, ref featureId, ref serviceName);
                         if (!package.ServiceFeature.ContainsKey(featureId))
                         {
                             package.ServiceFeature[featureId] = new List<string>();
@@ -276,8 +276,8 @@ namespace InstallerUI.Msi
             int hBase;
             // Prefers the cached local package and falls back to the source file. If both are
             // missing, the open fails and all table-based details are skipped.
-            MsiError resultPropertyLocalPackage = MsiInterop.MsiOpenDatabase(!string.IsNullOrEmpty(packageFileName) && File.Exists(packageFileName) ? packageFileName : sourceFile, MsiDbPersistMode.ReadOnly, out hBase);
-            if (resultPropertyLocalPackage == MsiError.NoError)
+            MsiError openResult = MsiInterop.MsiOpenDatabase(!string.IsNullOrEmpty(packageFileName) && File.Exists(packageFileName) ? packageFileName : sourceFile, MsiDbPersistMode.ReadOnly, out hBase);
+            if (openResult == MsiError.NoError)
             {
                 GetInfoAboutFeatures(engine, hBase, ref package, ref fields);
                 // GetView writes rows at keys starting from 0 and never clears the dictionary, so
@@ -404,12 +404,12 @@ namespace InstallerUI.Msi
             StringBuilder feature = new StringBuilder(39);
             StringBuilder parent = new StringBuilder(39);
             int idx = 0;
-            var list = new List<PackageFeature>();
+            var packageFeatures = new List<PackageFeature>();
             // Enumeration stops at the first non-zero return, whether it means no more items or an
             // error. Either way the features gathered so far become the package's feature array.
             while (MsiEnumFeatures(package.ProductCode, idx, feature, parent) == 0)
             {
-                var result = new PackageFeature
+                var packageFeature = new PackageFeature
                 {
                     Id = package.Id,
                     Parent = parent.ToString(),
@@ -418,11 +418,11 @@ namespace InstallerUI.Msi
 
                 GetProductFeaturesStates(engine, package.ProductCode, feature.ToString(), out var state);
 
-                result.State = state;
-                list.Add(result);
+                packageFeature.State = state;
+                packageFeatures.Add(packageFeature);
                 idx += 1;
             }
-            package.PackageFeatures = list.ToArray();
+            package.PackageFeatures = packageFeatures.ToArray();
             engine.Log( LogLevel.Verbose, "Success!");
         }
         public static void GetProductFeaturesStates(IEngineWrapper engine, string productCode, string featureId, out FeatureState state)
