@@ -56,11 +56,10 @@ namespace InstallerUI.InstallPrepare
 		{
 			_engine = engine;
 			_bootstrapperData = bootstrapperData;
-			string[] cmdlineInput = cmdline;
-			_engine.Log(LogLevel.Verbose,"Command.GetCommandLineArgs - "+JsonConvert.SerializeObject(cmdlineInput));
+			_engine.Log(LogLevel.Verbose,"Command.GetCommandLineArgs - "+JsonConvert.SerializeObject(cmdline));
 			// Extraction runs first on the raw args; when -x: is present, nothing else is parsed
 			// and the caller must check DetectInterruptedProcessFlag.
-			TryingToExtract(cmdlineInput);
+			TryingToExtract(cmdline);
 			if (DetectInterruptedProcessFlag()) {
 				return this;
 			}
@@ -68,7 +67,7 @@ namespace InstallerUI.InstallPrepare
 			ParseEngineCommandLineAdd();
 			// Flags from the engine's Cmdline_add are added first and real args overwrite them on
 			// equal keys.
-			ParseCommandLine(cmdlineInput);
+			ParseCommandLine(cmdline);
 			// Runs after parsing, since it reads -productPath and may add -burnsilentuninstall,
 			// which the silent flags already evaluated will not see.
 			FixWrongSituations(display, action);
@@ -549,8 +548,7 @@ namespace InstallerUI.InstallPrepare
 			_engine.Log(LogLevel.Verbose, "Extract path - " + pathToCleanup);
 			string absolutePath = Path.GetFullPath(pathToCleanup);
 			_engine.Log(LogLevel.Verbose, "Absolute path - " + absolutePath);
-			pathToCleanup = absolutePath;
-			return pathToCleanup;
+			return absolutePath;
 		}
 
 		internal static bool Extract(IEngineWrapper engine, [CanBeNull] string sourcePath, [CanBeNull] string extractPath)

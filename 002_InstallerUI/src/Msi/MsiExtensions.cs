@@ -535,8 +535,7 @@ namespace InstallerUI.Msi
             RegistryKey localKey = GetRegistryKey(sb.ToString());
             using (localKey)
             {
-                string value = localKey?.GetValue(propertyName) as string;
-                return value;
+                return localKey?.GetValue(propertyName) as string;
             }
         }
         public static int GetProductCodeByUpgradeCode(this IEngineWrapper engine, string upgradeCode, out string productCode, int iProductIndex = 0)
