@@ -182,12 +182,12 @@ namespace InstallerUI.InstallPrepare
 								// A leading '+' turns the feature on; any other name turns it off.
 								// An empty name between commas would throw here, since
 								// partFeature[0] has no character.
-								bool boolForPackage = partFeature[0] == '+';
-								string featureId = boolForPackage ? partFeature.Substring(1) : partFeature;
+								bool featureOn = partFeature[0] == '+';
+								string featureId = featureOn ? partFeature.Substring(1) : partFeature;
 								string keyToSetForUsedComponents = usedComponents[partPackage].Keys.FirstOrDefault(x => x.Equals(featureId, StringComparison.InvariantCultureIgnoreCase));
 								if (keyToSetForUsedComponents != null)
 								{
-									usedComponents[partPackage][keyToSetForUsedComponents] = boolForPackage;
+									usedComponents[partPackage][keyToSetForUsedComponents] = featureOn;
 								}
 								else
 								{
@@ -413,16 +413,16 @@ namespace InstallerUI.InstallPrepare
 			var allPackages = _bootstrapperData.Data.Packages.Where(x => x.Id.StartsWith(id, StringComparison.InvariantCultureIgnoreCase)).Select(x => x.Id).ToList();
 			foreach (var package in allPackages)
 			{
-				var x = pattern.Substring(1) + package;
+				var variable = pattern.Substring(1) + package;
 				// The fail-at-end variable is set only when the engine already defines it;
 				// fail-after is always set.
-				if (pattern.Equals(FailPatterns.Failatend) && _engine.Contains(x))
+				if (pattern.Equals(FailPatterns.Failatend) && _engine.Contains(variable))
 				{
-					_engine[x] = "1";
+					_engine[variable] = "1";
 				}
 				if (pattern.Equals(FailPatterns.Failafter))
 				{
-					_engine[x] = "1";
+					_engine[variable] = "1";
 				}
 			}
 			// "all" also sets a general variable, whether or not any package id starts with "all".
@@ -534,19 +534,19 @@ namespace InstallerUI.InstallPrepare
 				return null;
 			}
 
-			var unescapedSummary = new StringBuilder(args[index].Substring("-x:".Length));
+			var joinedPath = new StringBuilder(args[index].Substring("-x:".Length));
 			var i = index + 1;
 			// A path with spaces arrives split across several args; following args are joined back
 			// with single spaces until one starts with '-' or holds '=' or ':'. Example:
 			// "-x:C:\My" "Folder" "-q" gives "C:\My Folder".
 			for (; i < args.Length && !(args[i].StartsWith("-", StringComparison.Ordinal) || args[i].Contains("=") || args[i].Contains(":")); i++)
 			{
-				unescapedSummary.Append(" ");
-				unescapedSummary.Append(args[i]);
+				joinedPath.Append(" ");
+				joinedPath.Append(args[i]);
 			}
-			string pathToCleanup = unescapedSummary.ToString();
-			_engine.Log(LogLevel.Verbose, "Extract path - " + pathToCleanup);
-			string absolutePath = Path.GetFullPath(pathToCleanup);
+			string extractPath = joinedPath.ToString();
+			_engine.Log(LogLevel.Verbose, "Extract path - " + extractPath);
+			string absolutePath = Path.GetFullPath(extractPath);
 			_engine.Log(LogLevel.Verbose, "Absolute path - " + absolutePath);
 			return absolutePath;
 		}
