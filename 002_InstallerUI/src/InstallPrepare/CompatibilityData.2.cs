@@ -154,19 +154,19 @@ namespace InstallerUI.src.InstallPrepare
         }
 
         private void GetIncompatibilitiesByComponent(Engine engine, Dictionary<string, bool> planedPackages,
-            Dictionary<string, Dictionary<string, bool>> planedComponents, Problem obj, InstallerUI.src.Graph.MsiGraph graph, ref System.Collections.ObjectModel.ObservableCollection<InstallerUI.src.Graph.CompatNode> compatNodes)
+            Dictionary<string, Dictionary<string, bool>> planedComponents, Problem problem, InstallerUI.src.Graph.MsiGraph graph, ref System.Collections.ObjectModel.ObservableCollection<InstallerUI.src.Graph.CompatNode> compatNodes)
         {
             // Each name is tried first against package ids, then against feature ids of all
             // packages. Each match that is planned adds its own node.
-            var incomps = obj.ProductId.Split(';');
+            var incomps = problem.ProductId.Split(';');
 
             for (var i = 0; i < incomps.Length; i++)
             {
                 var component = incomps[i];
                 var result = new InstallerUI.src.Graph.CompatNode
                 {
-                    Desc = obj.Recommendation,
-                    ImagePath = string.Equals(obj.Level, "critical", StringComparison.OrdinalIgnoreCase) ? "pack://application:,,,/InstallerResources;component/img/temp-error.png" : "pack://application:,,,/InstallerResources;component/img/temp-warning.png"
+                    Desc = problem.Recommendation,
+                    ImagePath = string.Equals(problem.Level, "critical", StringComparison.OrdinalIgnoreCase) ? "pack://application:,,,/InstallerResources;component/img/temp-error.png" : "pack://application:,,,/InstallerResources;component/img/temp-warning.png"
                 };
 
                 // Case-insensitive substring match, and the first matching key wins. Every key of
@@ -177,8 +177,8 @@ namespace InstallerUI.src.InstallPrepare
                 // final result fill
                 if (incParent != null && planedPackages[incParent])
                 {
-                    result.Text = graph.IdToTitle[incParent] + ": " + obj.Description;
-                    IncompatibilityFound(engine, obj, result, ref compatNodes);
+                    result.Text = graph.IdToTitle[incParent] + ": " + problem.Description;
+                    IncompatibilityFound(engine, problem, result, ref compatNodes);
                 }
                 else
                 {
@@ -201,8 +201,8 @@ namespace InstallerUI.src.InstallPrepare
                         // Only features planned for install (value true) are reported.
                         if (planedComponents[foundElementParent][foundElement])
                         {
-                            result.Text = graph.GetFeatureTextByIdAndPackage(foundElement, foundElementParent) + ": " + obj.Description;
-                            IncompatibilityFound(engine, obj, result, ref compatNodes);
+                            result.Text = graph.GetFeatureTextByIdAndPackage(foundElement, foundElementParent) + ": " + problem.Description;
+                            IncompatibilityFound(engine, problem, result, ref compatNodes);
                         }
                     }
                 }
@@ -212,15 +212,15 @@ namespace InstallerUI.src.InstallPrepare
         /// <summary>
         /// A level other than "critical" or "warning" still adds the node, but sets neither flag.
         /// </summary>
-        private void IncompatibilityFound(Engine engine, Problem obj, InstallerUI.src.Graph.CompatNode node, ref System.Collections.ObjectModel.ObservableCollection<InstallerUI.src.Graph.CompatNode> compatNodes)
+        private void IncompatibilityFound(Engine engine, Problem problem, InstallerUI.src.Graph.CompatNode node, ref System.Collections.ObjectModel.ObservableCollection<InstallerUI.src.Graph.CompatNode> compatNodes)
         {
             compatNodes.Add(node);
-            if (string.Equals(obj.Level, "critical", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(problem.Level, "critical", StringComparison.OrdinalIgnoreCase))
             {
                 CriticalCompatibilityDetectedOnInstall = true;
             }
 
-            if (string.Equals(obj.Level, "warning", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(problem.Level, "warning", StringComparison.OrdinalIgnoreCase))
             {
                 WarningCompatibilityDetected = true;
             }

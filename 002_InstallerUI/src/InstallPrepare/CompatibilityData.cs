@@ -106,21 +106,21 @@ namespace InstallerUI.InstallPrepare
             CriticalCompatibilityDetectedOnInstall = false;
             WarningCompatibilityDetected = false;
 
-            foreach (var obj in Xmldata.ProblemsOnInstall)
+            foreach (var problem in Xmldata.ProblemsOnInstall)
             {
                 var node = new CompatNode
                 {
-                    Text = obj.Description,
-                    Description = obj.Recommendation,
-                    ImagePath = (string.Equals(obj.Level, "critical", StringComparison.InvariantCultureIgnoreCase) ? ImageMap.Absolute[ImageAliases.Error] : ImageMap.Absolute[ImageAliases.Warning])
+                    Text = problem.Description,
+                    Description = problem.Recommendation,
+                    ImagePath = (string.Equals(problem.Level, "critical", StringComparison.InvariantCultureIgnoreCase) ? ImageMap.Absolute[ImageAliases.Error] : ImageMap.Absolute[ImageAliases.Warning])
                 };
                 // "*" marks a problem that applies to the whole install, whatever is planned.
-                if (obj.ProductId == "*")
+                if (problem.ProductId == "*")
                 {
-                    IncompatibilityFound(engine, obj, node, ref compatNodes);
+                    IncompatibilityFound(engine, problem, node, ref compatNodes);
                 }
                 else
-                    GetIncompatibilitiesByComponent(engine, planedPackages, planedComponents, obj, usefulData, ref compatNodes);
+                    GetIncompatibilitiesByComponent(engine, planedPackages, planedComponents, problem, usefulData, ref compatNodes);
             }
         }
 
@@ -132,19 +132,19 @@ namespace InstallerUI.InstallPrepare
             IEngineWrapper engine,
             Dictionary<string, bool> planedPackages,
             Dictionary<string, Dictionary<string, bool>> planedComponents,
-            Problem obj,
+            Problem problem,
             IUsefulData usefulData,
             ref System.Collections.ObjectModel.ObservableCollection<CompatNode> compatNodes)
         {
-            var features = obj.ProductId.Split(';');
+            var components = problem.ProductId.Split(';');
 
-            for (var i = 0; i < features.Length; i++)
+            for (var i = 0; i < components.Length; i++)
             {
-                var component = features[i];
+                var component = components[i];
                 var node = new CompatNode
                 {
-                    Description = obj.Recommendation,
-                    ImagePath = (string.Equals(obj.Level, "critical", StringComparison.OrdinalIgnoreCase)
+                    Description = problem.Recommendation,
+                    ImagePath = (string.Equals(problem.Level, "critical", StringComparison.OrdinalIgnoreCase)
                         ? ImageMap.Absolute[ImageAliases.Error]
                         : ImageMap.Absolute[ImageAliases.Warning])
                 };
@@ -156,8 +156,8 @@ namespace InstallerUI.InstallPrepare
                 // rather than being skipped.
                 if (package != null && planedPackages[package])
                 {
-                    node.Text = usefulData.GetLocalValue(usefulData.IdToTitle, package) + ": " + obj.Description;
-                    IncompatibilityFound(engine, obj, node, ref compatNodes);
+                    node.Text = usefulData.GetLocalValue(usefulData.IdToTitle, package) + ": " + problem.Description;
+                    IncompatibilityFound(engine, problem, node, ref compatNodes);
                     continue;
                 }
 
@@ -177,8 +177,8 @@ namespace InstallerUI.InstallPrepare
                 if (!planedComponents[package][feature])
                     continue;
 
-                node.Text = usefulData.GetFeatureTextByIdAndPackage(feature, package) + ": " + obj.Description;
-                IncompatibilityFound(engine, obj, node, ref compatNodes);
+                node.Text = usefulData.GetFeatureTextByIdAndPackage(feature, package) + ": " + problem.Description;
+                IncompatibilityFound(engine, problem, node, ref compatNodes);
             }
         }
 
@@ -215,7 +215,7 @@ namespace InstallerUI.InstallPrepare
                 var product = new Product();
                 foreach (XmlNode childnode in xNode.ChildNodes)
                 {
-                    var temp = new List<string>();
+                    var values = new List<string>();
                     if (StringComparer.InvariantCultureIgnoreCase.Equals(childnode.Name, "Id"))
                         product.Id = childnode.InnerText;
                     if (StringComparer.InvariantCultureIgnoreCase.Equals(childnode.Name, "Requirement")
@@ -223,29 +223,29 @@ namespace InstallerUI.InstallPrepare
                     {
                         // Child elements are read by position: Level, Description, Recommendation,
                         // Order, Checktime. Fewer than five children throws on the index.
-                        temp.AddRange(childnode.ChildNodes.Cast<XmlNode>().Select(childNode => childNode.InnerText));
-                        var pr = new Problem
+                        values.AddRange(childnode.ChildNodes.Cast<XmlNode>().Select(childNode => childNode.InnerText));
+                        var problem = new Problem
                         {
-                            Level = temp[0],
-                            Description = temp[1],
-                            Recommendation = temp[2],
-                            Order = temp[3],
-                            Checktime = temp[4],
+                            Level = values[0],
+                            Description = values[1],
+                            Recommendation = values[2],
+                            Order = values[3],
+                            Checktime = values[4],
                             Type = childnode.Name.ToLowerInvariant()
                         };
-                        if (StringComparer.InvariantCultureIgnoreCase.Equals(pr.Level, "critical"))
+                        if (StringComparer.InvariantCultureIgnoreCase.Equals(problem.Level, "critical"))
                         {
                             critical = true;
 
-                            if (StringComparer.InvariantCultureIgnoreCase.Equals(pr.Checktime, "OnInstall"))
+                            if (StringComparer.InvariantCultureIgnoreCase.Equals(problem.Checktime, "OnInstall"))
                                 criticalInstall = true;
                         }
 
-                        if (StringComparer.InvariantCultureIgnoreCase.Equals(pr.Level, "warning"))
+                        if (StringComparer.InvariantCultureIgnoreCase.Equals(problem.Level, "warning"))
                             warning = true;
 
-                        temp.Clear();
-                        problems.Add(pr);
+                        values.Clear();
+                        problems.Add(problem);
                     }
                 }
 
@@ -260,14 +260,14 @@ namespace InstallerUI.InstallPrepare
             return products;
         }
 
-        private void IncompatibilityFound(IEngineWrapper engine, Problem obj, CompatNode node, ref System.Collections.ObjectModel.ObservableCollection<CompatNode> compatNodes)
+        private void IncompatibilityFound(IEngineWrapper engine, Problem problem, CompatNode node, ref System.Collections.ObjectModel.ObservableCollection<CompatNode> compatNodes)
         {
             compatNodes.Add(node);
 
-            if (string.Equals(obj.Level, "critical", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(problem.Level, "critical", StringComparison.OrdinalIgnoreCase))
                 CriticalCompatibilityDetectedOnInstall = true;
 
-            if (string.Equals(obj.Level, "warning", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(problem.Level, "warning", StringComparison.OrdinalIgnoreCase))
                 WarningCompatibilityDetected = true;
 
             engine.Log(Microsoft.Tools.WindowsInstallerXml.Bootstrapper.LogLevel.Verbose, "Incompatibility found: " + node.Text);
