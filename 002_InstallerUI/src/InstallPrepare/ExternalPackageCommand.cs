@@ -165,7 +165,7 @@ namespace InstallerUI.InstallPrepare
             return new ExternalPackageCommand(engine)
             {
                 Id = package.Id,
-                ProductCode = GetPackageCode(package.Id, package.ProductCode),
+                ProductCode = GetProductCode(package.Id, package.ProductCode),
                 LastUsedSource = package.LastUsedSource,
                 CachedPath = package.CachedPath,
                 PackageName = package.PackageName,
@@ -179,7 +179,7 @@ namespace InstallerUI.InstallPrepare
         /// A product code registered for this id through the IUsefulData service wins over the
         /// package's own; if the service or its map is missing, the package value is used.
         /// </summary>
-        private static string GetPackageCode(string packageId, string packageProductCode)
+        private static string GetProductCode(string packageId, string packageProductCode)
         {
             var productCodes = Mef.GetService<IUsefulData>()?.IdToProductCode;
             return productCodes?.ContainsKey(packageId) == true
