@@ -70,11 +70,11 @@ namespace InstallerUI.InstallPrepare
             _engine.LogVerbose($"Creating command line for install packages. External packages count: {_externalPackages.Count}");
             foreach (var package in _externalPackages)
             {
-                var egp = ExternalPackageCommand.CreateInstallCommand(_engine, package, msiPropertyInformation);
-                _engine.LogVerbose(egp.GetCommandLine(BootstrapperMode.None));
+                var command = ExternalPackageCommand.CreateInstallCommand(_engine, package, msiPropertyInformation);
+                _engine.LogVerbose(command.GetCommandLine(BootstrapperMode.None));
                 // Indexer assignment, so a repeated package id keeps the last command instead of
                 // throwing.
-                Information[package.Id] = egp;
+                Information[package.Id] = command;
             }
         }
 
@@ -83,9 +83,9 @@ namespace InstallerUI.InstallPrepare
             _engine.LogVerbose($"Creating command line for remove packages. External packages count: {_externalPackages.Count}");
             foreach (var package in _externalPackages)
             {
-                var egp = ExternalPackageCommand.CreateRemoveCommand(_engine, package, msiPropertyInformation);
-                _engine.LogVerbose(egp.GetCommandLine(BootstrapperMode.None));
-                Information[package.Id] = egp;
+                var command = ExternalPackageCommand.CreateRemoveCommand(_engine, package, msiPropertyInformation);
+                _engine.LogVerbose(command.GetCommandLine(BootstrapperMode.None));
+                Information[package.Id] = command;
             }
         }
 
@@ -98,15 +98,15 @@ namespace InstallerUI.InstallPrepare
                 // Marked before the command is built, so skipped packages still report as
                 // external.
                 _allExternals[package.Id] = true;
-                var egpCommand = ExternalPackageCommand.CreateModifyCommand(_engine, package, usedComponents);
+                var command = ExternalPackageCommand.CreateModifyCommand(_engine, package, usedComponents);
                 // A null command means this package needs no change for the chosen components.
-                if (egpCommand == null)
+                if (command == null)
                 {
                     _engine.LogVerbose("Skipping Package: " + package.Id + "... by AnalyzeModify in ExternalPackagesInformation.");
                     continue;
                 }
-                _engine.LogVerbose(egpCommand.GetCommandLine(BootstrapperMode.None));
-                Information[package.Id] = egpCommand;
+                _engine.LogVerbose(command.GetCommandLine(BootstrapperMode.None));
+                Information[package.Id] = command;
             }
         }
     }
