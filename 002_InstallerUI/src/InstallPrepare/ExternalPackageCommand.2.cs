@@ -121,22 +121,22 @@ namespace InstallerUI.src.InstallPrepare
 
             foreach (var pair in PropertyValue)
             {
-                var val = pair.Value;
-                int start = val.IndexOf('[');
-                int end = val.IndexOf(']');
+                var value = pair.Value;
+                int start = value.IndexOf('[');
+                int end = value.IndexOf(']');
                 try
                 {
                     while (start != -1 && end != -1)
                     {
-                        var str = val.Substring(start + 1, end - start - 1);
-                        if (_engine.StringVariables.Contains(str))
+                        var variableName = value.Substring(start + 1, end - start - 1);
+                        if (_engine.StringVariables.Contains(variableName))
                         {
-                            val = val.Remove(start, end - start + 1).Insert(start, _engine.StringVariables[str]);
-                            toBeUpdated[pair.Key] = val;
+                            value = value.Remove(start, end - start + 1).Insert(start, _engine.StringVariables[variableName]);
+                            toBeUpdated[pair.Key] = value;
                         }
                         else
                         {
-                            _engine.Log(LogLevel.Verbose, $"WARNING! No such engine variable - {str}");
+                            _engine.Log(LogLevel.Verbose, $"WARNING! No such engine variable - {variableName}");
                             if(toBeUpdated.ContainsKey(pair.Key))
                             {
                                 toBeUpdated.Remove(pair.Key);
@@ -144,8 +144,8 @@ namespace InstallerUI.src.InstallPrepare
                             break;
                         }
 
-                        start = val.IndexOf('[');
-                        end = val.IndexOf(']');
+                        start = value.IndexOf('[');
+                        end = value.IndexOf(']');
                     }
                 }
                 catch (Exception e)

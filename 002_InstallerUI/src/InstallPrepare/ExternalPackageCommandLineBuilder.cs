@@ -202,22 +202,22 @@ namespace InstallerUI.InstallPrepare
 
             foreach (var pair in _command.PropertyValue)
             {
-                var val = pair.Value;
-                int start = val.IndexOf('[');
-                int end = val.IndexOf(']');
+                var value = pair.Value;
+                int start = value.IndexOf('[');
+                int end = value.IndexOf(']');
                 try
                 {
                     while (start != -1 && end != -1)
                     {
-                        var str = val.Substring(start + 1, end - start - 1);
-                        if (_engine.Contains(str))
+                        var variableName = value.Substring(start + 1, end - start - 1);
+                        if (_engine.Contains(variableName))
                         {
-                            val = val.Remove(start, end - start + 1).Insert(start, _engine[str]);
-                            toBeUpdated[pair.Key] = val;
+                            value = value.Remove(start, end - start + 1).Insert(start, _engine[variableName]);
+                            toBeUpdated[pair.Key] = value;
                         }
                         else
                         {
-                            _engine.Log(LogLevel.Verbose, $"WARNING! No such engine variable - {str}");
+                            _engine.Log(LogLevel.Verbose, $"WARNING! No such engine variable - {variableName}");
                             if(toBeUpdated.ContainsKey(pair.Key))
                             {
                                 toBeUpdated.Remove(pair.Key);
@@ -225,8 +225,8 @@ namespace InstallerUI.InstallPrepare
                             break;
                         }
 
-                        start = val.IndexOf('[');
-                        end = val.IndexOf(']');
+                        start = value.IndexOf('[');
+                        end = value.IndexOf(']');
                     }
                 }
                 catch (Exception e)
