@@ -62,10 +62,10 @@ namespace InstallerUI.InstallPrepare.Cache
             productCode = productCode?.Replace("{", string.Empty).Replace("}", string.Empty);
             // "productCode" is replaced before "version", so the product code text itself is then
             // searched for "version".
-            var productVersion = "{productCode}vversion".Replace("productCode", productCode?.ToUpperInvariant()).Replace("version", version);
+            var cacheFolderName = "{productCode}vversion".Replace("productCode", productCode?.ToUpperInvariant()).Replace("version", version);
             // If any part is missing, logs an error and returns null.
             if (productCode.IsNotNullOrWhiteSpace() && packageName.IsNotNullOrWhiteSpace() && version.IsNotNullOrWhiteSpace())
-                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Package Cache", productVersion, packageName);
+                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Package Cache", cacheFolderName, packageName);
 
             Mef.GetService<IEngineWrapper>().LogError(
                 "Error: GetDefaultSourcePackage some arguments is null: product " + productCode + " package " + packageName + " version " + version + ".");
