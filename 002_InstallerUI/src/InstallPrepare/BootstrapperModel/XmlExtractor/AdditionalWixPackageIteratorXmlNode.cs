@@ -38,13 +38,13 @@ namespace InstallerUI.InstallPrepare.BootstrapperModel.XmlExtractor
             foreach (XPathNavigator extractPackage in GetIterator(root))
             {
                 AdditionalWixPackageProperties additionalWixPackageProperty = new AdditionalWixPackageProperties();
-                string Package = extractPackage.GetAttribute("Package");
-                string DEFGlobalProductName = extractPackage.GetAttribute("DEFGlobalProductName");
+                string package = extractPackage.GetAttribute("Package");
+                string globalProductName = extractPackage.GetAttribute("DEFGlobalProductName");
                 
                 // A missing attribute leaves the field null rather than failing; entries with no
                 // Package are still returned.
-                Package.SetIfNotDefault(v => additionalWixPackageProperty.Package = v, null);
-                DEFGlobalProductName.SetIfNotDefault(v => additionalWixPackageProperty.DEFGlobalProductName = v, null);
+                package.SetIfNotDefault(v => additionalWixPackageProperty.Package = v, null);
+                globalProductName.SetIfNotDefault(v => additionalWixPackageProperty.DEFGlobalProductName = v, null);
 
                 yield return additionalWixPackageProperty;
             }

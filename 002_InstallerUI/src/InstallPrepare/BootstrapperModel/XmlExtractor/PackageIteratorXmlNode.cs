@@ -119,9 +119,9 @@ namespace InstallerUI.InstallPrepare.BootstrapperModel.XmlExtractor
 			var packageIdTrimmed = package.Id.Replace(X86PostFix, string.Empty).Replace(X64PostFix, string.Empty);
 			// Entries are matched ignoring case; when several entries name the same property, the
 			// last one wins.
-			foreach (var el in externalMsi.Where(obj => obj.Package.Equals(packageIdTrimmed, StringComparison.InvariantCultureIgnoreCase)))
+			foreach (var msiProperty in externalMsi.Where(p => p.Package.Equals(packageIdTrimmed, StringComparison.InvariantCultureIgnoreCase)))
 			{
-				package.ExternalMsiPropertyValue[el.Property] = el.Value;
+				package.ExternalMsiPropertyValue[msiProperty.Property] = msiProperty.Value;
 			}
 		}
 
