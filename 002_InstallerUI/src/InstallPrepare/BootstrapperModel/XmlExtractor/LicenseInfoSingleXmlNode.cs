@@ -33,7 +33,7 @@ namespace InstallerUI.InstallPrepare.BootstrapperModel.XmlExtractor
         public string GetLicenseFileName(XPathNavigator root)
         {
 
-            // If the file has no LicenseInformation node, this is null and the next line throws.
+            // If the file has no LicenseInformation node, this is null and GetAttribute returns null.
             var xmlNode = GetNode(root);
             return xmlNode.GetAttribute("LicenseFile");
         }
