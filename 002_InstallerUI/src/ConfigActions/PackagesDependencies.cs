@@ -28,7 +28,7 @@ namespace InstallerUI.ConfigActions {
     [Export(typeof(IDependencies))]
     [Export(typeof(IValidator))]
     [Export(typeof(IDependenciesValidationData))]
-    [ExportMetadata("OrderPriority", (byte)120)]
+    [ExportMetadata("OrderPriority", (byte)ValidationOrderPriority.FeaturesDependencies)]
     [PartCreationPolicy(CreationPolicy.Shared)]
     public sealed class PackagesDependencies : IDependencies, IValidator, IDependenciesValidationData, IValidationData {
         /// <summary>

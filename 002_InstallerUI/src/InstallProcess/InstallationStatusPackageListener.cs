@@ -86,7 +86,7 @@ namespace InstallerUI.InstallProcess {
         private void OnError(ErrorEventArgs args) {
             // Error code 1602 and proxy or server authentication errors are not recorded as
             // package failures.
-            if(args.ErrorCode == 1602 ||
+            if(args.ErrorCode == MsiReturnCodes.ERROR_INSTALL_USEREXIT ||
               args.ErrorType == ErrorType.HttpProxyAuthentication ||
               args.ErrorType == ErrorType.HttpServerAuthentication) {
                 return;

@@ -55,7 +55,7 @@ namespace InstallerUI.InstallProcess
                 SavedInstallForward = InstallForward,
                 SavedBurnProgress = BurnProgress,
                 MaxShift = 100 / PackageCount,
-                MaxTics = (180000 * PackageCount) / (100 * _pid.TimeStep)
+                MaxTics = (WakeProgressParameters.MaxPause * PackageCount) / (100 * _pid.TimeStep)
             };
 
             // The thread only builds and enables the timer and then ends, and Elapsed runs on

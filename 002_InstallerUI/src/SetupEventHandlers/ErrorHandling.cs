@@ -41,7 +41,7 @@ namespace InstallerUI.SetupEventHandlers
         {
             // 1602 is returned before the cancel check, so it leaves Result unchanged and is not
             // logged.
-            if (args.ErrorCode == 1602)
+            if (args.ErrorCode == MsiReturnCodes.ERROR_INSTALL_USEREXIT)
             {
                 return;
             }
