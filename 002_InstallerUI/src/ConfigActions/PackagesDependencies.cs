@@ -119,11 +119,11 @@ namespace InstallerUI.ConfigActions {
             bool hasChanges;
             do {
                 // The pressed node is passed on every repetition, not only the first.
-                hasChanges = CheckDependenciesByType("double", items, node);
+                hasChanges = CheckDependenciesByType(DependenciesData.DoubleDependency, items, node);
             }
             while (hasChanges);
             do {
-                hasChanges = CheckDependenciesByType("single", items);
+                hasChanges = CheckDependenciesByType(DependenciesData.SingleDependency, items);
             }
             while (hasChanges);
         }
@@ -137,12 +137,12 @@ namespace InstallerUI.ConfigActions {
                     }
                     string packageId = node.FeatureData.PackageId;
                     switch (type) {
-                        case "single":
+                        case DependenciesData.SingleDependency:
                             // Data[packageId] is safe here because IsDependentMainFeatureNode
                             // already required the key.
                             hasChanges |= SetDependenciesValuesSingle(items, packageId, Data[packageId].Data);
                             break;
-                        case "double":
+                        case DependenciesData.DoubleDependency:
                             hasChanges |= SetDependenciesValuesDouble(items, packageId, Data[packageId].Data, pressedNode);
                             break;
                         default:
@@ -226,12 +226,12 @@ namespace InstallerUI.ConfigActions {
 
         private bool CheckNodeForDependence(Node node, ICollection<string> featureDependencies, bool value, string type, KeyValuePair<string, string> parentDep) {
             switch (type) {
-                case "single":
+                case DependenciesData.SingleDependency:
                     if (featureDependencies.Contains(node.FeatureData.FeatureId)) {
                         return CheckNodeForDependenceTypeSingle(node, value, parentDep);
                     }
                     break;
-                case "double":
+                case DependenciesData.DoubleDependency:
                     if (featureDependencies.Contains(node.FeatureData.FeatureId)) {
                         return CheckNodeForDependenceTypeDouble(node, value);
                     }

@@ -91,7 +91,7 @@ namespace InstallerUI.ConfigActions
                     // P is compared case-insensitively, while F entries are matched
                     // case-sensitively through List.Contains.
                     if (restriction.P.Equals(item.FeatureData.PackageId, StringComparison.InvariantCultureIgnoreCase) &&
-                        restriction.Type.Equals("exclude", StringComparison.InvariantCultureIgnoreCase))
+                        restriction.Type.Equals(Restriction.ExcludeRestriction, StringComparison.InvariantCultureIgnoreCase))
                     {
                         // A main feature with children stays ticked itself, and only its listed
                         // descendants are unticked. A main feature with no children is unticked
@@ -170,7 +170,7 @@ namespace InstallerUI.ConfigActions
                 {
                     foreach (var restriciton in dataItem.Restrictions)
                     {
-                        if (restriciton.Type.Equals("exclude", StringComparison.InvariantCultureIgnoreCase))
+                        if (restriciton.Type.Equals(Restriction.ExcludeRestriction, StringComparison.InvariantCultureIgnoreCase))
                         {
                             foreach (var item in restriciton.F)
                             {
