@@ -24,8 +24,7 @@ namespace InstallerUI.ConfigActions
 
         protected virtual T GetTest<T>(string param)
         {
-            var jsonObject = Newtonsoft.Json.JsonConvert.DeserializeObject<T>(param);
-            return jsonObject;
+            return Newtonsoft.Json.JsonConvert.DeserializeObject<T>(param);
         }
 
         /// <summary>

@@ -153,8 +153,7 @@ namespace InstallerUI.ConfigActions
             if (wait)
             {
                 newProc.WaitForExit();
-                var resultCode = newProc.ExitCode;
-                engine.Log(LogLevel.Verbose, $"Return code - {resultCode}");
+                engine.Log(LogLevel.Verbose, $"Return code - {newProc.ExitCode}");
             }
             newProc.Dispose();
         }

@@ -57,8 +57,7 @@ namespace InstallerUI.ConfigActions
 
             foreach (var obj in Data)
             {
-                var actions = obj.Action;
-                switch (actions)
+                switch (obj.Action)
                 {
                     case ServiceActions.Stop:
                         if (obj.On.Any(x => x.Equals(currentPath.ToString(), System.StringComparison.InvariantCultureIgnoreCase)))
