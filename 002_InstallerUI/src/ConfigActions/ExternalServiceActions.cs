@@ -55,14 +55,14 @@ namespace InstallerUI.ConfigActions
                 return;
             }
 
-            foreach (var obj in Data)
+            foreach (var serviceAction in Data)
             {
-                switch (obj.Action)
+                switch (serviceAction.Action)
                 {
                     case ServiceActions.Stop:
-                        if (obj.On.Any(x => x.Equals(currentPath.ToString(), System.StringComparison.InvariantCultureIgnoreCase)))
+                        if (serviceAction.On.Any(x => x.Equals(currentPath.ToString(), System.StringComparison.InvariantCultureIgnoreCase)))
                         {
-                            ServiceTools.TryStopService(_engine, obj.Id);
+                            ServiceTools.TryStopService(_engine, serviceAction.Id);
                         }
                         break;
                     default:

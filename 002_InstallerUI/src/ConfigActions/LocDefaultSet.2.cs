@@ -53,21 +53,21 @@ namespace InstallerUI.src.ConfigActions
                 if (Data.ContainsKey(packageDependenciesName))
                 {
                     _engine.Log(LogLevel.Verbose, String.Format("packageDependenciesName: {0} found.", packageDependenciesName));
-                    var obj = Data[packageDependenciesName];
+                    var locDefaultSetData = Data[packageDependenciesName];
 
-                    if (obj.Type.Equals("set", StringComparison.InvariantCultureIgnoreCase))
+                    if (locDefaultSetData.Type.Equals("set", StringComparison.InvariantCultureIgnoreCase))
                     {
                         foreach (var feature in package.Value)
                         {
                             // Overwrites any choice made earlier for this feature.
-                            usedComponents[package.Key][feature.Key] = obj.F.Contains(feature.Key);
+                            usedComponents[package.Key][feature.Key] = locDefaultSetData.F.Contains(feature.Key);
                         }
                     }
-                    else if (obj.Type.Equals("exclude", StringComparison.InvariantCultureIgnoreCase))
+                    else if (locDefaultSetData.Type.Equals("exclude", StringComparison.InvariantCultureIgnoreCase))
                     {
                         foreach (var feature in package.Value)
                         {
-                            usedComponents[package.Key][feature.Key] = !obj.F.Contains(feature.Key);
+                            usedComponents[package.Key][feature.Key] = !locDefaultSetData.F.Contains(feature.Key);
                         }
                     }
                 }
@@ -104,17 +104,17 @@ namespace InstallerUI.src.ConfigActions
                     {
                         _engine.Log(LogLevel.Verbose, String.Format("Package default set: {0} found.", packageDependenciesName));
 
-                        var obj = Data[packageDependenciesName];
+                        var locDefaultSetData = Data[packageDependenciesName];
 
-                        if (obj.Type.Equals("set", StringComparison.InvariantCultureIgnoreCase))
+                        if (locDefaultSetData.Type.Equals("set", StringComparison.InvariantCultureIgnoreCase))
                         {
-                            item.IsChecked = obj.F.Contains(item.FeatureId);
-                            SetType(item.Children, obj);
+                            item.IsChecked = locDefaultSetData.F.Contains(item.FeatureId);
+                            SetType(item.Children, locDefaultSetData);
                         }
-                        else if (obj.Type.Equals("exclude", StringComparison.InvariantCultureIgnoreCase))
+                        else if (locDefaultSetData.Type.Equals("exclude", StringComparison.InvariantCultureIgnoreCase))
                         {
-                            item.IsChecked = !obj.F.Contains(item.FeatureId);
-                            ExcludeType(item.Children, obj);
+                            item.IsChecked = !locDefaultSetData.F.Contains(item.FeatureId);
+                            ExcludeType(item.Children, locDefaultSetData);
                         }
 
                     }

@@ -171,10 +171,10 @@ namespace InstallerUI.ConfigActions {
                 return false;
             }
             bool hasChanges = false;
-            IEnumerable<DependenciesData> enumerable = from dep in dependencies
-                                                       where dep.IsDoubleDependencyType()
-                                                       select dep;
-            foreach (DependenciesData dep in enumerable) {
+            IEnumerable<DependenciesData> doubleDependencies = from dep in dependencies
+                                                               where dep.IsDoubleDependencyType()
+                                                               select dep;
+            foreach (DependenciesData dep in doubleDependencies) {
                 // For the pressed feature itself its own checked state drives the value; for other
                 // features the current tree state is looked up.
                 if (pressedNode.IsFeatureNameMatch(dep.F)) {
@@ -188,10 +188,10 @@ namespace InstallerUI.ConfigActions {
         }
 
         private bool SetDependenciesValuesSingle(ICollection<Node> items, string packageId, IEnumerable<DependenciesData> dependencies) {
-            var enumerable = from dep in dependencies
-                             where dep.IsSingleDependencyType()
-                             select dep;
-            return enumerable.Aggregate(
+            var singleDependencies = from dep in dependencies
+                                     where dep.IsSingleDependencyType()
+                                     select dep;
+            return singleDependencies.Aggregate(
                 false,
                 (hasChanges, dep) => hasChanges | SetDependenciesValue(items, dep, IsCheckedDependenciesKey(items, dep.F, packageId), packageId)
             );

@@ -74,8 +74,8 @@ namespace InstallerUI.InstallProcess.PackageActions
             // package is not null here because the storage lookup above succeeded, and that lookup
             // rejects a null package.
             Engine.LogVerbose($"{nameof(PackageActionFlow)}: {nameof(Apply)} [{actions.Count}] {nameof(actions)} for {package.Id}.");
-            foreach (var action1 in actions)
-                action1.Apply(packageAssignedActions.Package);
+            foreach (var assignedAction in actions)
+                assignedAction.Apply(packageAssignedActions.Package);
         }
 
         private void RollBack(AssignedActionKind action, Package package)
