@@ -57,12 +57,12 @@ namespace InstallerUI.ConfigActions
         /// </summary>
         private void LoadPackageGroups()
         {
-            string addCapacity = SystemInfo.Is64BitOperatingSystem ? "_x64" : "_x32";
+            string bitnessSuffix = SystemInfo.Is64BitOperatingSystem ? "_x64" : "_x32";
             int packageGroupId = 1;
 
             while (true)
             {
-                string packageGroupName = GetPackageGroupBundleVariableName(packageGroupId, addCapacity);
+                string packageGroupName = GetPackageGroupBundleVariableName(packageGroupId, bitnessSuffix);
                 PackagesGroupData packageGroupData = Get<PackagesGroupData>(packageGroupName);
                 if (packageGroupData == null)
                 {
@@ -86,9 +86,9 @@ namespace InstallerUI.ConfigActions
             }
         }
 
-        private static string GetPackageGroupBundleVariableName(int groupId, string addCapacity)
+        private static string GetPackageGroupBundleVariableName(int groupId, string bitnessSuffix)
         {
-            return $"PackagesGroup_{groupId}{addCapacity}";
+            return $"PackagesGroup_{groupId}{bitnessSuffix}";
         }
 
         private void AnalyzeAllGroupNodes(ICollection<Node> nodes)

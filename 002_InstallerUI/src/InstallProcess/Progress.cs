@@ -152,7 +152,7 @@ namespace InstallerUI.InstallProcess
             }
         }
 
-        private string GetInfoMessage(int progress, bool cancel, string chosenPath, string chosenPathWord)
+        private string GetInfoMessage(int progress, bool cancel, string progressMessageKey, string chosenPathWord)
         {
             if (progress == 0)
             {
@@ -171,7 +171,7 @@ namespace InstallerUI.InstallProcess
             }
             else
             {
-                return string.Format(Defines.GetLocalizedString(chosenPath), progress);
+                return string.Format(Defines.GetLocalizedString(progressMessageKey), progress);
             }
         }
 
