@@ -64,7 +64,7 @@ namespace InstallerUI.InstallProcess.PackageActions
         private bool CheckAction(AssignedActionKind action)
         {
             // None and All are filter values, not real actions, so neither one can be assigned.
-            return !EqualityComparer<AssignedActionKind>.Default.Equals(action, AssignedActionKind.None) && !EqualityComparer<AssignedActionKind>.Default.Equals(action, AssignedActionKind.All);
+            return action != AssignedActionKind.None && action != AssignedActionKind.All;
         }
 
 
