@@ -28,7 +28,7 @@ namespace InstallerUI.ConfigActions {
     [Export(typeof(IDependencies))]
     [Export(typeof(IValidator))]
     [Export(typeof(IDependenciesValidationData))]
-    [ExportMetadata("OrderPriority", (byte)120)]
+    [ExportMetadata("OrderPriority", (byte)ValidationOrderPriority.FeaturesDependencies)]
     [PartCreationPolicy(CreationPolicy.Shared)]
     public sealed class PackagesDependencies : IDependencies, IValidator, IDependenciesValidationData, IValidationData {
         /// <summary>
@@ -119,11 +119,11 @@ namespace InstallerUI.ConfigActions {
             bool hasChanges;
             do {
                 // The pressed node is passed on every repetition, not only the first.
-                hasChanges = CheckDependenciesByType("double", items, node);
+                hasChanges = CheckDependenciesByType(DependenciesData.DoubleDependency, items, node);
             }
             while (hasChanges);
             do {
-                hasChanges = CheckDependenciesByType("single", items);
+                hasChanges = CheckDependenciesByType(DependenciesData.SingleDependency, items);
             }
             while (hasChanges);
         }
@@ -137,12 +137,12 @@ namespace InstallerUI.ConfigActions {
                     }
                     string packageId = node.FeatureData.PackageId;
                     switch (type) {
-                        case "single":
+                        case DependenciesData.SingleDependency:
                             // Data[packageId] is safe here because IsDependentMainFeatureNode
                             // already required the key.
                             hasChanges |= SetDependenciesValuesSingle(items, packageId, Data[packageId].Data);
                             break;
-                        case "double":
+                        case DependenciesData.DoubleDependency:
                             hasChanges |= SetDependenciesValuesDouble(items, packageId, Data[packageId].Data, pressedNode);
                             break;
                         default:
@@ -171,10 +171,10 @@ namespace InstallerUI.ConfigActions {
                 return false;
             }
             bool hasChanges = false;
-            IEnumerable<DependenciesData> enumerable = from dep in dependencies
-                                                       where dep.IsDoubleDependencyType()
-                                                       select dep;
-            foreach (DependenciesData dep in enumerable) {
+            IEnumerable<DependenciesData> doubleDependencies = from dep in dependencies
+                                                               where dep.IsDoubleDependencyType()
+                                                               select dep;
+            foreach (DependenciesData dep in doubleDependencies) {
                 // For the pressed feature itself its own checked state drives the value; for other
                 // features the current tree state is looked up.
                 if (pressedNode.IsFeatureNameMatch(dep.F)) {
@@ -188,10 +188,10 @@ namespace InstallerUI.ConfigActions {
         }
 
         private bool SetDependenciesValuesSingle(ICollection<Node> items, string packageId, IEnumerable<DependenciesData> dependencies) {
-            var enumerable = from dep in dependencies
-                             where dep.IsSingleDependencyType()
-                             select dep;
-            return enumerable.Aggregate(
+            var singleDependencies = from dep in dependencies
+                                     where dep.IsSingleDependencyType()
+                                     select dep;
+            return singleDependencies.Aggregate(
                 false,
                 (hasChanges, dep) => hasChanges | SetDependenciesValue(items, dep, IsCheckedDependenciesKey(items, dep.F, packageId), packageId)
             );
@@ -226,12 +226,12 @@ namespace InstallerUI.ConfigActions {
 
         private bool CheckNodeForDependence(Node node, ICollection<string> featureDependencies, bool value, string type, KeyValuePair<string, string> parentDep) {
             switch (type) {
-                case "single":
+                case DependenciesData.SingleDependency:
                     if (featureDependencies.Contains(node.FeatureData.FeatureId)) {
                         return CheckNodeForDependenceTypeSingle(node, value, parentDep);
                     }
                     break;
-                case "double":
+                case DependenciesData.DoubleDependency:
                     if (featureDependencies.Contains(node.FeatureData.FeatureId)) {
                         return CheckNodeForDependenceTypeDouble(node, value);
                     }

@@ -55,7 +55,7 @@ namespace InstallerUI.InstallProcess
                 SavedInstallForward = InstallForward,
                 SavedBurnProgress = BurnProgress,
                 MaxShift = 100 / PackageCount,
-                MaxTics = (180000 * PackageCount) / (100 * _pid.TimeStep)
+                MaxTics = (WakeProgressParameters.MaxPause * PackageCount) / (100 * _pid.TimeStep)
             };
 
             // The thread only builds and enables the timer and then ends, and Elapsed runs on
@@ -152,7 +152,7 @@ namespace InstallerUI.InstallProcess
             }
         }
 
-        private string GetInfoMessage(int progress, bool cancel, string chosenPath, string chosenPathWord)
+        private string GetInfoMessage(int progress, bool cancel, string progressMessageKey, string chosenPathWord)
         {
             if (progress == 0)
             {
@@ -171,7 +171,7 @@ namespace InstallerUI.InstallProcess
             }
             else
             {
-                return string.Format(Defines.GetLocalizedString(chosenPath), progress);
+                return string.Format(Defines.GetLocalizedString(progressMessageKey), progress);
             }
         }
 
