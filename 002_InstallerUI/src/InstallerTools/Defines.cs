@@ -91,10 +91,10 @@ namespace InstallerUI.InstallerTools
 			}
 			
 			engine.LogVerbose($"Initialize resource storage with culture [{culture}]");
-			// Resources must be loaded before FillDictionaries reads size suffixes, and both
+			// Resources must be loaded before FillSizeSuffixes reads them, and both
 			// precede the install path extraction.
 			ResourceStorage.LoadCultureResources(culture);
-			FillDictionaries();
+			FillSizeSuffixes();
 			DefaultInstallPath.ExtractDefaultInstallPath(engine);
 		}
 
@@ -119,9 +119,9 @@ namespace InstallerUI.InstallerTools
 		private ILocalizedResourcesStorage ResourceStorage { get; }
 
 		/// <summary>
-		/// Заполнить словари данными.
+		/// Заполнить суффиксы размеров текстами текущей культуры.
 		/// </summary>
-		private void FillDictionaries()
+		private void FillSizeSuffixes()
 		{
 			// The array is shared and mutable; order must stay byte, kb, mb, gb, tb because the
 			// index is the power of 1024.
