@@ -48,8 +48,7 @@ namespace InstallerUI.Various
 
             // Parsing ignores case; an unknown name falls back to the enum's default value rather
             // than failing.
-            bool result = Enum.TryParse(engine[@"MbaRetarderSuspendMode"], true, out MbaRetarderSuspendMode suspendMode);
-            options.MbaRetarderSuspendMode = result ? suspendMode : default(MbaRetarderSuspendMode);
+            options.MbaRetarderSuspendMode = Enum.TryParse(engine[@"MbaRetarderSuspendMode"], true, out MbaRetarderSuspendMode suspendMode) ? suspendMode : default(MbaRetarderSuspendMode);
 
             return options;
         }

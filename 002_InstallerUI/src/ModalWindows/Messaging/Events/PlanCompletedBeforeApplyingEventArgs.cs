@@ -15,8 +15,7 @@ namespace InstallerUI.ModalWindows.Messaging.Events {
         /// subscribers. A non-null list is stored as given, not copied.
         /// </summary>
         internal PlanCompletedBeforeApplyingEventArgs(IList<PlannedPackageInfo> plannedPackages) {
-            IEnumerable<PlannedPackageInfo> value = plannedPackages;
-            this.PlannedPackages = value ?? Enumerable.Empty<PlannedPackageInfo>();
+            this.PlannedPackages = plannedPackages ?? Enumerable.Empty<PlannedPackageInfo>();
             // Every instance reports the "Apply" action, set here because the override has no
             // setter.
             this.Action = "Apply";
