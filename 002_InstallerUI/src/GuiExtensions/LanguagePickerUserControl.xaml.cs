@@ -111,10 +111,10 @@ namespace InstallerUI.GuiExtensions
                 return base.SelectTemplate(null, container);
             }
             Type type = item.GetType();
-            CultureItem currentLanguage = item as CultureItem;
+            CultureItem cultureItem = item as CultureItem;
             // The "as" test also matches subclasses of CultureItem, so the exact type comparison
             // adds nothing beyond it.
-            if (type == typeof(CultureItem) || currentLanguage != null)
+            if (type == typeof(CultureItem) || cultureItem != null)
             {
                 return SimpleTemplate;
             }

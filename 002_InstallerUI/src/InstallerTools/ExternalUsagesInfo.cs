@@ -13,24 +13,24 @@ namespace InstallerUI.InstallerTools
         /// <summary>
         /// Context handed to a package check. Any of the last three values may be null.
         /// </summary>
-        public ExternalUsagesInfo(IEngineWrapper eng, string pkgId, Dictionary<string, string[]> externalLinks,
-            IUsefulData usefulData, Dictionary<string, string[]> externalUnifiedBootstrappersInfo, List<Package> allPreinstPackgs)
+        public ExternalUsagesInfo(IEngineWrapper engine, string packageId, Dictionary<string, string[]> externalLinks,
+            IUsefulData usefulData, Dictionary<string, string[]> externalUnifiedBootstrappersInfo, List<Package> allPreinstalledPackages)
         {
-            Engine = eng;
-            PackageId = pkgId;
+            Engine = engine;
+            PackageId = packageId;
             ExternalLinks = externalLinks;
             UsefulData = usefulData;
 
             ExternalUnifiedBootstrappersInfo = externalUnifiedBootstrappersInfo;
-            AllPreinstalledPackages = allPreinstPackgs;
+            AllPreinstalledPackages = allPreinstalledPackages;
         }
 
         /// <summary>
         /// Short form: UsefulData, ExternalUnifiedBootstrappersInfo and AllPreinstalledPackages are
         /// left null, so callers must check them before use.
         /// </summary>
-        public ExternalUsagesInfo(IEngineWrapper eng, string pkgId, Dictionary<string, string[]> externalLinks)
-            : this(eng, pkgId, externalLinks, null, null, null)
+        public ExternalUsagesInfo(IEngineWrapper engine, string packageId, Dictionary<string, string[]> externalLinks)
+            : this(engine, packageId, externalLinks, null, null, null)
         {
         }
 

@@ -204,15 +204,15 @@ namespace InstallerUI.Various
 
                 // Adding the parent PID marks it as seen; a later child of the same parent fails
                 // this Add and is skipped.
-                var pid = process.GetParentId();
-                if (_parentProcessIds.Add(pid))
+                var parentId = process.GetParentId();
+                if (_parentProcessIds.Add(parentId))
                 {
-                    _engine.LogVerbose($@"[{GetType().Name}.{nameof(DetermineMbaProcess)}]: {DateTime.Now:O} processID: {process.Id} parentID: {pid}. ({_code})");
+                    _engine.LogVerbose($@"[{GetType().Name}.{nameof(DetermineMbaProcess)}]: {DateTime.Now:O} processID: {process.Id} parentID: {parentId}. ({_code})");
 
                     // A parent that has already exited cannot be looked up; the new process then
                     // stands for itself, as when its parent has another name.
                     Process parentProcess = null;
-                    SkipErrors<ArgumentException>(() => parentProcess = Process.GetProcessById(pid), _engine);
+                    SkipErrors<ArgumentException>(() => parentProcess = Process.GetProcessById(parentId), _engine);
                     using (parentProcess)
                     {
                         if (parentProcess == null || !parentProcess.ProcessName.Equals(ProcessName, StringComparison.InvariantCultureIgnoreCase))
