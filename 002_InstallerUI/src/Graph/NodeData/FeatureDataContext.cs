@@ -124,7 +124,7 @@ namespace InstallerUI.Graph.NodeData
 
         public static long GetFreeSpaceDifference(this IEnumerable<Node> items, string path, ChosenPath chosenPath)
         {
-            var freeSpace = Tools.GetFreeMemory(Path.GetPathRoot(path)?.ToUpper(System.Globalization.CultureInfo.InvariantCulture));
+            var freeSpace = Tools.GetFreeSpace(Path.GetPathRoot(path)?.ToUpper(System.Globalization.CultureInfo.InvariantCulture));
             var neededSize = GetTotalNeededSize(items, chosenPath);
             // A negative free-space reading is passed on as long.MinValue so it can be told apart
             // from a real shortfall.

@@ -117,7 +117,7 @@ namespace InstallerUI.Graph.Validation.Implementation
             // Free space is read for the drive root of the install path, upper-cased, e.g.
             // "c:\Program Files\X" becomes "C:\".
             var freeSpace =
-                Tools.GetFreeMemory(Path.GetPathRoot(InstallPath)?.ToUpper(CultureInfo.InvariantCulture));
+                Tools.GetFreeSpace(Path.GetPathRoot(InstallPath)?.ToUpper(CultureInfo.InvariantCulture));
             error = NoFreeSpace(freeSpace);
             return error ? -1 : freeSpace;
         }
